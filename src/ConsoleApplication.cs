@@ -165,6 +165,18 @@ namespace Microsoft.Speech.Tools.AppDev
         }
 
         /// <summary>
+        /// Creates an instance of the speech platform's recognition engine type, loaded by name at
+        /// run time, so that this library does not bind to the platform when it is built. Throws
+        /// when the platform's assembly or type cannot be loaded.
+        /// </summary>
+        /// <returns>The platform object.</returns>
+        private static object CreateSpeechFxType()
+        {
+            Type speechFxType = Type.GetType("Microsoft.Speech.Recognition.SpeechRecognitionEngine, Microsoft.Speech", true);
+            return Activator.CreateInstance(speechFxType);
+        }
+
+        /// <summary>
         /// Gets the property value for an installed program.
         /// </summary>
         /// <param name="productCode">The product code (guid) of the installed program.</param>

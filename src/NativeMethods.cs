@@ -1,6 +1,6 @@
 /*
  * Declares MsiGetProductInfo from the Windows Installer library, which fills valueBuf within len
- * characters, alongside the Win32 no-more-items and more-data error codes.
+ * characters, alongside the Win32 success, no-more-items and more-data error codes.
  */
 namespace Microsoft.Speech.Tools.AppDev
 {
@@ -10,6 +10,7 @@ namespace Microsoft.Speech.Tools.AppDev
 
     internal static class NativeMethods
     {
+        internal const int ERROR_SUCCESS = 0;
         internal const int ERROR_NO_MORE_ITEMS = 259;
         internal const int ERROR_MORE_DATA = 234;
 

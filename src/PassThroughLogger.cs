@@ -63,9 +63,9 @@ namespace Microsoft.Speech.Tools.AppDev
                     break;
 
                 // Errors:
-                case LogSeverity.Error:
+                case LogSeverity.NonCriticalError:
                 case LogSeverity.CriticalError:
-                    // Error and CriticalError are counted together.
+                    // NonCriticalError and CriticalError are counted together.
                     ++this.ErrorCount;
                     break;
             }

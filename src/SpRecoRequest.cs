@@ -307,7 +307,7 @@ namespace Microsoft.Speech.Tools.AppDev
                 }
 
                 // if reach a final state, stop the stopwatch for "sending/request sent" - "finished" interval
-                if ((newState >= RecoRequestReadyState.Sent || newState >= RecoRequestReadyState.Cancelled) &&
+                if (newState >= RecoRequestReadyState.Finished &&
                     this.recoLatencyStopWatch != null && this.recoLatencySendingToFinishedMs == 0)
                 {
                     //finished
@@ -528,13 +528,13 @@ namespace Microsoft.Speech.Tools.AppDev
         }
 
         /// <summary>
-        /// A null audio moves the request to Ready and any other value to Normal; ReadyStateChanged
+        /// A null audio moves the request to Uninitialized and any other value to Initialized; ReadyStateChanged
         /// is raised only if the state actually changes.
         /// </summary>
         public virtual void SetInput(AudioResource audio)
         {
             this.AudioResource = audio;
-            this.ChangeReadyState(audio == null ? RecoRequestReadyState.Ready : RecoRequestReadyState.Normal, null, false);
+            this.ChangeReadyState(audio == null ? RecoRequestReadyState.Uninitialized : RecoRequestReadyState.Initialized, null, false);
         }
     }
 }

@@ -72,18 +72,18 @@ namespace Microsoft.Speech.Tools.AppDev
 
         public override void LogMessage(string message, LogSeverity level, AppDevToolsLogExtendedInfo extendedInfo)
         {
-            // Error and above count as errors; levels from Warning up to, but not including, Error
-            // count as warnings.
-            if (level >= LogSeverity.Error)
+            // NonCriticalError and above count as errors; levels from WarningLevel1 up to, but not
+            // including, NonCriticalError count as warnings.
+            if (level >= LogSeverity.NonCriticalError)
             {
                 this.errorCount++;
             }
-            else if (level >= LogSeverity.Warning)
+            else if (level >= LogSeverity.WarningLevel1)
             {
                 this.warningCount++;
             }
 
-            if (level >= LogSeverity.PreciseProgress)
+            if (level >= LogSeverity.VerboseProgress)
             {
                 try
                 {

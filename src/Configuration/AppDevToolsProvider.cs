@@ -115,7 +115,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
                     {
                         logObject.LogMessage(
                             string.Format(CultureInfo.InvariantCulture, "Duplicate provider types found, include {0}.", ProviderCategoryFactory<ProviderConfigBase>.FormatSupportedTokens(providerConfigFactory.DuplicatedTokens)),
-                            LogSeverity.WarningLevel1);
+                            LogSeverity.WarningLevel1, null);
                     }
                 }
             }
@@ -195,12 +195,12 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
                 base.SaveXml(writer, new Uri(Path.GetDirectoryName(Path.GetFullPath(baseUri)) + "\\"));
                 writer.Flush();
 
-                log.LogMessage(str.ToString(), LogSeverity.Progress);
+                log.LogMessage(str.ToString(), LogSeverity.Progress, null);
             }
             catch
             {
                 // Any failure while dumping becomes a warning so the caller's run continues.
-                log.LogMessage("Unable to dump the top level provider information.", LogSeverity.WarningLevel1);
+                log.LogMessage("Unable to dump the top level provider information.", LogSeverity.WarningLevel1, null);
             }
         }
 

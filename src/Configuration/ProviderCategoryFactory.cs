@@ -8,9 +8,11 @@
 namespace Microsoft.Speech.Tools.AppDev.Configuration {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel.Composition.Hosting;
     using System.Globalization;
     using System.Linq;
     using System.Text;
+    using Microsoft.Speech.AppDevTools.Configuration;
 
     /// <summary>
     /// Represents a factory for the analyzer modules, which are sealed and cannot be GrammarProviderBase or derive from some abstract base class.
@@ -52,6 +54,26 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
             return sb.ToString();
         }
 
+
+        /// <summary>
+        /// Finds the items of the category among the MEF exports of type T, with their token and
+        /// version as metadata, in the assemblies of the standard provider and extension folders.
+        /// </summary>
+        protected override void InitializeCompositionContainer() {
+            var catalog = new AggregateCatalog();
+            var folders = new[] {
+                AppDevToolsEnvironment.GetFolderPath(AppDevToolsEnvironment.SpecialFolder.StandardProviders),
+                AppDevToolsEnvironment.GetFolderPath(AppDevToolsEnvironment.SpecialFolder.CommonExtensions)
+            };
+            foreach (string folder in folders.Where(f => !string.IsNullOrEmpty(f)).Distinct()) {
+                catalog.Catalogs.Add(new MultiSearchDirectoryCatalog(folder));
+            }
+
+            var container = new CompositionContainer(catalog);
+            this.ItemsInCategory = container.GetExports<T, Microsoft.Speech.Tools.ICategoryItemMetadata>()
+                .Select(export => new CategoryItemMetadataItem<T>(export.Value, export.Metadata))
+                .ToList();
+        }
 
         /// <see cref="CategoryFactory.CreateInstance"/>
         public override ConfigurationFile CreateInstance(VersionedCategoryToken token) {

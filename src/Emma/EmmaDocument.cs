@@ -202,7 +202,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 EmmaUtterance utterance = (EmmaUtterance)emmaUtteranceGroup[i];
 
                 // Communicate to the UI whether this element is a 1) Single/Group not in a sequence, 2) The start of a sequence, 3) A continuation of a sequence.
-                utterance.SequenceState = emmaUtteranceGroup.IsSequence ? (isFirstInSequence ? SequenceState.Beginning : SequenceState.Continuing) : SequenceState.None;
+                utterance.SequenceState = emmaUtteranceGroup.IsSequence ? (isFirstInSequence ? SequenceState.FirstInSequence : SequenceState.FollowsPreviousUtterance) : SequenceState.NotInASequence;
 
                 isFirstInSequence = false;
                 yield return utterance;
@@ -315,7 +315,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                     log.LogMessage(
                         string.Format(CultureInfo.InvariantCulture, "Output file did not validate"),
                         LogSeverity.NonCriticalError,
-                        new AppDevToolsLogExtendedInfo(filename));
+                        new AppDevToolsLogExtendedInfo(filename, 0, 0, 0, 0));
                 }
 
                 this.emmaElement.Save(filename);

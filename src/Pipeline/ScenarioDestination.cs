@@ -208,7 +208,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                             CultureInfo.InvariantCulture,
                             "Successfully output details to \"{0}\"",
                             FileName),
-                        LogSeverity.Summary);
+                        LogSeverity.Summary, null);
                 }
             }
 

@@ -158,7 +158,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                             count,
                             config.MaximumUtteranceCount,
                             config.UriString),
-                        LogSeverity.Summary);
+                        LogSeverity.Summary, null);
                 }
                 else
                 {
@@ -168,7 +168,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                             "Successfully read {0} utterances from {1}",
                             count,
                             config.UriString),
-                        LogSeverity.Summary);
+                        LogSeverity.Summary, null);
                 }
             }
 

@@ -16,7 +16,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml {
             base.OnSave(baseUri);
             // Semantics are rebuilt from the phrase's interpretation element in the scenario
             // namespace.
-            Semantics = ScenarioWriter.CreateXElementForSemantics("Semantics", Namespaces.ScenarioNS, Data.InterpretationElement);
+            Semantics = ScenarioWriter.CreateXElementForSemantics("Semantics", ScenarioInfo.LatestNamespace, Data.InterpretationElement);
             Pronunciations = ScenarioWriter.GetPronunciation(Data.WordUnits);
         }
 
@@ -38,7 +38,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml {
                 // A phrase with no rule tree produces no RuleTree element.
                 if (Data.RuleTreeElement == null)
                     return null;
-                return ScenarioWriter.ConvertRuleTree(Data.RuleTreeElement, Namespaces.ScenarioNS, Data.TopLevelGrammar);
+                return ScenarioWriter.ConvertRuleTree(Data.RuleTreeElement, ScenarioInfo.LatestNamespace, Data.TopLevelGrammar);
             }
             set { }
         }

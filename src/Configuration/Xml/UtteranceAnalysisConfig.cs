@@ -13,7 +13,6 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
     using System.Xml;
     using System.Xml.Linq;
 
-    using Grammar;
 
     /// <summary>
     /// XML configuration attributes do not correspond exactly to the values in Utterance.

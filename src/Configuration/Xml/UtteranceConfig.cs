@@ -13,8 +13,6 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
     using System.Diagnostics.CodeAnalysis;
     using System.Xml;
 
-    using Grammar;
-    using Microsoft.Speech.Utilities;
 
     internal class UtteranceConfig : ConfigurationFile
     {

@@ -11,8 +11,6 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
     using System.Xml;
     using System.Xml.Linq;
 
-    using Grammar;
-    using Microsoft.Speech.Utilities;
 
     /// <summary>
     /// Simulate emma:token element which is not present in V1 AppDev

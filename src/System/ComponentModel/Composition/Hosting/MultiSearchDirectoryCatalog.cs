@@ -10,7 +10,9 @@
 namespace System.ComponentModel.Composition.Hosting
 {
     using System.Collections.Generic;
+    using System.ComponentModel.Composition.Primitives;
     using System.IO;
+    using System.Linq;
     using System.Reflection;
     using System.Runtime.Versioning;
 
@@ -21,8 +23,13 @@ namespace System.ComponentModel.Composition.Hosting
     /// <remarks>
     /// This class does not add recursion capabilities. Any patterns which would list all files (*, *.*, *.exe, *.dll) have been removed from default constructor.
     /// </remarks>
-    public class MultiSearchDirectoryCatalog
+    public class MultiSearchDirectoryCatalog : ComposablePartCatalog
     {
+        /// <summary>
+        /// One assembly catalog for each file that passed the patterns and CheckAssembly.
+        /// </summary>
+        private readonly AggregateCatalog catalog = new AggregateCatalog();
+
         /// <summary>
         /// Initializes a new instance of the <see cref="MultiSearchDirectoryCatalog"/> class.
         /// </summary>
@@ -123,7 +130,35 @@ namespace System.ComponentModel.Composition.Hosting
                     // Files that were part of the skipfiles list are removed from the include files list.
                     files.RemoveAll(candidate => skipFiles.Contains(candidate));
                 }
+
+                foreach (string file in files)
+                {
+                    AssemblyName assemblyName = this.GetAssemblyNameGuarded(file);
+                    if (assemblyName != null && this.CheckAssembly(assemblyName))
+                    {
+                        try
+                        {
+                            // Reading the parts here keeps an assembly whose types cannot all be
+                            // loaded from failing every later composition.
+                            AssemblyCatalog assemblyCatalog = new AssemblyCatalog(file);
+                            assemblyCatalog.Parts.ToList();
+                            this.catalog.Catalogs.Add(assemblyCatalog);
+                        }
+                        catch (Exception ex) when (ex is TypeLoadException || ex is ReflectionTypeLoadException || ex is FileLoadException || ex is BadImageFormatException)
+                        {
+                            /* Types of this assembly cannot be loaded here, ignore for resilience */
+                        }
+                    }
+                }
             }
+        }
+
+        /// <summary>
+        /// Gets the part definitions of the assemblies found.
+        /// </summary>
+        public override IQueryable<ComposablePartDefinition> Parts
+        {
+            get { return this.catalog.Parts; }
         }
 
         /// <summary>
