@@ -1,5 +1,5 @@
-// The smallest recognizer provider a caller hands in: found by MEF through its export, it creates
-// nothing itself.
+// The smallest providers a caller hands in: found by MEF through their exports, they create
+// nothing themselves.
 namespace AppDevTools.Tests
 {
     using System.ComponentModel.Composition;
@@ -15,5 +15,12 @@ namespace AppDevTools.Tests
         {
             return null;
         }
+    }
+
+    [Export(typeof(AnalyzerConfigBase))]
+    [ExportMetadata("Token", "counter")]
+    [ExportMetadata("Version", "1.0")]
+    public class TestAnalyzer : AnalyzerConfigBase
+    {
     }
 }
