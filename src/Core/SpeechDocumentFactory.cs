@@ -80,7 +80,7 @@ namespace Microsoft.Speech.Tools.AppDev.Core
                 {
                     return new Microsoft.Speech.Tools.AppDev.Configuration.Xml.V1ScenarioReader(uri);
                 }
-                else if (string.Compare(rootElementNamespace, "http://schemas.microsoft.com/speech/2011/01/tools/scenario", StringComparison.Ordinal) == 0)
+                else if (string.Compare(rootElementNamespace, ScenarioInfo.LatestNamespace, StringComparison.Ordinal) == 0)
                 {
                     return new Microsoft.Speech.Tools.AppDev.Configuration.Xml.ScenarioReader(uri, loadProvider);
                 }
