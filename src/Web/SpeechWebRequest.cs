@@ -347,6 +347,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.Request.Abort();
                 }
 
+                this.IsBusy = false;
                 this.FireRequestCompletedEvent(e, false);
             }
         }
@@ -383,6 +384,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.Response.Close();
                 }
 
+                this.IsBusy = false;
                 this.FireRequestCompletedEvent(e, false);
             }
         }
@@ -416,6 +418,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                         requestState.ResponseStream.Close();
                     }
 
+                    this.IsBusy = false;
                     this.FireRequestCompletedEvent(null, false);
                 }
             }
@@ -426,6 +429,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.ResponseStream.Close();
                 }
 
+                this.IsBusy = false;
                 this.FireRequestCompletedEvent(e, false);
             }
         }
