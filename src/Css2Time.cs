@@ -24,9 +24,9 @@ namespace Microsoft.Speech.Tools.AppDev
         /// The first alternative takes an optional '+', digits with an optional fraction, and a
         /// required s or ms unit. The second alternative accepts a zero with an optional sign and
         /// an optional unit, such as "-0", "0.0s" or "+00ms", and leaves the number group
-        /// unmatched.
+        /// unmatched. Both alternatives must span the whole text.
         /// </summary>
-        internal static readonly string Pattern = @"^\+?(?<number>(([0-9]*\.[0-9]+)|([0-9]+)))(?<units>(s|ms))|(-|\+)?(0+|0*\.0+)(s|ms)?$";
+        internal static readonly string Pattern = @"^(\+?(?<number>(([0-9]*\.[0-9]+)|([0-9]+)))(?<units>(s|ms))|(-|\+)?(0+|0*\.0+)(s|ms)?)$";
         internal static readonly Regex Regex =
             new Regex(Pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
         

@@ -3,8 +3,9 @@
  * the matching Stream call and writing any requested out counts through the raw pointers the
  * caller passes. Read, Write, Seek, Commit and Stat are forwarded, while SetSize, CopyTo, Revert,
  * LockRegion, UnlockRegion and Clone throw NotSupportedException. The length of a seekable stream
- * is captured once at construction and caps every later read, so data appended afterwards is not
- * read through the wrapper. The wrapper owns the stream, and Dispose disposes it.
+ * is captured at construction and caps every later read; Write moves that end forward, so data
+ * appended by other writers is not read through the wrapper. The wrapper owns the stream, and
+ * Dispose disposes it.
  */
 namespace Microsoft.Speech.Tools.AppDev
 {
@@ -116,6 +117,10 @@ namespace Microsoft.Speech.Tools.AppDev
             // Reports cb as the written count, since Stream.Write either writes every byte or
             // throws.
             this.managedStream.Write(pv, 0, cb);
+            if (endOfStreamPosition >= 0 && managedStream.Position > endOfStreamPosition)
+            {
+                endOfStreamPosition = managedStream.Position;
+            }
             if (pcbWritten != IntPtr.Zero)
             {
                 Marshal.WriteInt32(pcbWritten, cb);

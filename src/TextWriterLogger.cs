@@ -1,6 +1,6 @@
 /*
  * Writes log messages to a TextWriter while counting errors and warnings by severity. Each message
- * raises at most one counter, and only messages at or above PreciseProgress are formatted and
+ * raises at most one counter, and only messages at or above VerboseProgress are formatted and
  * written. Write failures are swallowed, so logging does not throw to the caller.
  */
 using System;
