@@ -1,0 +1,142 @@
+namespace AppDevTools.Tests
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Linq;
+    using Microsoft.Speech.Tools.AppDev;
+    using Microsoft.Speech.Tools.AppDev.Configuration;
+    using Microsoft.Speech.Tools.AppDev.Configuration.Xml;
+    using Microsoft.Speech.Tools.AppDev.Core;
+    using Microsoft.Speech.Tools.AppDev.Pipeline;
+    using Xunit;
+
+    public class ScenarioTests
+    {
+        internal const string Emma = "<emma:emma version='1.0' xmlns:emma='http://www.w3.org/2003/04/emma'>{0}</emma:emma>";
+
+        internal static string Result(string interpretations)
+        {
+            return "<ResultSet Type='actual'><Result><RawData><![CDATA[" + string.Format(Emma, interpretations) + "]]></RawData></Result></ResultSet>";
+        }
+
+        internal static string Scenario(string utterances)
+        {
+            return "<Scenario xmlns='http://schemas.vendor.example/speech/2011/01/tools/scenario'><UtteranceSet>" + utterances + "</UtteranceSet></Scenario>";
+        }
+
+        internal static readonly string ThreeUtterances = Scenario(
+            "<Utterance><Id>1</Id><Uri>audio/1.wav</Uri><Transcript>call home</Transcript>" +
+            Result("<emma:interpretation id='i1' emma:confidence='0.9' emma:tokens='call home'/>") + "</Utterance>" +
+            "<Utterance><Id>2</Id><Uri>audio/2.wav</Uri>" +
+            Result("<emma:interpretation id='i1' emma:confidence='0.3' emma:tokens='stop'/>") + "</Utterance>" +
+            "<Utterance><Id>3</Id><Uri>audio/3.wav</Uri><Transcript>call john</Transcript>" +
+            Result("<emma:one-of id='n'><emma:interpretation id='i1' emma:confidence='0.8' emma:tokens='call jon'/>" +
+                   "<emma:interpretation id='i2' emma:confidence='0.5' emma:tokens='call john'/></emma:one-of>") + "</Utterance>");
+
+        private static Utterance[] Read(string path)
+        {
+            using (SpeechDocument doc = SpeechDocumentFactory.CreateReader(path, false))
+            {
+                return doc.GetUtterances().ToArray();
+            }
+        }
+
+        private static void AssertThreeUtterances(Utterance[] utterances, string dir)
+        {
+            Assert.Equal(new[] { "1", "2", "3" }, utterances.Select(u => u.Id));
+            Assert.Equal(new[] { "call home", null, "call john" }, utterances.Select(u => u.Transcript));
+            Assert.Equal(Path.Combine(dir, "audio", "2.wav"), utterances[1].Audio.Uri.LocalPath);
+            Assert.Equal(new[] { "call jon", "call john" }, utterances[2].Actual.Single().Alternates.Select(a => a.Token));
+        }
+
+        [Fact]
+        public void ScenarioReadsAndWritesBackTheSameUtterances()
+        {
+            string path = ConfigurationTests.Write("in.scenario.xml", ThreeUtterances);
+            string dir = Path.GetDirectoryName(path);
+            Utterance[] utterances = Read(path);
+            AssertThreeUtterances(utterances, dir);
+
+            string output = Path.Combine(dir, "out.scenario.xml");
+            var writer = new ScenarioWriter { UseRelativePaths = true };
+            writer.BeginSave(output);
+            writer.BeginUtterances();
+            foreach (Utterance utterance in utterances)
+            {
+                writer.SaveUtterance(utterance);
+            }
+
+            writer.EndUtterances();
+            writer.EndSave();
+            writer.Close();
+
+            AssertThreeUtterances(Read(output), dir);
+        }
+
+        [Fact]
+        public void ReaderErrorsCarryFileAndLine()
+        {
+            string path = ConfigurationTests.Write("bad.scenario.xml", Scenario("\n<Utterance><Id>1</Id><ConfigurationId>none</ConfigurationId></Utterance>"));
+            var error = Assert.Throws<ToolsException>(() => Read(path));
+            Assert.Contains("ConfigurationId", error.Message);
+            Assert.Equal(2, error.LineNumber);
+            Assert.EndsWith("bad.scenario.xml", error.SourceUri);
+
+            path = ConfigurationTests.Write("other.xml", "<Scenario xmlns='urn:other'/>");
+            Assert.Throws<InvalidDataException>(() => SpeechDocumentFactory.CreateReader(path));
+        }
+
+        private static PipelineManager RunPipeline<T>(T source, StageAction<T> read, string output, Func<Utterance, Utterance> change)
+            where T : SourceStageConfig<Utterance>
+        {
+            var pipeline = new PipelineManager();
+            source.OutPipe = new BlockingCollection<Utterance>();
+            source.CancellationToken = pipeline.CancellationToken;
+            var stage = new TransformationStageConfig<Utterance, Utterance>(source) { OutPipe = new BlockingCollection<Utterance>() };
+            var destination = new ScenarioDestination { FileName = output };
+            destination.Utterances.Connect(stage);
+            pipeline.CreateAndRegisterTask(read, source);
+            pipeline.CreateAndRegisterTask<TransformationStageConfig<Utterance, Utterance>>(
+                (config, log) =>
+                {
+                    foreach (Utterance utterance in config.InPipe.GetConsumingEnumerable(config.CancellationToken))
+                    {
+                        config.OutPipe.Add(change(utterance));
+                    }
+
+                    config.OutPipe.CompleteAdding();
+                    return true;
+                },
+                stage);
+            pipeline.CreateAndRegisterTask(destination.Execute, VoidLogger.GetLogger());
+            pipeline.RunToCompletion();
+            return pipeline;
+        }
+
+        [Fact]
+        public void PipelineCarriesScenarioUtterancesInOrderThroughAStage()
+        {
+            string path = ConfigurationTests.Write("in.scenario.xml", ThreeUtterances);
+            string output = Path.Combine(Path.GetDirectoryName(path), "out.xml");
+            var source = new ScenarioSource.ScenarioSourceConfig { UriString = path };
+            PipelineManager pipeline = RunPipeline(source, new ScenarioSource().Execute, output, u => { u.Transcript = "x" + u.Id; return u; });
+
+            Assert.False(pipeline.HasError);
+            Utterance[] written = Read(output);
+            Assert.Equal(new[] { "x1", "x2", "x3" }, written.Select(u => u.Transcript));
+        }
+
+        [Fact]
+        public void StageFailureStopsTheRunAndClosesTheDestination()
+        {
+            string path = ConfigurationTests.Write("in.scenario.xml", ThreeUtterances);
+            string output = Path.Combine(Path.GetDirectoryName(path), "out.xml");
+            var source = new ScenarioSource.ScenarioSourceConfig { UriString = path };
+            PipelineManager pipeline = RunPipeline(source, new ScenarioSource().Execute, output, u => u.Id == "2" ? throw new InvalidOperationException("bad item") : u);
+
+            Assert.True(pipeline.HasError);
+            Assert.Contains(pipeline.Exception.Flatten().InnerExceptions, e => e.Message == "bad item");
+        }
+    }
+}
