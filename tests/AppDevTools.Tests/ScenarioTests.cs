@@ -34,7 +34,7 @@ namespace AppDevTools.Tests
             Result("<emma:one-of id='n'><emma:interpretation id='i1' emma:confidence='0.8' emma:tokens='call jon'/>" +
                    "<emma:interpretation id='i2' emma:confidence='0.5' emma:tokens='call john'/></emma:one-of>") + "</Utterance>");
 
-        private static Utterance[] Read(string path)
+        internal static Utterance[] Read(string path)
         {
             using (SpeechDocument doc = SpeechDocumentFactory.CreateReader(path, false))
             {
@@ -87,7 +87,7 @@ namespace AppDevTools.Tests
             Assert.Throws<InvalidDataException>(() => SpeechDocumentFactory.CreateReader(path));
         }
 
-        private static PipelineManager RunPipeline<T>(T source, StageAction<T> read, string output, Func<Utterance, Utterance> change)
+        internal static PipelineManager RunPipeline<T>(T source, StageAction<T> read, string output, Func<Utterance, Utterance> change)
             where T : SourceStageConfig<Utterance>
         {
             var pipeline = new PipelineManager();

@@ -1,0 +1,92 @@
+namespace AppDevTools.Tests
+{
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Linq;
+    using System.Xml.Linq;
+    using Microsoft.Speech.Tools.AppDev;
+    using Microsoft.Speech.Tools.AppDev.Configuration;
+    using Microsoft.Speech.Tools.AppDev.Emma;
+    using Microsoft.Speech.Tools.AppDev.Pipeline;
+    using Xunit;
+
+    public class EmmaTests
+    {
+        private const string TwoInterpretations =
+            "<emma:emma version='1.0' xmlns:emma='http://www.w3.org/2003/04/emma' xmlns:ms='http://www.microsoft.com/xmlns/webreco' ms:status='OK'>" +
+            "<emma:grammar id='g1' ref='grammars/city.grxml'/>" +
+            "<emma:info><ms:active-grammars><ms:grammar emma:grammar-ref='g1'/></ms:active-grammars></emma:info>" +
+            "<emma:one-of id='reco-nbest-list'>" +
+            "<emma:interpretation id='reco-nbest-1' emma:confidence='0.8' emma:tokens='boston please'><city>BOS</city></emma:interpretation>" +
+            "<emma:interpretation id='reco-nbest-2' emma:confidence='0.4' emma:tokens='austin please'><city>AUS</city></emma:interpretation>" +
+            "</emma:one-of></emma:emma>";
+
+        [Fact]
+        public void EmmaDocumentValidatesYieldsAlternatesAndSavesAnEdit()
+        {
+            var text = new StringWriter();
+            var log = new TextWriterLogger(text);
+            string path = ConfigurationTests.Write("result.emma.xml", TwoInterpretations);
+            var document = new EmmaDocument(path, log);
+            var utterance = (EmmaUtterance)document.GetUtterances().Single();
+
+            EmmaPhrase[] alternates = utterance.Actual.Single().Alternates;
+            Assert.Equal(new[] { "boston please", "austin please" }, alternates.Select(a => a.Token));
+            Assert.Equal(new[] { 0.8, 0.4 }, alternates.Select(a => a.Confidence));
+            Assert.Equal(new[] { "BOS", "AUS" }, alternates.Select(a => a.InterpretationElement.Element("city").Value));
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(path), "grammars", "city.grxml"), utterance.RequestInfo.ActiveGrammars.Single().Uri.LocalPath);
+
+            utterance.SetTranscript("boston please");
+            string saved = Path.Combine(Path.GetDirectoryName(path), "saved.emma.xml");
+            document.Save(saved, log);
+            Assert.Equal("boston please", new EmmaDocument(saved, log).GetUtterances().Single().Transcript);
+            Assert.False(log.LoggedErrors, text.ToString());
+        }
+
+        [Fact]
+        public void ComposedResultsValidate()
+        {
+            var text = new StringWriter();
+            var log = new TextWriterLogger(text);
+            var info = new XElement(WebRecoEmma.EmmaNS + "info", new XElement(WebRecoEmma.WebRecoNS + "properties"));
+            WebRecoEmma composed = WebRecoEmmaUtility.Compose("call home", info, log);
+            Assert.True(EmmaValidator.Validate(composed.EmmaElement.Document, log), text.ToString());
+            Assert.Equal("call home", EmmaPhrase.GetAlternates(composed).Single().Token);
+            Assert.NotNull(composed.EmmaElement.Element(WebRecoEmma.EmmaNS + "info"));
+
+            WebRecoEmma falseReco = WebRecoEmmaUtility.ComposeForFalseReco(null, log);
+            Assert.True(EmmaValidator.Validate(falseReco.EmmaElement.Document, log), text.ToString());
+            Assert.False(WebRecoEmma.IsInGrammar(WebRecoEmma.GetAlternates(falseReco.RecoElement).Single()));
+            Assert.True(EmmaValidator.Validate(XDocument.Parse(WebRecoEmma.NoInterpretationEmma), log), text.ToString());
+        }
+
+        [Fact]
+        public void InvalidEmmaIsRefused()
+        {
+            var text = new StringWriter();
+            var log = new TextWriterLogger(text);
+            string path = ConfigurationTests.Write("bad.emma.xml", TwoInterpretations.Replace("</emma:one-of>", "</emma:one-of><emma:bogus/>"));
+            var error = Assert.Throws<ToolsException>(() => new EmmaDocument(path, log));
+            Assert.Contains("Validation failed", error.Message);
+            Assert.Contains("bogus", text.ToString());
+
+            path = ConfigurationTests.Write("nogrammarref.emma.xml", TwoInterpretations.Replace(" emma:grammar-ref='g1'", string.Empty));
+            error = Assert.Throws<ToolsException>(() => new EmmaDocument(path, log));
+            Assert.Contains("grammar-ref", error.Message);
+        }
+
+        [Fact]
+        public void PipelineCarriesEmmaUtterancesThroughAStage()
+        {
+            string path = ConfigurationTests.Write("result.emma.xml", TwoInterpretations);
+            string output = Path.Combine(Path.GetDirectoryName(path), "out.xml");
+            var source = new EmmaSourceConfig { In = new[] { path } };
+            PipelineManager pipeline = ScenarioTests.RunPipeline(source, new EmmaSource().Execute, output, u => { u.Transcript = "changed"; return u; });
+
+            Assert.False(pipeline.HasError);
+            Utterance written = ScenarioTests.Read(output).Single();
+            Assert.Equal("changed", written.Transcript);
+            Assert.Equal("boston please", written.Actual.Single().Alternates.First().Token);
+        }
+    }
+}
