@@ -138,5 +138,21 @@ namespace AppDevTools.Tests
             Assert.True(pipeline.HasError);
             Assert.Contains(pipeline.Exception.Flatten().InnerExceptions, e => e.Message == "bad item");
         }
+
+        [Fact]
+        public void FlowRegulatorDeliversInCallOrderWhenTasksFinishOutOfOrder()
+        {
+            var first = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var second = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var regulator = new FlowRegulator<string>(new BlockingCollection<string>(), true);
+            regulator.AddContent("a", first.Task);
+            regulator.AddContent("b", second.Task);
+            second.SetResult(true);
+            first.SetResult(true);
+            regulator.Wait();
+
+            Assert.Equal(new[] { "a", "b" }, regulator.OutPipe.GetConsumingEnumerable());
+            Assert.Throws<InvalidOperationException>(() => regulator.AddContent("c"));
+        }
     }
 }
