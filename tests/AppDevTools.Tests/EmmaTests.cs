@@ -1,6 +1,5 @@
 namespace AppDevTools.Tests
 {
-    using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
     using System.Xml.Linq;

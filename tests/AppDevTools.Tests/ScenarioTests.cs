@@ -13,7 +13,7 @@ namespace AppDevTools.Tests
 
     public class ScenarioTests
     {
-        internal const string Emma = "<emma:emma version='1.0' xmlns:emma='http://www.w3.org/2003/04/emma'>{0}</emma:emma>";
+        private const string Emma = "<emma:emma version='1.0' xmlns:emma='http://www.w3.org/2003/04/emma'>{0}</emma:emma>";
 
         internal static string Result(string interpretations)
         {
