@@ -38,7 +38,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
             for (int i = minThreshold; i <= maxThreshold; i += thresholdStep)
             {
                 ConfidenceBin confidenceBin = new ConfidenceBin();
-                var threshold = (double)(minThreshold + i) / (double)maxThreshold;
+                var threshold = (double)i / (double)maxThreshold;
                 confidenceBin.Threshold = threshold.ToString("0.00", CultureInfo.InvariantCulture);
                 this.ConfidenceBins.Add(confidenceBin);
             }
@@ -167,8 +167,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
             }
 
             // Clamped to 0..1 first. With min 0, max 100 and step 5, confidence 0.47 gives
-            // floor(9.4) = 9, the 0.45 bin, and 1.0 gives 20, the last bin.
-            int index = (int)Math.Floor((decimal)confidenceScore * (maxThreshold - minThreshold) / thresholdStep);
+            // floor(9.4) = 9, the 0.45 bin, and 1.0 gives 20, the last bin; a confidence below
+            // the minimum goes to the first bin.
+            int index = Math.Max(0, (int)Math.Floor(((decimal)confidenceScore * maxThreshold - minThreshold) / thresholdStep));
             return this.ConfidenceBins[index];
         }
     }

@@ -3,8 +3,8 @@
  * their text. Compare dispatches on runtime type: elements go to CompareElements, attributes to
  * CompareAttributes, strings, booleans and doubles to Equals, and any other value is walked as a
  * sequence, pairing items by position and recursing through Compare. CompareElements requires
- * equal names, equal non-ignored attributes, pairwise-equal child elements in order and equal
- * trimmed text. It ignores EMMA-namespace attributes, an un-namespaced id and the WebReco
+ * equal names, equal non-ignored attributes, pairwise-equal child elements in order and, for a
+ * leaf, equal trimmed text. It ignores EMMA-namespace attributes, an un-namespaced id and the WebReco
  * confidence and actualConfidence attributes. Under an EMMA interpretation element it compares
  * only non-EMMA children and EMMA literal children.
  */
@@ -178,8 +178,11 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
 
             // Children are paired by position, so the same children in a different order, e.g.
             // <a/><b/> against <b/><a/>, are unequal.
+            bool isLeaf = true;
             while (childrenX.MoveNext())
             {
+                isLeaf = false;
+
                 // If we've run out of childrenY but not childrenX, the lists of child elements don't
                 // match
                 if (!childrenY.MoveNext())
@@ -197,15 +200,14 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
             // Make sure there are no extra children of element Y
             if (childrenY.MoveNext())
             {
-                // Once the child lists match, Value is compared: for an element with children it
-                // is all descendant text joined together, trimmed only at the ends, so " Boston "
-                // equals "Boston"; under an interpretation element it also takes in the text of
-                // the EMMA children skipped above.
                 return false;
             }
 
-            // Finally, if the element is a leaf element, compare the values
-            return elementX.Value.Trim() == elementY.Value.Trim();
+            // Finally, if the element is a leaf element (no children compared above), compare its
+            // own text, trimmed at the ends, so " Boston " equals "Boston"; the text of skipped
+            // EMMA children is left out.
+            Func<XElement, string> text = el => string.Concat(el.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
+            return !isLeaf || text(elementX) == text(elementY);
         }
 
         /// <summary>

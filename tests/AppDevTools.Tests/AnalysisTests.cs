@@ -3,6 +3,7 @@ namespace AppDevTools.Tests
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
+    using System.Xml.Linq;
     using Microsoft.Speech.Tools.AppDev;
     using Microsoft.Speech.Tools.AppDev.Configuration;
     using Microsoft.Speech.Tools.AppDev.Configuration.Xml;
@@ -99,6 +100,19 @@ namespace AppDevTools.Tests
         }
 
         [Fact]
+        public void ConfidenceBinsStartAtTheMinimumThreshold()
+        {
+            var result = new AnalyzerResult(50, 100, 10);
+            result.UpdateResult(Scored(0.55, true, "call john", "call john"), false, true);
+            result.UpdateResult(Scored(0.3, true, "call home", "call home"), false, true);
+            result.FinalizeResult();
+
+            IList<ConfidenceBin> bins = result.DefaultGroup.ConfidenceBinsList[0].ConfidenceBins;
+            Assert.Equal(new[] { "0.50", "0.60", "0.70", "0.80", "0.90", "1.00" }, bins.Select(b => b.Threshold));
+            Assert.Equal(new[] { 2, 0, 0 }, new[] { bins[0], bins[1], bins[2] }.Select(b => b.CA_in_count));
+        }
+
+        [Fact]
         public void FinalizedSummaryIsWrittenToScenario()
         {
             var result = new AnalyzerResult(0, 100, 50);
@@ -137,6 +151,17 @@ namespace AppDevTools.Tests
         {
             var expected = new EmmaPhraseCompareSemantics(Result(0.3, "<name ms:confidence='0.9'>john</name><place>home</place>").Alternates[0], path);
             Assert.Equal(match, expected.Equals(Result(0.5, actual).Alternates[0]));
+        }
+
+        [Fact]
+        public void SemanticsCompareNestedValuesChildByChild()
+        {
+            var emma = XNamespace.Get("http://www.w3.org/2003/04/emma");
+            Assert.True(CompareSemantics.Compare(XElement.Parse("<flight><from> BOS </from><to>SEA</to></flight>"), XElement.Parse("<flight><from>BOS</from><to>SEA</to></flight>")));
+            var x = new XElement(emma + "interpretation", new XElement(emma + "info", "a"), new XElement("city", "BOS"));
+            var y = new XElement(emma + "interpretation", new XElement(emma + "info", "b"), new XElement("city", "BOS"));
+            Assert.True(CompareSemantics.Compare(x, y));
+            Assert.False(CompareSemantics.Compare(XElement.Parse("<city>BOS</city>"), XElement.Parse("<city>SEA</city>")));
         }
     }
 }
