@@ -89,7 +89,19 @@ namespace Microsoft.Speech.Tools.AppDev
         /// <returns>returns the number of physical core.</returns>
         public static int GetNumberOfPhysicalCores()
         {
-            int coreCount = 0;
+            // Each physical core has one distinct list of the logical processors that share it.
+            var cores = new System.Collections.Generic.HashSet<string>();
+            const string CpuFolder = "/sys/devices/system/cpu";
+            foreach (string cpu in Directory.Exists(CpuFolder) ? Directory.GetDirectories(CpuFolder, "cpu*") : new string[0])
+            {
+                string siblings = Path.Combine(cpu, "topology", "thread_siblings_list");
+                if (File.Exists(siblings))
+                {
+                    cores.Add(File.ReadAllText(siblings).Trim());
+                }
+            }
+
+            int coreCount = cores.Count > 0 ? cores.Count : Environment.ProcessorCount;
             return coreCount;
         }
         

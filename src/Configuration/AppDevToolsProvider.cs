@@ -190,9 +190,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
                 XmlWriter writer = XmlWriter.Create(str, settings);
 
                 // The base Uri is the source file's folder, or the current directory with no
-                // source; the trailing backslash makes it name a directory.
-                string baseUri = string.IsNullOrEmpty(this.SourceUri) ? Directory.GetCurrentDirectory() : this.SourceUri;
-                base.SaveXml(writer, new Uri(Path.GetDirectoryName(Path.GetFullPath(baseUri)) + "\\"));
+                // source; the trailing separator makes it name a directory.
+                string baseUri = string.IsNullOrEmpty(this.SourceUri) ? Directory.GetCurrentDirectory() : Path.GetDirectoryName(Path.GetFullPath(this.SourceUri));
+                base.SaveXml(writer, new Uri(baseUri + Path.DirectorySeparatorChar));
                 writer.Flush();
 
                 log.LogMessage(str.ToString(), LogSeverity.Progress, null);

@@ -300,6 +300,17 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
                     return Enum.Parse(valueType, text.Trim(), true);
                 }
 
+                // Doubles and floats are read the way they are written, so INF and NaN come back.
+                if (valueType == typeof(double))
+                {
+                    return XmlConvert.ToDouble(text.Trim());
+                }
+
+                if (valueType == typeof(float))
+                {
+                    return XmlConvert.ToSingle(text.Trim());
+                }
+
                 return Convert.ChangeType(text.Trim(), valueType, CultureInfo.InvariantCulture);
             }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentException || ex is InvalidCastException)

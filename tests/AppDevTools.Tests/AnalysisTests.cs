@@ -120,6 +120,9 @@ namespace AppDevTools.Tests
             utterance.DialogStateId = "main";
             utterance.CharacterError = new WordErrorRateHelper(null).GetCharacterError("call john", "call jon");
             result.UpdateResult(utterance, false, true);
+            Utterance unheard = Scored(0.9, false, string.Empty, "call home");
+            unheard.DialogStateId = "silence";
+            result.UpdateResult(unheard, false, true);
             result.FinalizeResult();
 
             string path = ConfigurationTests.Write("Scenario.xml", string.Empty);
@@ -135,7 +138,8 @@ namespace AppDevTools.Tests
             {
                 Assert.Equal("call john", reader.GetUtterances().Single().Transcript);
                 AnalyzerResult read = reader.GetAnalyzerResult();
-                Assert.Equal(1, read.DefaultGroup.TotalUtterancesProcessed);
+                Assert.Equal(2, read.DefaultGroup.TotalUtterancesProcessed);
+                Assert.True(double.IsPositiveInfinity(read.DialogStateGroups["silence"].WordError.Rate));
                 Assert.Equal(new[] { 8, 1 }, new[] { read.DefaultGroup.CharacterError.WordCount, read.DefaultGroup.CharacterError.Deletions });
                 Assert.Equal(1, read.DialogStateGroups["main"].PhraseError.Correct);
                 Assert.Equal("0.50", read.DefaultGroup.ConfidenceBinsList[1].ConfidenceBins[1].Threshold);

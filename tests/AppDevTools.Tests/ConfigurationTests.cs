@@ -50,8 +50,9 @@ namespace AppDevTools.Tests
             Assert.True(info.AnalysisOptions.CharacterError);
 
             var dump = new StringWriter();
+            config.UseRelativePaths = true;
             config.Dump(new TextWriterLogger(dump));
-            foreach (string value in new[] { "ConfidenceLevel=\"0.5\"", "Timeout=\"2s\"", "Name=\"color\"", "value=\"abc\"", "b.grxml", "Weight=\"0.5\"", "CharacterError=\"true\"", "type=\"test\"" })
+            foreach (string value in new[] { "ConfidenceLevel=\"0.5\"", "Timeout=\"2s\"", "Name=\"color\"", "value=\"abc\"", "Ref=\"grammars/b.grxml\"", "Weight=\"0.5\"", "CharacterError=\"true\"", "type=\"test\"" })
             {
                 Assert.Contains(value, dump.ToString());
             }

@@ -138,6 +138,12 @@ namespace AppDevTools.Tests
         }
 
         [Fact]
+        public void CoreCountIsBetweenOneAndTheProcessorCount()
+        {
+            Assert.InRange(AppDevToolsEnvironment.CoreCount, 1, Environment.ProcessorCount);
+        }
+
+        [Fact]
         public void LazyCacheRunsCallbackOncePerKey()
         {
             int calls = 0;
