@@ -115,7 +115,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         private static string GetCookieAttribute(bool isRequired, string attrName, XElement cookieElement)
         {
             var attr = (string)cookieElement.Attribute(attrName);
-            if (attrName == null && isRequired)
+            if (attr == null && isRequired)
             {
                 throw CreateExceptionAtElement(
                     String.Format(

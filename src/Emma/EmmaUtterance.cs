@@ -272,13 +272,13 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             }
         }
         /// <summary>
-        /// Returns at once when Transcript already has a value. Otherwise it finds or adds a
+        /// Returns at once when the transcript object already exists. Otherwise it finds or adds a
         /// webreco transcript under info and wraps it in a new EmmaTranscript with the transcript
         /// prefix. The last argument is true here, while GetTranscript passes false.
         /// </summary>
         private void EnsureTranscriptElement()
         {
-            if (this.Transcript != null)
+            if (this.transcriptObject != null)
             {
                 return;
             }

@@ -35,6 +35,7 @@ namespace AppDevTools.Tests
             Assert.Equal(new[] { "BOS", "AUS" }, alternates.Select(a => a.InterpretationElement.Element("city").Value));
             Assert.Equal(Path.Combine(Path.GetDirectoryName(path), "grammars", "city.grxml"), utterance.RequestInfo.ActiveGrammars.Single().Uri.LocalPath);
 
+            utterance.Transcript = "typed by hand";
             utterance.SetTranscript("boston please");
             string saved = Path.Combine(Path.GetDirectoryName(path), "saved.emma.xml");
             document.Save(saved, log);
@@ -72,6 +73,10 @@ namespace AppDevTools.Tests
             path = ConfigurationTests.Write("nogrammarref.emma.xml", TwoInterpretations.Replace(" emma:grammar-ref='g1'", string.Empty));
             error = Assert.Throws<ToolsException>(() => new EmmaDocument(path, log));
             Assert.Contains("grammar-ref", error.Message);
+
+            path = ConfigurationTests.Write("nocookiename.emma.xml", TwoInterpretations.Replace("</emma:info>", "<ms:cookie-jar><ms:cookie value='1'/></ms:cookie-jar></emma:info>"));
+            error = Assert.Throws<ToolsException>(() => new EmmaDocument(path, log).GetUtterances().Single().RequestInfo);
+            Assert.Contains("'name'", error.Message);
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace AppDevTools.Tests
             AssertThreeUtterances(utterances, dir);
 
             string output = Path.Combine(dir, "out.scenario.xml");
+            utterances[0].Audio = new AudioResource("call home");
             var writer = new ScenarioWriter { UseRelativePaths = true };
             writer.BeginSave(output);
             writer.BeginUtterances();
@@ -71,7 +72,36 @@ namespace AppDevTools.Tests
             writer.EndSave();
             writer.Close();
 
-            AssertThreeUtterances(Read(output), dir);
+            Utterance[] written = Read(output);
+            AssertThreeUtterances(written, dir);
+            Assert.Equal("call home", written[0].Audio.Text);
+        }
+
+        [Fact]
+        public void V1ScenarioWithoutSemanticsIsWrittenBackWithItsAnalysisGroups()
+        {
+            string path = ConfigurationTests.Write("v1.xml", "<Scenario><Utterances><Utterance id='1'><TranscriptText>lights off</TranscriptText>" +
+                "<RecoResultText>lights of</RecoResultText><RecoResultConfidence>0.7</RecoResultConfidence></Utterance></Utterances></Scenario>");
+            var result = new AnalyzerResult { DefaultGroup = new AnalyzerGroupResult { WordError = new WordError { WordCount = 10 } } };
+            result.DialogStateGroups.Add("night", new AnalyzerGroupResult { WordError = new WordError { WordCount = 4, Deletions = 3 } });
+
+            string output = Path.Combine(Path.GetDirectoryName(path), "out.xml");
+            var writer = new V1ScenarioWriter();
+            writer.BeginSave(output);
+            writer.BeginUtterances();
+            writer.SaveUtterance(Read(path).Single());
+            writer.EndUtterances();
+            writer.WriteAnalyzerResult(result);
+            writer.EndSave();
+            writer.Close();
+
+            using (SpeechDocument doc = SpeechDocumentFactory.CreateReader(output, false))
+            {
+                Assert.Equal("lights of", doc.GetUtterances().Single().Actual.Single().Alternates.Single().Token);
+                AnalyzerResult read = doc.GetAnalyzerResult();
+                Assert.Equal(new[] { 10, 0 }, new[] { read.DefaultGroup.WordError.WordCount, read.DefaultGroup.WordError.Deletions });
+                Assert.Equal(new[] { 4, 3 }, new[] { read.DialogStateGroups["night"].WordError.WordCount, read.DialogStateGroups["night"].WordError.Deletions });
+            }
         }
 
         [Fact]
@@ -82,6 +112,9 @@ namespace AppDevTools.Tests
             Assert.Contains("ConfigurationId", error.Message);
             Assert.Equal(2, error.LineNumber);
             Assert.EndsWith("bad.scenario.xml", error.SourceUri);
+
+            path = ConfigurationTests.Write("notype.scenario.xml", Scenario("<Utterance><Id>1</Id>" + Result(string.Empty).Replace(" Type='actual'", string.Empty) + "</Utterance>"));
+            Assert.Contains("'Type'", Assert.Throws<ToolsException>(() => Read(path)).Message);
 
             path = ConfigurationTests.Write("other.xml", "<Scenario xmlns='urn:other'/>");
             Assert.Throws<InvalidDataException>(() => SpeechDocumentFactory.CreateReader(path));

@@ -85,6 +85,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 // kept. Type becomes the content type.
                 this.Data.Audio = new AudioResource(new Uri(baseUri, this.Uri), this.Type);
             }
+            else if (this.AudioText != null)
+            {
+                // Without an Uri, written text audio becomes a text AudioResource again.
+                this.Data.Audio = new AudioResource(this.AudioText);
+            }
 
             // If there's a result set, then convert it into the Utterance's Actual and Reference properties.
             if (this.ResultSet != null)
@@ -92,8 +97,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 foreach (RecoResultSeriesConfig resultSeriesConfig in this.ResultSet)
                 {
                     // Type is compared case-insensitively, so actual and ACTUAL both match. Each
-                    // kind may appear at most once, and any other value throws.
-                    switch (resultSeriesConfig.Type.ToUpperInvariant())
+                    // kind may appear at most once, and any other value, or none, throws.
+                    switch ((resultSeriesConfig.Type ?? string.Empty).ToUpperInvariant())
                     {
                         case "ACTUAL":
                             if (this.Data.Actual != null)

@@ -96,7 +96,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// <summary>
         /// Scans forward to the first Analysis element, then dispatches every element read after it
         /// until the input is exhausted. Returns null when no Analysis element exists or it is
-        /// self-closing. Otherwise returns a result whose DefaultGroup holds everything read.
+        /// self-closing. Otherwise the elements before the first Group element fill the DefaultGroup,
+        /// and each Group element starts a dialog-state group under its name.
         /// </summary>
         public override AnalyzerResult GetAnalyzerResult()
         {
@@ -120,16 +121,26 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             }
 
             defaultGroupResult = new AnalyzerGroupResult();
+            var analyzerResult = new AnalyzerResult { DefaultGroup = defaultGroupResult };
+            AnalyzerGroupResult groupResult = defaultGroupResult;
 
             while (XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Element)
                 {
-                    if (this.CompareElementName("WordError"))
+                    if (this.CompareElementName("Group"))
+                    {
+                        // A Group element starts the dialog-state group of its name, which the
+                        // elements after it fill.
+                        string name = XmlReader.GetAttribute("name");
+                        groupResult = new AnalyzerGroupResult { Name = name };
+                        analyzerResult.DialogStateGroups.Add(name, groupResult);
+                    }
+                    else if (this.CompareElementName("WordError"))
                     {
                         // Attributes go straight into the group's existing WordError. The rate
                         // attribute the writer adds has no map entry and is ignored.
-                        this.ReadWordErrorElement(defaultGroupResult.WordError);
+                        this.ReadWordErrorElement(groupResult.WordError);
                     }
                     else if (this.CompareElementName("PhraseError"))
                     {
@@ -142,7 +153,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             ReadPhraseErrorAttribute phraseErrorAttReader;
                             if (this.phraseErrorAttributeReaderMap.TryGetValue(attributeName, out phraseErrorAttReader))
                             {
-                                phraseErrorAttReader(defaultGroupResult.PhraseError);
+                                phraseErrorAttReader(groupResult.PhraseError);
                             }
                         }
                     }
@@ -157,11 +168,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                 // SemanticError is created only when a known attribute appears, so
                                 // a SemanticError element without correct or incorrect leaves it
                                 // null.
-                                if (defaultGroupResult.SemanticError == null)
+                                if (groupResult.SemanticError == null)
                                 {
-                                    defaultGroupResult.SemanticError = new PhraseError();
+                                    groupResult.SemanticError = new PhraseError();
                                 }
-                                phraseErrorAttReader(defaultGroupResult.SemanticError);
+                                phraseErrorAttReader(groupResult.SemanticError);
                             }
                         }
                     }
@@ -188,7 +199,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                             {
                                                 // A repeated phrase text overwrites the earlier
                                                 // count rather than adding to it.
-                                                defaultGroupResult.OutOfGrammarPhraseMap[XmlReader.Value] = count;
+                                                groupResult.OutOfGrammarPhraseMap[XmlReader.Value] = count;
                                             }
                                         }
                                     }
@@ -246,7 +257,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             {
                                 // A set of bins is added only on reaching its ConfidenceThreshold
                                 // end tag, so sets keep document order.
-                                defaultGroupResult.ConfidenceBinsList.Add(confidenceBins);
+                                groupResult.ConfidenceBinsList.Add(confidenceBins);
                                 break;
                             }
                         }
@@ -254,7 +265,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 }
             }
 
-            return new AnalyzerResult { DefaultGroup = defaultGroupResult };
+            return analyzerResult;
         }
 
         #endregion

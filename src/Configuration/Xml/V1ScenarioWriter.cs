@@ -127,10 +127,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         private void WriteSemantics(string fieldName, EmmaPhrase emmaPhrase)
         {
-            // The semantics element is written whenever a phrase exists, built from the phrase's
-            // interpretation element.
+            // The semantics element is built from the phrase's interpretation element and, like
+            // the rule tree, skipped when there is none.
             XElement xElement = CreateXElementForSemantics(fieldName, "", emmaPhrase.InterpretationElement);
-            this.WriteElement(xElement);
+            if (xElement != null)
+            {
+                this.WriteElement(xElement);
+            }
         }
 
         private void WriteRuleTree(string fieldName, EmmaPhrase emmaPhrase)
