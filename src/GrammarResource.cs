@@ -160,10 +160,11 @@ namespace Microsoft.Speech.Tools.AppDev
                 return true;
             }
 
-            // Here `g2 == null` calls this operator again, and the ReferenceEquals check above
-            // settles it. URIs and locations are compared by ordinal string text. A location that
-            // is null on only one side makes the grammars unequal.
-            if (g2 == null ||
+            // Only one side can be null here, which makes them unequal. `g2 == null` calls this
+            // operator again, and the ReferenceEquals check above settles it. URIs and locations
+            // are compared by ordinal string text. A location that is null on only one side makes
+            // the grammars unequal.
+            if (ReferenceEquals(g1, null) || g2 == null ||
                 !g1.Uri.ToString().Equals(g2.Uri.ToString(), StringComparison.Ordinal)||
                  g1.IsActive != g2.IsActive ||
                  g1.ContentType != g2.ContentType ||

@@ -10,7 +10,7 @@ namespace Microsoft.Speech.Tools.AppDev.AudioProvider
     /// <summary>
     /// Defines a means of acquiring pre-recorded audio input.
     /// </summary>
-    public class AudioInput
+    public class AudioInput : IAudioInput
     {
         /// <summary>
         /// Initializes a new instance of the AudioInput class.

@@ -300,6 +300,27 @@ namespace Microsoft.Speech.Tools.AppDev.Web
         }
 
         /// <summary>
+        /// Clears the busy flag and reports the completion, unless the request was already
+        /// cancelled (the cancel cleared the flag and reported it) or a newer request has started.
+        /// </summary>
+        /// <param name="requestState">State of the request that completed</param>
+        /// <param name="exception">Completed operation exception.  Null can be used.</param>
+        private void CompleteRequest(WebRequestState requestState, Exception exception)
+        {
+            lock (this.SyncRoot)
+            {
+                if (this.IsBusy == false || requestState != this.RequestState)
+                {
+                    return;
+                }
+
+                this.IsBusy = false;
+            }
+
+            this.FireRequestCompletedEvent(exception, false);
+        }
+
+        /// <summary>
         /// Callback function after Begin Request
         /// </summary>
         /// <param name="asyncResult">Status for the asynchronous request</param>
@@ -347,8 +368,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.Request.Abort();
                 }
 
-                this.IsBusy = false;
-                this.FireRequestCompletedEvent(e, false);
+                this.CompleteRequest(requestState, e);
             }
         }
 
@@ -384,8 +404,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.Response.Close();
                 }
 
-                this.IsBusy = false;
-                this.FireRequestCompletedEvent(e, false);
+                this.CompleteRequest(requestState, e);
             }
         }
 
@@ -418,8 +437,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                         requestState.ResponseStream.Close();
                     }
 
-                    this.IsBusy = false;
-                    this.FireRequestCompletedEvent(null, false);
+                    this.CompleteRequest(requestState, null);
                 }
             }
             catch (Exception e)
@@ -429,8 +447,7 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.ResponseStream.Close();
                 }
 
-                this.IsBusy = false;
-                this.FireRequestCompletedEvent(e, false);
+                this.CompleteRequest(requestState, e);
             }
         }
 

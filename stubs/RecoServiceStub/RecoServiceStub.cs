@@ -1,7 +1,7 @@
 // Stand-in for the web recognition service, which these machines lack: an HttpListener on
 // http://127.0.0.1:<free port>/ that parses the multipart/form-data body a SpeechWebRequest writes
 // with SpeechWebRequestWriter and answers with EMMA built from it. The recognized tokens are the
-// first <item> phrase of the first grammar received. It keeps the form fields, grammars, audio
+// first <item> phrase of the first grammar in that request. It keeps the form fields, grammars, audio
 // bytes, cookies and headers it saw so a test can check them.
 namespace AppDevTools.Tests
 {
@@ -60,6 +60,7 @@ namespace AppDevTools.Tests
             this.Cookies = context.Request.Cookies;
             this.Headers.Add(context.Request.Headers);
             string boundary = context.Request.ContentType.Split("boundary=")[1];
+            var grammars = new List<string>();
             var body = new MemoryStream();
             context.Request.InputStream.CopyTo(body);
             // Latin-1 keeps one char per byte, so binary audio survives the split.
@@ -80,20 +81,21 @@ namespace AppDevTools.Tests
                 }
                 else
                 {
-                    this.Grammars.Add(Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(content)));
+                    grammars.Add(Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(content)));
                 }
             }
 
-            byte[] answer = Encoding.UTF8.GetBytes(this.BuildEmma().ToString());
+            this.Grammars.AddRange(grammars);
+            byte[] answer = Encoding.UTF8.GetBytes(BuildEmma(grammars).ToString());
             context.Response.ContentType = "application/emma+xml";
             context.Response.OutputStream.Write(answer, 0, answer.Length);
             context.Response.Close();
         }
 
-        private XDocument BuildEmma()
+        private static XDocument BuildEmma(List<string> grammars)
         {
-            XElement item = this.Grammars.Count == 0 ? null
-                : XDocument.Parse(this.Grammars[0]).Descendants().FirstOrDefault(e => e.Name.LocalName == "item");
+            XElement item = grammars.Count == 0 ? null
+                : XDocument.Parse(grammars[0]).Descendants().FirstOrDefault(e => e.Name.LocalName == "item");
             var interpretation = new XElement(Emma + "interpretation", new XAttribute("id", "interp1"),
                 new XAttribute(Emma + "mode", "voice"), new XAttribute(Emma + "medium", "acoustic"));
             if (item == null)

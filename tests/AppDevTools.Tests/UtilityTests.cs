@@ -135,6 +135,7 @@ namespace AppDevTools.Tests
 
             Assert.Equal(grammar, new GrammarResource(new Uri("http://h/a.grxml")));
             Assert.NotEqual(grammar, new GrammarResource(new Uri("http://h/a.grxml"), new Uri("http://h/b")));
+            Assert.False(null == grammar);
         }
 
         [Fact]

@@ -41,10 +41,12 @@ namespace AppDevTools.Tests
     {
         private readonly Http http;
         private string response;
+        public int Completions;
 
         public WebRecoRequest(AppDevToolsProvider config)
         {
             this.http = new Http(this, config) { ServiceName = "reco" };
+            this.http.RequestCompleted += (s, e) => Interlocked.Increment(ref this.Completions);
             this.ApplyRequestInfo(config.RequestInfo);
         }
 
@@ -63,7 +65,7 @@ namespace AppDevTools.Tests
             this.RecognizeAsynchronus();
             done.Wait(TimeSpan.FromSeconds(30));
             this.http.RequestCompleted -= handler;
-            if (result.Error == null)
+            if (result.Error == null && !result.Cancelled)
             {
                 this.response = Encoding.UTF8.GetString(((MemoryStream)this.http.Output).ToArray());
             }
@@ -110,7 +112,7 @@ namespace AppDevTools.Tests
     {
         private const string Grammar = "<grammar xmlns='http://www.w3.org/2001/06/grammar' version='1.0' root='r'><rule id='r'><one-of><item>{0}</item><item>stop</item></one-of></rule></grammar>";
 
-        private static SpRecoRequest CreateRequest(Uri service, out WebProvider provider)
+        private static SpRecoRequest CreateRequest(Uri service, out WebProvider provider, string phrase = "call home")
         {
             string config = ConfigurationTests.Write("RecoConfig.xml", @"<Configuration>
   <Provider type='web' Version='1.0' />
@@ -122,7 +124,7 @@ namespace AppDevTools.Tests
   <GrammarSet><Grammar Ref='a.grxml' /><Grammar Ref='b.grxml' /></GrammarSet>
 </Configuration>");
             string dir = Path.GetDirectoryName(config);
-            File.WriteAllText(Path.Combine(dir, "a.grxml"), string.Format(Grammar, "call home"));
+            File.WriteAllText(Path.Combine(dir, "a.grxml"), string.Format(Grammar, phrase));
             File.WriteAllText(Path.Combine(dir, "b.grxml"), string.Format(Grammar, "next"));
             string wav = Path.Combine(dir, "hello.wav");
             using (var w = new BinaryWriter(File.Create(wav)))
@@ -166,7 +168,7 @@ namespace AppDevTools.Tests
         }
 
         [Fact]
-        public void OneRequestRecognizesTwice()
+        public void RequestsAreAnsweredFromTheirOwnGrammars()
         {
             using (var service = new RecoServiceStub())
             {
@@ -178,6 +180,41 @@ namespace AppDevTools.Tests
 
                 Assert.Null(finished.Error);
                 Assert.Equal(4, service.Grammars.Count);
+
+                SpRecoRequest coffee = CreateRequest(service.Url, out _, "coffee");
+                coffee.Recognize();
+                Assert.Equal("coffee", WebRecoEmma.GetRecoResultText(coffee.GetResponse().RecoElement));
+            }
+        }
+
+        [Fact]
+        public void CancelReportsOneCancelledCompletion()
+        {
+            // A service that accepts the connection but never answers.
+            var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var request = (WebRecoRequest)CreateRequest(new Uri("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/"), out _);
+                ReadyStateStateEventArgs finished = null;
+                request.ReadyStateChanged += (s, e) => finished = e;
+                var recognize = System.Threading.Tasks.Task.Run(() => request.Recognize());
+                while (!silent.Pending())
+                {
+                    Thread.Sleep(10);
+                }
+
+                request.RecognizeAsyncCancel();
+                recognize.Wait();
+                Thread.Sleep(500);
+
+                Assert.True(finished.Cancelled);
+                Assert.Null(finished.Error);
+                Assert.Equal(1, request.Completions);
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 
