@@ -206,8 +206,16 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
             // Finally, if the element is a leaf element (no children compared above), compare its
             // own text, trimmed at the ends, so " Boston " equals "Boston"; the text of skipped
             // EMMA children is left out.
-            Func<XElement, string> text = el => string.Concat(el.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
-            return !isLeaf || text(elementX) == text(elementY);
+            return !isLeaf || GetOwnText(elementX) == GetOwnText(elementY);
+        }
+
+        /// <summary>
+        /// Joins the element's own text nodes, leaving out the text of its children, trimmed at
+        /// the ends.
+        /// </summary>
+        private static string GetOwnText(XElement element)
+        {
+            return string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
         }
 
         /// <summary>
