@@ -160,7 +160,7 @@ namespace AppDevTools.Tests
         [Fact]
         public void SemanticsCompareNestedValuesChildByChild()
         {
-            var emma = XNamespace.Get("http://www.w3.org/2003/04/emma");
+            XNamespace emma = WebRecoEmma.EmmaNS;
             Assert.True(CompareSemantics.Compare(XElement.Parse("<flight><from> BOS </from><to>SEA</to></flight>"), XElement.Parse("<flight><from>BOS</from><to>SEA</to></flight>")));
             var x = new XElement(emma + "interpretation", new XElement(emma + "info", "a"), new XElement("city", "BOS"));
             var y = new XElement(emma + "interpretation", new XElement(emma + "info", "b"), new XElement("city", "BOS"));
