@@ -350,7 +350,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// <summary>
         /// Reference-equal or both-null arguments are equal at once, and a single null is unequal.
         /// Otherwise the sets need matching alternates counts (two unset counts match), the same
-        /// number of keys, and an ordinally equal value from r2.GetProperty for each key in r1.
+        /// number of keys, and for each key in r1 the same key in r2 with an ordinally equal value.
         /// </summary>
         public static bool operator ==(RecoRequestPropertySet r1, RecoRequestPropertySet r2)
         {
@@ -365,7 +365,8 @@ namespace Microsoft.Speech.Tools.AppDev
             }
             foreach (var pair in r1.properties)
             {
-                if (!string.Equals(pair.Value, r2.GetProperty(pair.Key), StringComparison.Ordinal))
+                string value;
+                if (!r2.properties.TryGetValue(pair.Key, out value) || !string.Equals(pair.Value, value, StringComparison.Ordinal))
                 {
                     return false;
                 }
@@ -385,16 +386,13 @@ namespace Microsoft.Speech.Tools.AppDev
 
         public override int GetHashCode()
         {
-            // Starts from the alternates count, or 99999 when unset. For each entry it multiplies
-            // by 31 and XORs in the key hash, then multiplies by 31 again and XORs in the value
-            // hash, using 0 for a null value.
+            // Starts from the alternates count, or 99999 when unset. For each entry it adds the
+            // key hash times 31 XORed with the value hash (0 for a null value), so the order of
+            // the entries does not change the result, just as it does not for equality.
             int hashCode = MaxAlternatesNullable.HasValue ? MaxAlternatesNullable.Value : 99999;
             foreach (var pair in this.properties)
             {
-                hashCode *= 31;
-                hashCode ^= pair.Key.GetHashCode();
-                hashCode *= 31;
-                hashCode ^= pair.Value == null ? 0 : pair.Value.GetHashCode();
+                hashCode += (pair.Key.GetHashCode() * 31) ^ (pair.Value == null ? 0 : pair.Value.GetHashCode());
             }
             return hashCode;
         }

@@ -404,6 +404,14 @@ namespace Microsoft.Speech.Tools.AppDev.Web
                     requestState.Response.Close();
                 }
 
+                // An error status comes as a WebException that carries the error response, which
+                // must be closed as well to free the connection.
+                WebException webException = e as WebException;
+                if (webException != null && webException.Response != null)
+                {
+                    webException.Response.Close();
+                }
+
                 this.CompleteRequest(requestState, e);
             }
         }

@@ -139,6 +139,20 @@ namespace AppDevTools.Tests
         }
 
         [Fact]
+        public void EqualPropertySetsInAnyOrderHashAlike()
+        {
+            var ab = new RecoRequestPropertySet();
+            ab.SetProperty("a", "1");
+            ab.SetProperty("b", "2");
+            var ba = new RecoRequestPropertySet();
+            ba.SetProperty("b", "2");
+            ba.SetProperty("a", "1");
+
+            Assert.Equal(ab, ba);
+            Assert.Equal(ab.GetHashCode(), ba.GetHashCode());
+        }
+
+        [Fact]
         public void CoreCountIsBetweenOneAndTheProcessorCount()
         {
             Assert.InRange(AppDevToolsEnvironment.CoreCount, 1, Environment.ProcessorCount);
