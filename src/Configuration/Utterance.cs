@@ -70,16 +70,20 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
             var match = regex.Match(target);
 
             if (match.Success) {
+                int end = 0;
                 do {
                     result.Append(match.Groups["before"].Value);
-                    // The four hex digits are read as a code point. ConvertFromUtf32 throws for
-                    // surrogate values from D800 to DFFF.
-                    result.Append(Char.ConvertFromUtf32(Convert.ToInt32(match.Groups["escaped"].Value, 16)));
+                    // The four hex digits are read as a code point. A surrogate value from D800 to
+                    // DFFF is no character on its own, so its underscore and digits are kept as text.
+                    int code = Convert.ToInt32(match.Groups["escaped"].Value, 16);
+                    result.Append(Char.IsSurrogate((char)code) ? "_" + match.Groups["escaped"].Value : Char.ConvertFromUtf32(code));
                     result.Append(match.Groups["after"].Value);
+                    end = match.Index + match.Length;
                     match = match.NextMatch();
                 } while (match.Success);
 
-                return result.ToString();
+                // Text after the last match, such as _ef in ab_0041cd_ef, is kept as it is.
+                return result.Append(target, end, target.Length - end).ToString();
             }
 
             // Reached when the id has underscores but none is followed by four hex digits; the id

@@ -135,6 +135,14 @@ namespace AppDevTools.Tests
             Assert.Equal("1", (string)provider.Element("Setting").Attribute("a"));
         }
 
+        [Theory]
+        [InlineData("ab_0041cd_ef", "abAcd_ef")]
+        [InlineData("item_dead_0041", "item_deadA")]
+        public void UnescapeIdKeepsTextAfterTheLastEscapeAndSurrogateDigits(string id, string expected)
+        {
+            Assert.Equal(expected, Utterance.UnescapeId(id));
+        }
+
         [Fact]
         public void AnalyzerListCreatesModulesByName()
         {

@@ -73,20 +73,30 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 this.scenarioConfig.AnalysisTag
             };
 
-            if (!MoveToElement(this.scenarioConfig.ScenarioTag, validRootElements))
+            // A wrong root or a bad configuration throws out of the constructor, so the reader is
+            // closed here; no instance reaches the caller to be disposed.
+            try
             {
-                throw new InvalidDataException("Incorrect Scenario file format");
+                if (!MoveToElement(this.scenarioConfig.ScenarioTag, validRootElements))
+                {
+                    throw new InvalidDataException("Incorrect Scenario file format");
+                }
+
+                // Read steps from the root start tag onto its first child node, so later searches run
+                // among the second-level elements.
+                XmlReader.Read();
+
+                // Configurations come before the utterance set, so they must be read here, before
+                // GetUtterances moves past them.
+                if (this.scenarioConfig.AllowConfigurationElements)
+                {
+                    ReadConfiguration();
+                }
             }
-
-            // Read steps from the root start tag onto its first child node, so later searches run
-            // among the second-level elements.
-            XmlReader.Read();
-
-            // Configurations come before the utterance set, so they must be read here, before
-            // GetUtterances moves past them.
-            if (this.scenarioConfig.AllowConfigurationElements)
+            catch
             {
-                ReadConfiguration();
+                this.Dispose();
+                throw;
             }
         }
 
@@ -353,10 +363,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
 
                     // Not the element we're looking for, skip the element and any child elements
-                    int count = 1;
+                    int count = XmlReader.IsEmptyElement ? 0 : 1;
                     // count is the open-element depth, starting at 1 for the element being
-                    // skipped. It rises at each non-empty start tag and falls at each end tag, so
-                    // reaching 0 means the skipped element's end tag has been read.
+                    // skipped, or at 0 for an empty one, which has no end tag. It rises at each
+                    // non-empty start tag and falls at each end tag, so reaching 0 means the
+                    // skipped element's end tag has been read.
                     while (count > 0 && XmlReader.Read())
                     {
                         if (XmlReader.NodeType == XmlNodeType.Element && !XmlReader.IsEmptyElement)

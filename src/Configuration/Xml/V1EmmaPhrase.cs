@@ -66,7 +66,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             // Semantics may be output even for an OOG.
             // The resulting XML file is not usable without keeping track of this.
+            // Semantics without text or confidences are still converted below.
             if (string.IsNullOrWhiteSpace(text) && 
+                SemanticElement == null &&
                 SemanticConfidence == null &&
                 (SemanticConfidence ?? 0) == 0 &&
                 (RecoResultConfidence ?? 0) == 0)

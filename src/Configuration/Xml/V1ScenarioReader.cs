@@ -217,7 +217,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     {
                         // Only the first attribute's value is checked. "semantic" in any letter
                         // case marks semantic bins; any other value, or no attribute, means phrase
-                        // bins.
+                        // bins. A self-closing set has no end tag and is added as it is, empty.
+                        bool isEmpty = XmlReader.IsEmptyElement;
                         bool isSemantic = false;
                         if (XmlReader.MoveToNextAttribute())
                         {
@@ -228,7 +229,12 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                         var confidenceBins = new AnalysisConfidenceBins(isSemantic);
-                        while (XmlReader.Read())
+                        if (isEmpty)
+                        {
+                            groupResult.ConfidenceBinsList.Add(confidenceBins);
+                        }
+
+                        while (!isEmpty && XmlReader.Read())
                         {
                             if (XmlReader.NodeType == XmlNodeType.Element)
                             {
@@ -329,16 +335,23 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 "RecoResultSemantics",
                 delegate(Utterance utterance)
                 {
-                    // XNode.ReadFrom consumes the whole element, children included, so the
-                    // semantics keep their XML structure rather than being reduced to text.
-                    this.actualEmmaPhrase.SemanticElement = XNode.ReadFrom(XmlReader) as XElement;
+                    // The whole element is loaded, children included, so the semantics keep their
+                    // XML structure rather than being reduced to text. The subtree reader leaves
+                    // the reader on the element's end tag, so the next field is not skipped.
+                    using (XmlReader subtree = XmlReader.ReadSubtree())
+                    {
+                        this.actualEmmaPhrase.SemanticElement = XElement.Load(subtree);
+                    }
 
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
                 "TranscriptSemantics",
                 delegate(Utterance utterance)
                 {
-                    this.referenceEmmaPhrase.SemanticElement = XNode.ReadFrom(XmlReader) as XElement;
+                    using (XmlReader subtree = XmlReader.ReadSubtree())
+                    {
+                        this.referenceEmmaPhrase.SemanticElement = XElement.Load(subtree);
+                    }
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
               "TranscriptSemanticConfidence",
@@ -629,12 +642,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         /// <summary>
         /// Walks forward to the first text node before the named end tag. Text that fails to parse
-        /// is skipped and reading continues; reaching the end tag gives null.
+        /// is skipped and reading continues; reaching the end tag gives null. A self-closing field
+        /// has no text and no end tag, so it gives null without reading on into the next field.
         /// </summary>
         private double? ReadDouble(string fieldName)
         {
             double retVal;
-            while (XmlReader.Read())
+            while (!XmlReader.IsEmptyElement && XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Text)
                 {
@@ -658,7 +672,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         private bool? ReadBoolean(string fieldName)
         {
             bool retVal;
-            while (XmlReader.Read())
+            while (!XmlReader.IsEmptyElement && XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Text)
                 {
@@ -678,13 +692,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         /// <summary>
         /// Returns the first text node's value untrimmed and leaves the reader on it, or null when
-        /// the named end tag comes first. CDATA sections have their own node type and are not
-        /// matched.
+        /// the named end tag comes first or the field is self-closing. CDATA sections have their
+        /// own node type and are not matched.
         /// </summary>
         private string ReadString(string fieldName)
         {
             string result;
-            while (XmlReader.Read())
+            while (!XmlReader.IsEmptyElement && XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Text)
                 {
