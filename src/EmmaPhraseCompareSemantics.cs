@@ -128,9 +128,9 @@ namespace Microsoft.Speech.Tools.AppDev
                 return Equals(otherObject as EmmaPhrase);
             }
 
-            // Any non-null argument that is not an EmmaPhrase throws instead of returning false,
-            // and that includes another EmmaPhraseCompareSemantics.
-            throw new InvalidCastException("The 'otherObject' argument is not an EmmaPhrase object.");
+            // Any other object, another EmmaPhraseCompareSemantics included, falls back to object
+            // equality, so only this instance itself is equal.
+            return base.Equals(otherObject);
         }
 
         public override int GetHashCode()

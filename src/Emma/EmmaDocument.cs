@@ -256,7 +256,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
 
 
                 // Preserve the structure of derivation elements
-                if (this.rootUtteranceGroup.SubGroups.Count == 0 && this.rootUtteranceGroup.Count == 1)
+                if (this.rootUtteranceGroup != null && this.rootUtteranceGroup.SubGroups.Count == 0 && this.rootUtteranceGroup.Count == 1)
                 {
                     // This is the case of a single entry with no <group> or <sequence>
                     // elements. Preserve the structure.
@@ -355,10 +355,13 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 if (this.rootUtteranceGroup != null)
                 {
                     // We are creating a sequence at the root of the document so reparent
-                    // all the existing utterances to the new sequence element.
+                    // all the existing utterances to the new sequence element and group.
                     for (int i = 0; i < this.rootUtteranceGroup.Count; i++)
                     {
                         ((EmmaUtterance)this.rootUtteranceGroup[i]).Reparent(addedElement);
+                        emmaUtteranceGroup.AddUtterance(this.rootUtteranceGroup[i]);
+                        // A bare emma utterance gets its group id only now; Save finds it by that id.
+                        this.utteranceIdMap[(string)((EmmaUtterance)this.rootUtteranceGroup[i]).Element.Attribute("id")] = this.rootUtteranceGroup[i];
                     }
                 }
 
@@ -398,6 +401,8 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             EmmaUtterance utterance = new EmmaUtterance(this, addedElement);
 
             parentGroup.AddUtterance(utterance);
+            // Save finds the utterance through this map to write its derivations.
+            this.utteranceIdMap.Add(id, utterance);
 
             return utterance;
         }

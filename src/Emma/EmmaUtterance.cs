@@ -485,9 +485,9 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// <summary>
         /// Replaces RequestInfo.ActiveGrammars and the active-grammars XML with newList. A null or
         /// empty list clears: the element is removed and the list emptied, and nothing is created
-        /// when there was no info. Weight attributes are written only when effective weights
-        /// differ, matching the loader's all-or-none rule. Weights 1 and 1 write none, and these
-        /// reload as 1. Weights 1 and 0.5 write both.
+        /// when there was no info. Weight attributes are written unless every effective weight is
+        /// 1, matching the loader's all-or-none rule. Weights 1 and 1 write none, and these
+        /// reload as 1. Weights 1 and 0.5, or 0.5 and 0.5, write both.
         /// </summary>
         public void SetGrammars(IList<GrammarResource> newList)
         {
@@ -543,7 +543,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                     {
                         list.Add(item);
                         var grammarElement = new XElement(WebRecoEmma.WebRecoNS + "grammar");
-                        if (!isAllWeightSame)
+                        if (!isAllWeightSame || weight != DefaultGrammarWeight)
                         {
                             grammarElement.Add(new XAttribute("weight", GetWeight(item)));
                         }

@@ -1,5 +1,6 @@
 namespace AppDevTools.Tests
 {
+    using System;
     using System.IO;
     using System.Linq;
     using System.Xml.Linq;
@@ -40,6 +41,35 @@ namespace AppDevTools.Tests
             string saved = Path.Combine(Path.GetDirectoryName(path), "saved.emma.xml");
             document.Save(saved, log);
             Assert.Equal("boston please", new EmmaDocument(saved, log).GetUtterances().Single().Transcript);
+            Assert.False(log.LoggedErrors, text.ToString());
+        }
+
+        [Fact]
+        public void GroupsUtterancesAndWeightsMadeInCodeAreSaved()
+        {
+            var text = new StringWriter();
+            var log = new TextWriterLogger(text);
+            string path = ConfigurationTests.Write("bare.emma.xml", TwoInterpretations);
+            var document = new EmmaDocument(path, log);
+            var first = (EmmaUtterance)document.GetUtterances().Single();
+            var grammars = new[] { new GrammarResource(new Uri(new Uri(path), "a.grxml")) { GrammarWeight = 0.5F } };
+            first.SetGrammars(grammars);
+            string response =
+                "<emma:emma version='1.0' xmlns:emma='http://www.w3.org/2003/04/emma' xmlns:ms='http://www.microsoft.com/xmlns/webreco' ms:status='OK'>" +
+                "<emma:interpretation id='r1' emma:tokens='call home'><emma:derived-from resource='#d1' composite='false'/></emma:interpretation>" +
+                "<emma:derivation><emma:interpretation id='d1' emma:tokens='call home'/></emma:derivation></emma:emma>";
+
+            var group = document.CreateGroup("calls", null, true);
+            Assert.Same(first, document.GetUtterances().Single());
+            first.SetRecoResult(false, new WebRecoEmma(response, log) { SessionId = "s", RequestId = "q" });
+            EmmaUtterance second = document.CreateUtterance("u2", group);
+            second.SetGrammars(grammars);
+            second.SetRecoResult(false, new WebRecoEmma(response, log) { SessionId = "s", RequestId = "q" });
+
+            string saved = Path.Combine(Path.GetDirectoryName(path), "saved.emma.xml");
+            document.Save(saved, log);
+            Assert.Equal(new[] { "d1", "u2-d1" }, XDocument.Load(saved).Descendants(WebRecoEmma.EmmaNS + "derivation").Single().Elements().Select(d => (string)d.Attribute("id")));
+            Assert.Equal(new[] { 0.5F, 0.5F }, new EmmaDocument(saved, log).GetUtterances().Select(u => u.RequestInfo.ActiveGrammars.Single().GrammarWeight));
             Assert.False(log.LoggedErrors, text.ToString());
         }
 
