@@ -244,8 +244,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
                     var value = this.RecoRequestPropertySet.GetProperty(propertyName);
                     var otherValue = other.RecoRequestPropertySet.GetProperty(propertyName);
                     // String inequality compares contents, so equal values held in different
-                    // string instances still match.
-                    if (value != otherValue) {
+                    // string instances still match. A key missing from the other set does not
+                    // match a null value stored under it here.
+                    if (value != otherValue || !other.RecoRequestPropertySet.GetPropertyNames().Contains(propertyName)) {
                         return false;
                     }
                 }
@@ -258,11 +259,12 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
 
         public override int GetHashCode() {
             // Combining name and value hashes with XOR ignores key order, just as Equals does. For
-            // example, a=1 then b=2 and b=2 then a=1 hash alike. A null MaxNBest contributes 0.
+            // example, a=1 then b=2 and b=2 then a=1 hash alike. A null MaxNBest or value
+            // contributes 0.
             int hash = this.MaxNBest.GetHashCode();
             foreach (var propertyName in this.RecoRequestPropertySet.GetPropertyNames()) {
                 hash ^= propertyName.GetHashCode();
-                hash ^= this.RecoRequestPropertySet.GetProperty(propertyName).GetHashCode();
+                hash ^= this.RecoRequestPropertySet.GetProperty(propertyName)?.GetHashCode() ?? 0;
             }
 
             return hash;

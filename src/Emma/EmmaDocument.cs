@@ -192,10 +192,15 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// Walks a group depth first: its own utterances in index order, then each subgroup's
         /// utterances in turn. For a sequence group of three utterances the states come out
         /// Beginning, Continuing, Continuing; utterances of a plain group get None, and each
-        /// subgroup starts its own count.
+        /// subgroup starts its own count. A new document that has no root group yet has none.
         /// </summary>
         private static IEnumerable<Utterance> CreateUtteranceEnumerator(UtteranceGroup emmaUtteranceGroup)
         {
+            if (emmaUtteranceGroup == null)
+            {
+                yield break;
+            }
+
             bool isFirstInSequence = true;
             for (int i = 0; i < emmaUtteranceGroup.Count; ++i)
             {

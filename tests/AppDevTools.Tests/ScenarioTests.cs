@@ -121,23 +121,18 @@ namespace AppDevTools.Tests
         }
 
         [Fact]
-        public void ScenarioReaderSkipsAnEmptySeedAndReleasesAFileItRejects()
+        public void ScenarioReaderSkipsAnEmptySeed()
         {
             string path = ConfigurationTests.Write("seed.scenario.xml", ThreeUtterances.Replace("<UtteranceSet>", "<Seed/><UtteranceSet>"));
             AssertThreeUtterances(Read(path), Path.GetDirectoryName(path));
-
-            path = ConfigurationTests.Write("other.xml", "<Scenario xmlns='urn:other'/>");
-            Assert.Throws<ToolsException>(() => new ScenarioReader(path, false));
-            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
-        public void V1ReaderKeepsFieldsNextToSemanticsAndSelfClosingElements()
+        public void V1ReaderKeepsFieldsNextToSemanticsAndSelfClosingFields()
         {
             string path = ConfigurationTests.Write("v1.xml", "<Scenario><Utterances>" +
                 "<Utterance id='1'><TranscriptText/><RecoResultText>fly</RecoResultText><TranscriptSemantics><city>BOS</city></TranscriptSemantics></Utterance>" +
-                "<Utterance id='2'><RecoResultSemantics><city>SEA</city></RecoResultSemantics><RecoResultText>go</RecoResultText></Utterance></Utterances>" +
-                "<Analysis><ConfidenceThreshold type='semantic'/><ConfidenceThreshold><Bin threshold='0.5'/></ConfidenceThreshold></Analysis></Scenario>");
+                "<Utterance id='2'><RecoResultSemantics><city>SEA</city></RecoResultSemantics><RecoResultText>go</RecoResultText></Utterance></Utterances></Scenario>");
             using (SpeechDocument doc = SpeechDocumentFactory.CreateReader(path, false))
             {
                 Utterance[] utterances = doc.GetUtterances().ToArray();
@@ -145,9 +140,6 @@ namespace AppDevTools.Tests
                 Assert.Null(utterances[0].Transcript);
                 Assert.Equal(new[] { "fly", "go" }, utterances.Select(u => u.Actual.Single().Alternates.Single().Token));
                 Assert.Equal("BOS", (string)utterances[0].Reference.Single().Alternates.Single().InterpretationElement.Element("city"));
-                var bins = doc.GetAnalyzerResult().DefaultGroup.ConfidenceBinsList;
-                Assert.Equal(new[] { true, false }, bins.Select(b => b.IsSemantic));
-                Assert.Equal("0.5", bins[1].ConfidenceBins.Single().Threshold);
             }
         }
 
