@@ -3,8 +3,8 @@
  * the files as paths or wildcards in In and provides the OutPipe and the cancellation token.
  * Execute validates the config, expands each pattern to files in one directory, opens each file as
  * an EmmaDocument and pushes its utterances into OutPipe through ProcessGroup. A failure in one
- * file is logged and the next file is tried. Once the main loop starts, OutPipe is marked complete
- * on every exit so consumers of the pipe can finish.
+ * file is logged and the next file is tried. OutPipe, when set, is marked complete on every exit
+ * so consumers of the pipe can finish.
  */
 namespace Microsoft.Speech.Tools.AppDev.Pipeline
 {
@@ -96,6 +96,11 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
 
             if (!this.ValidateConfig(config, log))
             {
+                if (config.OutPipe != null)
+                {
+                    config.OutPipe.CompleteAdding();
+                }
+
                 return false;
             }
 
@@ -165,6 +170,12 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         EmmaDocument emmaDocument = new EmmaDocument(fileName, Log);
                         // process emma document
                         ProcessGroup(emmaDocument, ref utteranceCount);
+                        // A cancel seen inside ProcessGroup leaves the file partly pushed, so it
+                        // does not count as processed.
+                        if (Config.CancellationToken.IsCancellationRequested)
+                        {
+                            return false;
+                        }
 
                         processed++;
                     }
@@ -186,7 +197,8 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                             null);
                     }
                 }
-                success = true;
+                // A cancel that made the last file's Add throw still ends the run as failed.
+                success = !Config.CancellationToken.IsCancellationRequested;
             }
             catch (Exception ex)
             {
@@ -216,7 +228,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         {
             foreach (Utterance utterance in doc.GetUtterances())
             {
-                // Cancellation stops silently here; Execute notices it at the next file and
+                // Cancellation stops silently here; Execute notices it when this returns and
                 // returns false.
                 if (Config.CancellationToken.IsCancellationRequested)
                 {

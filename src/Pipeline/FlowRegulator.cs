@@ -31,6 +31,9 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         private object syncObject = new object();
         // Manual reset event used to signal when all the active packets have been handled
         private ManualResetEvent emptyEvent = new ManualResetEvent(false);
+        // The last failure to deliver content to OutPipe; Wait reports it, also for a delivery
+        // that failed inside a task continuation.
+        private Exception deliveryError;
         /// <summary>
         /// Holds packets in AddContent order; it is used only when PreserveOrder is true and is
         /// locked through its ICollection.SyncRoot.
@@ -70,11 +73,17 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         /// <param name="tasks">Tasks to complete before the content is delivered.</param>
         public void AddContent(TOutput content, params Task[] tasks)
         {
-            // Checked without the lock; after Wait has been called, new content is refused with an
-            // exception.
-            if (this.isAddingCompleted)
+            lock (this.syncObject)
             {
-                throw new InvalidOperationException("This instance of the FlowRegulator has been marked as complete with regards to additions.");
+                // Checked under the same lock as the count, so Wait cannot complete OutPipe between
+                // the check and the count; after Wait has been called, new content is refused with
+                // an exception.
+                if (this.isAddingCompleted)
+                {
+                    throw new InvalidOperationException("This instance of the FlowRegulator has been marked as complete with regards to additions.");
+                }
+
+                this.activeCount += 1; // populate active count with the first portion
             }
 
             Packet<TOutput> packet = new Packet<TOutput>(content);
@@ -90,11 +99,6 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                     // Keep track of the order that output packets have been enqueued.
                     orderPreservingQueue.Enqueue(packet);
                 }
-            }
-
-            lock (this.syncObject)
-            {
-                this.activeCount += 1; // populate active count with the first portion
             }
 
             packet.DeliverWhenReady(tasks);
@@ -122,6 +126,11 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 {
                     // This call will block until the wait handle has been signalled.
                     this.emptyEvent.WaitOne();
+                }
+
+                if (this.deliveryError != null)
+                {
+                    throw new AggregateException(this.deliveryError);
                 }
             }
             finally
@@ -177,66 +186,81 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         {
             Packet<TOutput> packet = sender as Packet<TOutput>;
 
-            if (this.OutPipe != null)
+            try
             {
-                // Example with PreserveOrder: A, B and C are added, and B's tasks finish first.
-                // B's event finds A at the head, not ready, and delivers nothing. When A becomes
-                // ready, its event delivers A and then B, and C goes out later on its own event.
-                // Each event still removes one from activeCount for its own packet.
-                if (PreserveOrder)
+                if (this.OutPipe != null)
                 {
-                    // Deliver any packets that are ready to be sent, in the order those packets were passed into
-                    // the AddContent() method.
-                    do
+                    // Example with PreserveOrder: A, B and C are added, and B's tasks finish first.
+                    // B's event finds A at the head, not ready, and delivers nothing. When A becomes
+                    // ready, its event delivers A and then B, and C goes out later on its own event.
+                    // Each event still removes one from activeCount for its own packet.
+                    if (PreserveOrder)
                     {
-                        // The queue lock is held across Add so two threads cannot interleave and
-                        // reorder deliveries; a blocking Add on a full pipe keeps holding it until
-                        // there is room.
-                        lock(((ICollection)orderPreservingQueue).SyncRoot)
+                        // Deliver any packets that are ready to be sent, in the order those packets were passed into
+                        // the AddContent() method.
+                        do
                         {
-                            if (orderPreservingQueue.Count == 0)
+                            // The queue lock is held across Add so two threads cannot interleave and
+                            // reorder deliveries; a blocking Add on a full pipe keeps holding it until
+                            // there is room.
+                            lock(((ICollection)orderPreservingQueue).SyncRoot)
                             {
-                                break;
+                                if (orderPreservingQueue.Count == 0)
+                                {
+                                    break;
+                                }
+
+                                Packet<TOutput> nextPacket = orderPreservingQueue.Peek();
+                                if (!nextPacket.IsReady)
+                                {
+                                    break;
+                                }
+
+                                orderPreservingQueue.Dequeue();
+                                this.OutPipe.Add(nextPacket.Content, CancellationToken);
                             }
-
-                            Packet<TOutput> nextPacket = orderPreservingQueue.Peek();
-                            if (!nextPacket.IsReady)
-                            {
-                                break;
-                            }
-
-                            orderPreservingQueue.Dequeue();
-                            this.OutPipe.Add(nextPacket.Content, CancellationToken);
-                        }
-                    } 
-                    while (true);
-                }
-                else
-                {
-                    // Without ordering, each packet is delivered by its own event, in the order
-                    // packets become ready.
-                    this.OutPipe.Add(packet.Content, CancellationToken);
-                }   
-            }
-
-            bool signalEmpty = false;
-
-            lock (this.syncObject)
-            {
-                this.activeCount -= 1; // control active count with the second portion
-
-                if (this.activeCount == 0 && this.isAddingCompleted)
-                {
-                    signalEmpty = true;
+                        } 
+                        while (true);
+                    }
+                    else
+                    {
+                        // Without ordering, each packet is delivered by its own event, in the order
+                        // packets become ready.
+                        this.OutPipe.Add(packet.Content, CancellationToken);
+                    }   
                 }
             }
-
-            // emptyEvent is set outside the lock; as a manual reset event it stays signalled once
-            // set.
-            if (signalEmpty)
+            catch (Exception error)
             {
-                // Signals that all the active packets have been handled
-                this.emptyEvent.Set();
+                lock (this.syncObject)
+                {
+                    this.deliveryError = error;
+                }
+
+                throw;
+            }
+            finally
+            {
+                // The count drops on every path, so a failed delivery cannot leave Wait blocked.
+                bool signalEmpty = false;
+
+                lock (this.syncObject)
+                {
+                    this.activeCount -= 1; // control active count with the second portion
+
+                    if (this.activeCount == 0 && this.isAddingCompleted)
+                    {
+                        signalEmpty = true;
+                    }
+                }
+
+                // emptyEvent is set outside the lock; as a manual reset event it stays signalled once
+                // set.
+                if (signalEmpty)
+                {
+                    // Signals that all the active packets have been handled
+                    this.emptyEvent.Set();
+                }
             }
         }
 

@@ -227,10 +227,9 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         // The continuation, not the stage task, is awaited, so OnTaskCompleted has
                         // run for a stage before WaitAll counts it. Result is read only for
                         // RanToCompletion because reading it on a faulted or cancelled task
-                        // throws; those cases count as false. The continuation also carries the
-                        // token, so once cancelled, a continuation that has not run yet ends
-                        // Canceled at once without calling OnTaskCompleted, even if its stage is
-                        // still running.
+                        // throws; those cases count as false. The continuation carries no token,
+                        // so after a cancel it still waits for its stage to end and records that
+                        // stage's outcome.
                         tasks[i] = ((Task<bool>)this.stageTasks[i]).ContinueWith(
                             antecedent =>
                             {
@@ -238,9 +237,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                                     antecedent.Status == TaskStatus.RanToCompletion ? antecedent.Result : false,
                                     antecedent.Exception, 
                                     antecedent.IsCanceled);
-                            },
-                            this.CancellationToken
-                            );
+                            });
 
 
                         bool lockTaken = false;
@@ -260,18 +257,20 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         }
                     }
 
-                    // WaitAll returns false on timeout and that value is not checked, so a
-                    // timed-out run returns with stages still running. A continuation that ended
-                    // Canceled makes WaitAll throw an AggregateException holding a
-                    // TaskCanceledException.
-                    Task.WaitAll(tasks, millisecondsTimeout);
+                    // WaitAll returns false on timeout; the timeout is then handled as a failed
+                    // stage: HasError is set, a TimeoutException is recorded and the stages still
+                    // running are signalled to cancel.
+                    if (!Task.WaitAll(tasks, millisecondsTimeout))
+                    {
+                        this.OnTaskCompleted(false, new TimeoutException("The pipeline stages did not finish in time."), false);
+                    }
                 }
             }
             catch (AggregateException e)
             {
-                // Cancellation entries only mean a stage was skipped after another failed, so they
-                // are swallowed; any other exception is rethrown inside a new AggregateException.
-                // Stage failures do not show up here: they appear through Exception and HasError.
+                // Cancellation entries are swallowed; any other exception is rethrown inside a new
+                // AggregateException. Stage failures do not show up here: they appear through
+                // Exception and HasError.
                 e.Handle(x =>
                 {
                     if (x is OperationCanceledException)
@@ -287,7 +286,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         }
 
         /// <summary>
-        /// Runs once for each stage whose continuation was not cancelled first. Example: a stage
+        /// Runs once for each stage when it ends, and once for a timed-out wait. Example: a stage
         /// throws, so success is false, error is set and cancelled is false; HasError becomes true,
         /// the exception is recorded and the token is cancelled, which signals every other stage.
         /// </summary>

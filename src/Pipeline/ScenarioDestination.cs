@@ -188,8 +188,8 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 writer.Close();
                 // Deletes the file only when the run was cancelled before any utterance was saved,
                 // for example when another stage fails while this one waits for its first item.
-                // Every other outcome, including a logged exception, keeps the file and logs the
-                // summary line.
+                // Every other outcome, including a logged exception, keeps the file; the summary
+                // line is logged only when the whole file was written.
                 if (this.Utterances.CancellationToken.IsCancellationRequested && (!oldFileDeleted))
                 {
                     try
@@ -201,7 +201,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         log.LogMessage(e, LogSeverity.CriticalError);
                     }
                 }
-                else
+                else if (standAloneSuccess)
                 {
                     log.LogMessage(
                         String.Format(

@@ -77,13 +77,17 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
 
             if (!this.ValidateConfig(config))
             {
+                if (config.OutPipe != null)
+                {
+                    config.OutPipe.CompleteAdding();
+                }
+
                 return false;
             }
 
             SpeechDocument speechDoc = null;
-            // This return and the open failures below all return before the try/finally, so
-            // OutPipe is not completed; a consumer waiting on it stops only through its
-            // cancellation token.
+            // This return and the open failures below all return before the try/finally, so each
+            // completes OutPipe itself, letting a consumer waiting on it end its enumeration.
             try
             {
                 speechDoc = SpeechDocumentFactory.CreateReader(config.UriString, true);
@@ -93,6 +97,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 // An XmlException is logged as it is; other errors get the input URI attached as
                 // extended info.
                 log.LogMessage(xmlerror, LogSeverity.CriticalError);
+                config.OutPipe.CompleteAdding();
                 return false;
             }
             catch (Exception error)
@@ -103,6 +108,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                     String.Format(CultureInfo.InvariantCulture, "Problem reading input file: {0}", error.Message),
                     LogSeverity.CriticalError,
                     info);
+                config.OutPipe.CompleteAdding();
                 return false;
             }
 
@@ -127,11 +133,12 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                     }
                     else
                     {
-                        // Add blocks while a bounded pipe is full. The cap check above runs on the
-                        // next item: with MaximumUtteranceCount 3, three adds bring count to 3 and
-                        // the fourth utterance breaks the loop; with 0 nothing is added; with null
-                        // the cap is never checked.
-                        config.OutPipe.Add(utterance);
+                        // Add blocks while a bounded pipe is full, until there is room or the token
+                        // is cancelled. The cap check above runs on the next item: with
+                        // MaximumUtteranceCount 3, three adds bring count to 3 and the fourth
+                        // utterance breaks the loop; with 0 nothing is added; with null the cap is
+                        // never checked.
+                        config.OutPipe.Add(utterance, config.CancellationToken);
                         count++;
                     }
                 }

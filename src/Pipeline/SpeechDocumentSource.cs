@@ -33,7 +33,8 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         /// of utterances.
         public SpeechDocumentSource(params SpeechDocument[] inputFiles)
         {
-            // Both pipes are bounded by PipeCapacity, so Add blocks while a consumer falls behind.
+            // Both pipes are bounded by PipeCapacity, so Add blocks while a consumer falls behind,
+            // until there is room or the pipe's token is cancelled.
             OutPipe = new BlockingCollection<Utterance>(AppDevToolsEnvironment.PipeCapacity);
             this.inputFiles = inputFiles;
             this.Result = new SourceStageConfig<AnalyzerResult>();
@@ -65,7 +66,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         {
                             return false;
                         }
-                        OutPipe.Add(utterance);
+                        OutPipe.Add(utterance, CancellationToken);
                     }
 
                     // Documents without an analyzer result add nothing, so the result pipe can
@@ -73,7 +74,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                     AnalyzerResult r = speechDocument.GetAnalyzerResult();
                     if (r != null)
                     {
-                        this.Result.OutPipe.Add(r);
+                        this.Result.OutPipe.Add(r, this.Result.CancellationToken);
                     }
                 }
 

@@ -187,5 +187,58 @@ namespace AppDevTools.Tests
             Assert.Equal(new[] { "a", "b" }, regulator.OutPipe.GetConsumingEnumerable());
             Assert.Throws<InvalidOperationException>(() => regulator.AddContent("c"));
         }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void FlowRegulatorWaitEndsAndReportsContentItCouldNotDeliver(bool preserveOrder)
+        {
+            var ready = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var regulator = new FlowRegulator<string>(new BlockingCollection<string>(), preserveOrder) { CancellationToken = new System.Threading.CancellationToken(true) };
+            regulator.AddContent("a", ready.Task);
+            ready.SetResult(true);
+            var waiting = System.Threading.Tasks.Task.Run(regulator.Wait);
+
+            Assert.Equal(0, System.Threading.Tasks.Task.WaitAny(new[] { waiting }, 5000));
+            Assert.IsAssignableFrom<OperationCanceledException>(waiting.Exception.Flatten().InnerException);
+            Assert.True(regulator.OutPipe.IsAddingCompleted);
+        }
+
+        [Fact]
+        public void PipelineRecordsStagesThatFailAfterTheFirstAndReportsATimeout()
+        {
+            var pipeline = new PipelineManager();
+            pipeline.RegisterTask(new System.Threading.Tasks.Task<bool>(() => { pipeline.CancellationToken.WaitHandle.WaitOne(5000); throw new InvalidOperationException("late"); }));
+            pipeline.RegisterTask(new System.Threading.Tasks.Task<bool>(() => { throw new InvalidOperationException("early"); }));
+            pipeline.RunToCompletion();
+            Assert.Equal(new[] { "early", "late" }, pipeline.Exception.InnerExceptions.Select(e => e.Message).OrderBy(m => m));
+
+            var slow = new PipelineManager();
+            slow.RegisterTask(new System.Threading.Tasks.Task<bool>(() => slow.CancellationToken.WaitHandle.WaitOne(5000)));
+            slow.RunToCompletion(50);
+            Assert.True(slow.HasError);
+            Assert.IsType<TimeoutException>(slow.Exception.InnerExceptions.Single());
+        }
+
+        [Fact]
+        public void ScenarioSourceCompletesItsPipeOnBadInputAndStopsOnCancelAtAFullPipe()
+        {
+            string path = ConfigurationTests.Write("in.scenario.xml", ThreeUtterances);
+            foreach (string uri in new[] { string.Empty, path + ".missing" })
+            {
+                var bad = new ScenarioSource.ScenarioSourceConfig { UriString = uri, OutPipe = new BlockingCollection<Utterance>() };
+                Assert.False(new ScenarioSource().Execute(bad, VoidLogger.GetLogger()));
+                Assert.True(bad.OutPipe.IsAddingCompleted);
+            }
+
+            var cancel = new System.Threading.CancellationTokenSource();
+            var full = new ScenarioSource.ScenarioSourceConfig { UriString = path, OutPipe = new BlockingCollection<Utterance>(1), CancellationToken = cancel.Token };
+            var run = System.Threading.Tasks.Task.Run(() => new ScenarioSource().Execute(full, VoidLogger.GetLogger()));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => full.OutPipe.Count == 1, 5000));
+            System.Threading.Thread.Sleep(200); // lets the source reach its blocked Add
+            cancel.Cancel();
+            Assert.True(run.Wait(5000));
+            Assert.False(run.Result);
+        }
     }
 }
