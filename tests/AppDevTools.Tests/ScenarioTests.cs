@@ -4,6 +4,8 @@ namespace AppDevTools.Tests
     using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Microsoft.Speech.Tools.AppDev;
     using Microsoft.Speech.Tools.AppDev.Configuration;
     using Microsoft.Speech.Tools.AppDev.Configuration.Xml;
@@ -198,8 +200,8 @@ namespace AppDevTools.Tests
         [Fact]
         public void FlowRegulatorDeliversInCallOrderWhenTasksFinishOutOfOrder()
         {
-            var first = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            var second = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            var first = new TaskCompletionSource<bool>();
+            var second = new TaskCompletionSource<bool>();
             var regulator = new FlowRegulator<string>(new BlockingCollection<string>(), true);
             regulator.AddContent("a", first.Task);
             regulator.AddContent("b", second.Task);
@@ -216,13 +218,13 @@ namespace AppDevTools.Tests
         [InlineData(false)]
         public void FlowRegulatorWaitEndsAndReportsContentItCouldNotDeliver(bool preserveOrder)
         {
-            var ready = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            var regulator = new FlowRegulator<string>(new BlockingCollection<string>(), preserveOrder) { CancellationToken = new System.Threading.CancellationToken(true) };
+            var ready = new TaskCompletionSource<bool>();
+            var regulator = new FlowRegulator<string>(new BlockingCollection<string>(), preserveOrder) { CancellationToken = new CancellationToken(true) };
             regulator.AddContent("a", ready.Task);
             ready.SetResult(true);
-            var waiting = System.Threading.Tasks.Task.Run(regulator.Wait);
+            var waiting = Task.Run(regulator.Wait);
 
-            Assert.Equal(0, System.Threading.Tasks.Task.WaitAny(new[] { waiting }, 5000));
+            Assert.Equal(0, Task.WaitAny(new[] { waiting }, 5000));
             Assert.IsAssignableFrom<OperationCanceledException>(waiting.Exception.Flatten().InnerException);
             Assert.True(regulator.OutPipe.IsAddingCompleted);
         }
@@ -231,13 +233,13 @@ namespace AppDevTools.Tests
         public void PipelineRecordsStagesThatFailAfterTheFirstAndReportsATimeout()
         {
             var pipeline = new PipelineManager();
-            pipeline.RegisterTask(new System.Threading.Tasks.Task<bool>(() => { pipeline.CancellationToken.WaitHandle.WaitOne(5000); throw new InvalidOperationException("late"); }));
-            pipeline.RegisterTask(new System.Threading.Tasks.Task<bool>(() => { throw new InvalidOperationException("early"); }));
+            pipeline.RegisterTask(new Task<bool>(() => { pipeline.CancellationToken.WaitHandle.WaitOne(5000); throw new InvalidOperationException("late"); }));
+            pipeline.RegisterTask(new Task<bool>(() => { throw new InvalidOperationException("early"); }));
             pipeline.RunToCompletion();
             Assert.Equal(new[] { "early", "late" }, pipeline.Exception.InnerExceptions.Select(e => e.Message).OrderBy(m => m));
 
             var slow = new PipelineManager();
-            slow.RegisterTask(new System.Threading.Tasks.Task<bool>(() => slow.CancellationToken.WaitHandle.WaitOne(5000)));
+            slow.RegisterTask(new Task<bool>(() => slow.CancellationToken.WaitHandle.WaitOne(5000)));
             slow.RunToCompletion(50);
             Assert.True(slow.HasError);
             Assert.IsType<TimeoutException>(slow.Exception.InnerExceptions.Single());
@@ -254,11 +256,11 @@ namespace AppDevTools.Tests
                 Assert.True(bad.OutPipe.IsAddingCompleted);
             }
 
-            var cancel = new System.Threading.CancellationTokenSource();
+            var cancel = new CancellationTokenSource();
             var full = new ScenarioSource.ScenarioSourceConfig { UriString = path, OutPipe = new BlockingCollection<Utterance>(1), CancellationToken = cancel.Token };
-            var run = System.Threading.Tasks.Task.Run(() => new ScenarioSource().Execute(full, VoidLogger.GetLogger()));
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => full.OutPipe.Count == 1, 5000));
-            System.Threading.Thread.Sleep(200); // lets the source reach its blocked Add
+            var run = Task.Run(() => new ScenarioSource().Execute(full, VoidLogger.GetLogger()));
+            Assert.True(SpinWait.SpinUntil(() => full.OutPipe.Count == 1, 5000));
+            Thread.Sleep(200); // lets the source reach its blocked Add
             cancel.Cancel();
             Assert.True(run.Wait(5000));
             Assert.False(run.Result);
