@@ -363,10 +363,11 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                     // all the existing utterances to the new sequence element and group.
                     for (int i = 0; i < this.rootUtteranceGroup.Count; i++)
                     {
-                        ((EmmaUtterance)this.rootUtteranceGroup[i]).Reparent(addedElement);
-                        emmaUtteranceGroup.AddUtterance(this.rootUtteranceGroup[i]);
+                        EmmaUtterance utterance = (EmmaUtterance)this.rootUtteranceGroup[i];
+                        utterance.Reparent(addedElement);
+                        emmaUtteranceGroup.AddUtterance(utterance);
                         // A bare emma utterance gets its group id only now; Save finds it by that id.
-                        this.utteranceIdMap[(string)((EmmaUtterance)this.rootUtteranceGroup[i]).Element.Attribute("id")] = this.rootUtteranceGroup[i];
+                        this.utteranceIdMap[(string)utterance.Element.Attribute("id")] = utterance;
                     }
                 }
 
