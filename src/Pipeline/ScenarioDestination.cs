@@ -112,8 +112,8 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 return false;
             }
 
-            bool standAloneSuccess = false;
-            bool oldFileDeleted = false;
+            bool success = false;
+            bool utteranceSaved = false;
 
             try
             {
@@ -136,7 +136,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         writer.SaveUtterance(utterance);
                         // Set after the first written utterance; from then on a cancelled run
                         // keeps the partial file instead of deleting it.
-                        oldFileDeleted = true;
+                        utteranceSaved = true;
                     }
                 }
 
@@ -176,7 +176,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 writer.EndSave();
                 // Reached only if every writer call succeeded and neither enumeration was
                 // cancelled.
-                standAloneSuccess = true;
+                success = true;
             }
             catch(Exception e)
             {
@@ -190,7 +190,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 // for example when another stage fails while this one waits for its first item.
                 // Every other outcome, including a logged exception, keeps the file; the summary
                 // line is logged only when the whole file was written.
-                if (this.Utterances.CancellationToken.IsCancellationRequested && (!oldFileDeleted))
+                if (this.Utterances.CancellationToken.IsCancellationRequested && (!utteranceSaved))
                 {
                     try
                     {
@@ -201,7 +201,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                         log.LogMessage(e, LogSeverity.CriticalError);
                     }
                 }
-                else if (standAloneSuccess)
+                else if (success)
                 {
                     log.LogMessage(
                         String.Format(
@@ -212,7 +212,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 }
             }
 
-            return standAloneSuccess;
+            return success;
         }
     }
 }

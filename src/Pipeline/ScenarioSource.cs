@@ -113,7 +113,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
             }
 
             int count = 0;
-            bool standAloneSuccess = false;
+            bool success = false;
 
             try
             {
@@ -143,7 +143,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                     }
                 }
 
-                standAloneSuccess = true;
+                success = true;
             }
             catch (Exception e)
             {
@@ -179,7 +179,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 }
             }
 
-            return standAloneSuccess;
+            return success;
         }
     }
 }

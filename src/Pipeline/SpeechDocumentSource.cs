@@ -49,7 +49,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 throw new ArgumentNullException("log");
             }
 
-            bool standAloneSuccess = false;
+            bool success = false;
 
             try
             {
@@ -71,14 +71,14 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
 
                     // Documents without an analyzer result add nothing, so the result pipe can
                     // hold fewer items than there are documents.
-                    AnalyzerResult r = speechDocument.GetAnalyzerResult();
-                    if (r != null)
+                    AnalyzerResult analyzerResult = speechDocument.GetAnalyzerResult();
+                    if (analyzerResult != null)
                     {
-                        this.Result.OutPipe.Add(r, this.Result.CancellationToken);
+                        this.Result.OutPipe.Add(analyzerResult, this.Result.CancellationToken);
                     }
                 }
 
-                standAloneSuccess = true;
+                success = true;
             }
             catch (Exception e)
             {
@@ -92,7 +92,7 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
                 this.Result.OutPipe.CompleteAdding();
             }
 
-            return standAloneSuccess;
+            return success;
         }
     }
 }
