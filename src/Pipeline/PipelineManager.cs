@@ -198,8 +198,8 @@ namespace Microsoft.Speech.Tools.AppDev.Pipeline
         /// </summary>
         public void RunToCompletion()
         {
-            // -1 means wait without a timeout in Task.WaitAll.
-            RunToCompletion(-1);
+            // Timeout.Infinite (-1) means wait without a timeout in Task.WaitAll.
+            RunToCompletion(Timeout.Infinite);
         }
 
         /// <summary>
