@@ -21,7 +21,7 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
     public class WordErrorRateHelper
     {
         /// <summary>
-        /// Constant value to use when creating empty string array.
+        /// Empty separator list, which makes Split break a phrase on whitespace.
         /// </summary>
         private static readonly char[] EmptyCharList = new char[0];
 
@@ -275,7 +275,6 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
             // the cheapest node first.
             Dictionary<Path, Path> allPaths = new Dictionary<Path, Path>();
 
-            Path solutionPath;
             // The search starts at grid point (0, 0) with no errors.
             unprocessedPaths.Add(new Path());
 
@@ -294,8 +293,7 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
                     (currentPath.RecoIndex == recoWords.Length))
                 {
                     // Two empty inputs end here at once, with all counts zero.
-                    solutionPath = currentPath;
-                    return solutionPath;
+                    return currentPath;
                 }
 
                 // We have three actions that we can take - insertion, deletion and substitution
@@ -304,18 +302,18 @@ namespace Microsoft.Speech.Tools.AppDev.GrammarTuning
                 {
                     if (currentPath.RecoIndex < recoWords.Length)
                     {
-                        Path tempPath = new Path(currentPath);
-                        tempPath.ReferenceIndex++;
-                        tempPath.RecoIndex++;
+                        Path substitutionPath = new Path(currentPath);
+                        substitutionPath.ReferenceIndex++;
+                        substitutionPath.RecoIndex++;
                         // Tokens are compared ordinal and case-insensitive, so "Call" against
                         // "call" advances both indices at no cost and keeps TransitionType None.
                         if (0 != string.Compare(referenceWords[currentPath.ReferenceIndex], recoWords[currentPath.RecoIndex], StringComparison.OrdinalIgnoreCase))
                         {
-                            tempPath.Substitutions++;
-                            tempPath.TransitionType = TransitionType.Substitution;
+                            substitutionPath.Substitutions++;
+                            substitutionPath.TransitionType = TransitionType.Substitution;
                         }
 
-                        AddPath(unprocessedPaths, allPaths, tempPath);
+                        AddPath(unprocessedPaths, allPaths, substitutionPath);
                     }
 
                     // Deletion
