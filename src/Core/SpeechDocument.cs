@@ -6,14 +6,15 @@
  */
 using System;
 using System.Collections.Generic;
+using Microsoft.Speech.Tools.AppDev.Configuration;
 
 namespace Microsoft.Speech.Tools.AppDev.Core
 {
     public class SpeechDocument : IDisposable
     {
-        private IEnumerable<Microsoft.Speech.Tools.AppDev.Configuration.Utterance> defaultUtterances;
+        private IEnumerable<Utterance> defaultUtterances;
 
-        public SpeechDocument(IEnumerable<Microsoft.Speech.Tools.AppDev.Configuration.Utterance> utterances)
+        public SpeechDocument(IEnumerable<Utterance> utterances)
         {
             this.defaultUtterances = utterances;
         }
@@ -37,16 +38,16 @@ namespace Microsoft.Speech.Tools.AppDev.Core
             }
         }
 
-        public Microsoft.Speech.Tools.AppDev.Configuration.AppDevToolsProvider Configuration { get; set; }
+        public AppDevToolsProvider Configuration { get; set; }
 
-        public IList<Tools.AppDev.Configuration.AppDevToolsProvider> ConfigurationSet { get; set; }
+        public IList<AppDevToolsProvider> ConfigurationSet { get; set; }
 
-        public virtual IEnumerable<Microsoft.Speech.Tools.AppDev.Configuration.Utterance> GetUtterances()
+        public virtual IEnumerable<Utterance> GetUtterances()
         {
             return this.defaultUtterances;
         }
 
-        public virtual Microsoft.Speech.Tools.AppDev.Configuration.AnalyzerResult GetAnalyzerResult()
+        public virtual AnalyzerResult GetAnalyzerResult()
         {
             return null;
         }

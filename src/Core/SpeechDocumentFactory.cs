@@ -78,11 +78,11 @@ namespace Microsoft.Speech.Tools.AppDev.Core
             {
                 if (string.IsNullOrEmpty(rootElementNamespace))
                 {
-                    return new Microsoft.Speech.Tools.AppDev.Configuration.Xml.V1ScenarioReader(uri);
+                    return new V1ScenarioReader(uri);
                 }
                 else if (string.Compare(rootElementNamespace, ScenarioInfo.LatestNamespace, StringComparison.Ordinal) == 0)
                 {
-                    return new Microsoft.Speech.Tools.AppDev.Configuration.Xml.ScenarioReader(uri, loadProvider);
+                    return new ScenarioReader(uri, loadProvider);
                 }
             }
 
