@@ -90,64 +90,59 @@ namespace System.ComponentModel.Composition.Hosting
                 return;
             }
 
+            List<string> files = new List<string>();
+            // A null pattern array takes every file in the directory, with no extension
+            // filter.
+            if (this.SearchPatterns == null)
             {
-                List<string> files = new List<string>();
-                // A null pattern array takes every file in the directory, with no extension
-                // filter.
-                if (this.SearchPatterns == null)
+                // Special case for Tooling as we pre-process the search patterns ahead of time
+                files.AddRange(Directory.GetFiles(this.Path));
+            }
+            else
+            {
+                foreach (string pattern in this.SearchPatterns)
                 {
-                    // Special case for Tooling as we pre-process the search patterns ahead of time
-                    files.AddRange(Directory.GetFiles(this.Path));
+                    // Each pattern is matched in the top directory only, and results are
+                    // appended in pattern order, so overlapping patterns such as *.dll and
+                    // Speech*.dll list a matching file twice. With a three-character extension
+                    // such as *.dll, Directory.GetFiles also matches longer extensions that
+                    // begin with those letters.
+                    files.AddRange(Directory.GetFiles(this.Path, pattern));
                 }
-                else
+            }
+
+            // Skip files are collected the same way, and then every include entry equal to one
+            // of them is removed. Both lists come from GetFiles on the same Path, so the
+            // strings compare exactly, and every copy of a duplicated include is removed.
+            List<string> skipFiles = new List<string>();
+            if (this.SkipPatterns != null)
+            {
+                foreach (string pattern in this.SkipPatterns)
                 {
-                    foreach (string pattern in this.SearchPatterns)
+                    skipFiles.AddRange(Directory.GetFiles(this.Path, pattern));
+                }
+            }
+
+            // Calculate files like ([Include] - [Exclude]) to get differences
+            // Files that were part of the skipfiles list are removed from the include files list.
+            files.RemoveAll(candidate => skipFiles.Contains(candidate));
+
+            foreach (string file in files)
+            {
+                AssemblyName assemblyName = this.GetAssemblyNameGuarded(file);
+                if (assemblyName != null && this.CheckAssembly(assemblyName))
+                {
+                    try
                     {
-                        // Each pattern is matched in the top directory only, and results are
-                        // appended in pattern order, so overlapping patterns such as *.dll and
-                        // Speech*.dll list a matching file twice. With a three-character extension
-                        // such as *.dll, Directory.GetFiles also matches longer extensions that
-                        // begin with those letters.
-                        files.AddRange(Directory.GetFiles(this.Path, pattern));
+                        // Reading the parts here keeps an assembly whose types cannot all be
+                        // loaded from failing every later composition.
+                        AssemblyCatalog assemblyCatalog = new AssemblyCatalog(file);
+                        assemblyCatalog.Parts.ToList();
+                        this.catalog.Catalogs.Add(assemblyCatalog);
                     }
-                }
-
-                // Skip files are collected the same way, and then every include entry equal to one
-                // of them is removed. Both lists come from GetFiles on the same Path, so the
-                // strings compare exactly, and every copy of a duplicated include is removed.
-                List<string> skipFiles = new List<string>();
-                if (this.SkipPatterns != null)
-                {
-                    foreach (string pattern in this.SkipPatterns)
+                    catch (Exception ex) when (ex is TypeLoadException || ex is ReflectionTypeLoadException || ex is FileLoadException || ex is BadImageFormatException)
                     {
-                        skipFiles.AddRange(Directory.GetFiles(this.Path, pattern));
-                    }
-                }
-
-                
-                {
-                    // Calculate files like ([Include] - [Exclude]) to get differences
-                    // Files that were part of the skipfiles list are removed from the include files list.
-                    files.RemoveAll(candidate => skipFiles.Contains(candidate));
-                }
-
-                foreach (string file in files)
-                {
-                    AssemblyName assemblyName = this.GetAssemblyNameGuarded(file);
-                    if (assemblyName != null && this.CheckAssembly(assemblyName))
-                    {
-                        try
-                        {
-                            // Reading the parts here keeps an assembly whose types cannot all be
-                            // loaded from failing every later composition.
-                            AssemblyCatalog assemblyCatalog = new AssemblyCatalog(file);
-                            assemblyCatalog.Parts.ToList();
-                            this.catalog.Catalogs.Add(assemblyCatalog);
-                        }
-                        catch (Exception ex) when (ex is TypeLoadException || ex is ReflectionTypeLoadException || ex is FileLoadException || ex is BadImageFormatException)
-                        {
-                            /* Types of this assembly cannot be loaded here, ignore for resilience */
-                        }
+                        /* Types of this assembly cannot be loaded here, ignore for resilience */
                     }
                 }
             }
