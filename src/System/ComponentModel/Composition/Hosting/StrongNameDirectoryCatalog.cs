@@ -74,7 +74,7 @@ namespace System.ComponentModel.Composition.Hosting
                 // SequenceEqual compares the lengths and every byte, so a public key token or a
                 // partial key never matches. A null entry in the key array makes it throw
                 // ArgumentNullException.
-                if (assemblyName.GetPublicKey().SequenceEqual(key))
+                if (publicKey.SequenceEqual(key))
                 {
                     isTrusted = true;
                     break;
