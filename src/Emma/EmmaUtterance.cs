@@ -60,14 +60,15 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             this.document = document;
             this.Element = element;
             this.SourceSpanInfo.SourceUri = this.Element.BaseUri;
-            if (this.Element as IXmlLineInfo != null && (this.Element as IXmlLineInfo).HasLineInfo())
+            var lineInfo = this.Element as IXmlLineInfo;
+            if (lineInfo != null && lineInfo.HasLineInfo())
             {
-                this.SourceSpanInfo.LineNumber = (this.Element as IXmlLineInfo).LineNumber;
-                this.SourceSpanInfo.LinePosition = (this.Element as IXmlLineInfo).LinePosition;
+                this.SourceSpanInfo.LineNumber = lineInfo.LineNumber;
+                this.SourceSpanInfo.LinePosition = lineInfo.LinePosition;
                 // The end is set equal to the start, because only the position of the start tag is
                 // known.
-                this.SourceSpanInfo.EndLineNumber = (this.Element as IXmlLineInfo).LineNumber;
-                this.SourceSpanInfo.EndLinePosition = (this.Element as IXmlLineInfo).LinePosition;
+                this.SourceSpanInfo.EndLineNumber = lineInfo.LineNumber;
+                this.SourceSpanInfo.EndLinePosition = lineInfo.LinePosition;
             }
             this.Id = (string)element.Attribute("id");
             // Prefixes for rewriting result ids. An id of 'u7' gives 'u7-' for audio results and
@@ -170,10 +171,9 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
 
             using (document.WriterLock())
             {
-                var value = newValue;
                 // Clearing when there is no info returns before EnsureInfoElement, so no empty
                 // info element is created just to clear.
-                if (value == null && infoElement == null)
+                if (newValue == null && infoElement == null)
                 {
                     return;
                 }
@@ -182,7 +182,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 var propertiesElement = infoElement.Element(WebRecoEmma.WebRecoNS + "properties");
                 if (propertiesElement == null)
                 {
-                    if (value == null)
+                    if (newValue == null)
                     {
                         return;
                     }
@@ -191,7 +191,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 }
                 else
                 {
-                    if (value == null)
+                    if (newValue == null)
                     {
                         propertiesElement.Remove();
                         return;
@@ -205,17 +205,17 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 {
                     if (RecoRequestPropertySet.BuiltInPropertyNames.Contains(name))
                     {
-                        propertiesElement.Add(new XAttribute(name, value.GetProperty(name)));
+                        propertiesElement.Add(new XAttribute(name, newValue.GetProperty(name)));
                     }
                     else
                     {
-                        propertiesElement.Add(new XElement(WebRecoEmma.WebRecoNS + "property", new XAttribute("name", name), new XAttribute("value", value.GetProperty(name))));
+                        propertiesElement.Add(new XElement(WebRecoEmma.WebRecoNS + "property", new XAttribute("name", name), new XAttribute("value", newValue.GetProperty(name))));
                     }
                 }
 
-                if (value.MaxAlternatesNullable != null)
+                if (newValue.MaxAlternatesNullable != null)
                 {
-                    propertiesElement.Add(new XAttribute("maxnbest", value.MaxAlternatesNullable.Value));
+                    propertiesElement.Add(new XAttribute("maxnbest", newValue.MaxAlternatesNullable.Value));
                 }
             }
         }
@@ -673,7 +673,6 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             using (document.WriterLock())
             {
                 XElement recoXml = webRecoEmma.EmmaElement;
-                string statusText = webRecoEmma.Status;
                 // Ids in the incoming EMMA are rewritten in place before it is handed on, so the
                 // transcript object or the audio result receives the prefixed ids.
                 this.UpdateIds(isTranscript ? this.transcriptRecoResultPrefix : this.audioRecoResultPrefix, recoXml);
