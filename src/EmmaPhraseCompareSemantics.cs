@@ -125,7 +125,7 @@ namespace Microsoft.Speech.Tools.AppDev
             EmmaPhrase otherPhrase = otherObject as EmmaPhrase;
             if (otherPhrase != null)
             {
-                return Equals(otherObject as EmmaPhrase);
+                return Equals(otherPhrase);
             }
 
             // Any other object, another EmmaPhraseCompareSemantics included, falls back to object

@@ -71,7 +71,7 @@ namespace Microsoft.Speech.Tools.AppDev
                             delegate(object sender, ValidationEventArgs e)
                 {
                     AppDevToolsLogExtendedInfo info = null;
-                    if (e.Exception != null && e.Exception != null)
+                    if (e.Exception != null)
                     {
                         XmlSchemaException xsException = e.Exception;
                         info = new AppDevToolsLogExtendedInfo();
