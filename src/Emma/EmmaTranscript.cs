@@ -82,7 +82,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // set on the transcript element from the same object.
             this.RecoResult.SetRecoResult(webRecoEmma);
 
-            this.element.SetAttributeValue(WebRecoEmma.WebRecoNS + "status", webRecoEmma.Status);
+            this.element.SetAttributeValue(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute, webRecoEmma.Status);
             EmmaUtterance.SetErrorElement(this.element, webRecoEmma.ErrorText);
         }
 

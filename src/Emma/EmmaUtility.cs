@@ -410,8 +410,8 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 return false;
             }
 
-            var statusAttribute = (string)element.Attribute(WebRecoEmma.WebRecoNS + "status");
-            return "ERROR".Equals(statusAttribute, StringComparison.OrdinalIgnoreCase);
+            var statusAttribute = (string)element.Attribute(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute);
+            return WebRecoEmma.StatusERROR.Equals(statusAttribute, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -685,7 +685,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 
                 audioRecoResult.SetRecoResult(webRecoEmma);
                 EnsureInfoElement();
-                infoElement.SetAttributeValue(WebRecoEmma.WebRecoNS + "status", webRecoEmma.Status);
+                infoElement.SetAttributeValue(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute, webRecoEmma.Status);
                 SetErrorElement(infoElement, webRecoEmma.ErrorText);
 
                 // Make sure the engine state is always valid XML, for example when it
@@ -794,7 +794,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         internal static void SetErrorElement(XElement element, string errorText)
         {
-            var errorElement = element.Element(WebRecoEmma.WebRecoNS + "error");
+            var errorElement = element.Element(WebRecoEmma.WebRecoNS + WebRecoEmma.ErrorElement);
             if (errorElement != null)
             {
                 if (String.IsNullOrEmpty(errorText))
@@ -809,7 +809,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             }
             if (!String.IsNullOrEmpty(errorText))
             {
-                errorElement = new XElement(WebRecoEmma.WebRecoNS + "error", errorText);
+                errorElement = new XElement(WebRecoEmma.WebRecoNS + WebRecoEmma.ErrorElement, errorText);
                 element.Add(errorElement);
             }
         }
@@ -869,7 +869,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             {
                 throw new ArgumentNullException("newValue", "SessionId cannot be empty.");
             }
-            SetInnerText("sessionid", newValue);
+            SetInnerText(WebRecoEmma.SessionIdElement, newValue);
         }
 
         private void SetRequestId(string newValue)
@@ -878,7 +878,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             {
                 throw new ArgumentNullException("newValue", "RequestId cannot be empty.");
             }
-            SetInnerText("requestid", newValue);
+            SetInnerText(WebRecoEmma.RequestIdElement, newValue);
         }
         private void GetLogString()
         {
@@ -887,7 +887,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // logstring is missing.
             if (this.LogString == null)
             {
-                this.LogString = GetInnerText("logstring");
+                this.LogString = GetInnerText(WebRecoEmma.LogStringElement);
             }
         }
 
