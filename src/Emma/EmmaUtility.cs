@@ -218,12 +218,12 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 bool isWeightSpecified = true, isWeightUnspecified = true;
                 foreach (var grammarElement in grammarElements)
                 {
-                    float weight = 1;
+                    float weight = EmmaUtterance.DefaultGrammarWeight;
                     var weightAttr = (string)grammarElement.Attribute("weight");
                     if (String.IsNullOrEmpty(weightAttr))
                     {
                         isWeightSpecified = false;
-                        weight = 1;
+                        weight = EmmaUtterance.DefaultGrammarWeight;
                     }
                     else
                     {

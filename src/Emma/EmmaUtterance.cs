@@ -422,12 +422,12 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
               
                 foreach (var grammarElement in grammarElements)
                 {
-                    float weight = 1;
+                    float weight = DefaultGrammarWeight;
                     var weightAttr = (string)grammarElement.Attribute("weight");
                     if (String.IsNullOrEmpty(weightAttr))
                     {
                         isWeightSpecified = false;
-                        weight = 1;
+                        weight = DefaultGrammarWeight;
                     }
                     else
                     {
