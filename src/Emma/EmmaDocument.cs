@@ -463,10 +463,10 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 return;
             }
             
-            foreach (XElement derivationElement in this.derivationElement.Elements())
+            foreach (XElement childElement in this.derivationElement.Elements())
             {
                 // Each child is wrapped together with the shared id-to-derivation map.
-                derivations.Add(new EmmaDerivation(derivationElement, this.idToDerivationMap));
+                derivations.Add(new EmmaDerivation(childElement, this.idToDerivationMap));
             }
 
             // References are resolved in a second pass, once every child has been wrapped.

@@ -119,25 +119,25 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // with empty text is left alone, a present element with empty text is removed, and a
             // present element with text has its content replaced, e.g. setting "yes" over "no"
             // leaves one child holding "yes".
-            XElement element = this.element.Element(WebRecoEmma.WebRecoNS + elementName);
-            if (element == null)
+            XElement innerElement = this.element.Element(WebRecoEmma.WebRecoNS + elementName);
+            if (innerElement == null)
             {
                 if (!string.IsNullOrEmpty(innerText))
                 {
                     // Create one if there isn't one and there's an inner text.
-                    element = new XElement(WebRecoEmma.WebRecoNS + elementName, new XText(innerText));
-                    this.element.Add(element);
+                    innerElement = new XElement(WebRecoEmma.WebRecoNS + elementName, new XText(innerText));
+                    this.element.Add(innerElement);
                 }
             }
             else if (string.IsNullOrEmpty(innerText))
             {
                 // Remove it if the inner text is empty.
-                element.Remove();
+                innerElement.Remove();
             }
             else
             {
                 // Replace its content with the new value if there's an inner text.
-                element.ReplaceAll(new XText(innerText));
+                innerElement.ReplaceAll(new XText(innerText));
             }
         }
 
