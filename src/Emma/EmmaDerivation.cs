@@ -18,7 +18,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         private List<EmmaDerivation> referencedDerivations;
         private int refCount;
 
-        internal EmmaDerivation(XElement element, Dictionary<string, EmmaDerivation> derivations)
+        internal EmmaDerivation(XElement element, Dictionary<string, EmmaDerivation> idToDerivationMap)
         {
             this.element = element;
 
@@ -29,7 +29,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 string key = (string) el.Attribute("id");
                 if (!String.IsNullOrEmpty(key))
                 {
-                    derivations.Add(key, this);
+                    idToDerivationMap.Add(key, this);
                 }
             }
         }

@@ -42,13 +42,13 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
          /// </summary>
          internal static void CreateRequestInfo(RecoRequestInfo requestInfo, XElement element, Dictionary<string, Uri> grammarIdToUri)
         {
-            var emma = element.Element(WebRecoEmma.EmmaNS + "info");
+            var infoElement = element.Element(WebRecoEmma.EmmaNS + "info");
 
-            if (emma != null)
+            if (infoElement != null)
             {
-                GetPropertySet(requestInfo.PropertySet, emma);
-                GetCookies(requestInfo.CookieJar, emma);
-                GetGrammarStates(requestInfo.DialogStates, emma, grammarIdToUri);
+                GetPropertySet(requestInfo.PropertySet, infoElement);
+                GetCookies(requestInfo.CookieJar, infoElement);
+                GetGrammarStates(requestInfo.DialogStates, infoElement, grammarIdToUri);
             }
         }
 
