@@ -258,14 +258,14 @@ namespace Microsoft.Speech.Tools.AppDev
                         if (resource.StartsWith(prefix))
                         {
                             // Example with prefix "" and phraseIndex 2: "word-list-2" stays
-                            // "word-list-2" here, tagLast is "-2", and the trimmed name
+                            // "word-list-2" here, indexSuffix is "-2", and the trimmed name
                             // "word-list" selects WordList. An id ending in "-1" is ignored for
                             // this phrase.
                             resource = resource.Substring(prefix.Length);
-                            string tagLast = "-" + phraseIndex;
-                            if (resource.EndsWith(tagLast))
+                            string indexSuffix = "-" + phraseIndex;
+                            if (resource.EndsWith(indexSuffix))
                             {
-                                resource = resource.Substring(0, resource.Length - tagLast.Length);
+                                resource = resource.Substring(0, resource.Length - indexSuffix.Length);
                                 // Any other trimmed name is ignored. When more than one element
                                 // matches the same name, the last one processed overwrites the
                                 // earlier ones.

@@ -95,11 +95,11 @@ namespace Microsoft.Speech.Tools.AppDev
         /// <summary>
         /// Confirm that we have schemas and resolve them as local embedded resources.
         /// </summary>
-        /// <param name="schemaUri">Absolute uri of the schema resource file.</param>
+        /// <param name="absoluteUri">Absolute uri of the schema resource file.</param>
         /// <param name="role">Schema role.</param>
-        /// <param name="ofobjectToReturn">Type of schema resource we expect to be returned.</param>
+        /// <param name="ofObjectToReturn">Type of schema resource we expect to be returned.</param>
         /// <returns>Embedded resource.</returns>
-        public override object GetEntity(Uri absoluteUri, string role, Type ofobjectToReturn)
+        public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
         {
             // For the "foo:" URIs built by ResolveUri, the path part is the bare file name such as
             // "emma.xsd".

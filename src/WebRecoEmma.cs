@@ -81,13 +81,13 @@ namespace Microsoft.Speech.Tools.AppDev
         {
             // Looks for interpretation first, so when the root has both children the
             // interpretation wins.
-            XElement recoInterp = element.Element(EmmaNS + "interpretation");
-            if (recoInterp == null)
+            XElement recoResultElement = element.Element(EmmaNS + "interpretation");
+            if (recoResultElement == null)
             {
-                recoInterp = element.Element(EmmaNS + "one-of");
+                recoResultElement = element.Element(EmmaNS + "one-of");
             }
 
-            return recoInterp;
+            return recoResultElement;
         }
 
 
