@@ -90,7 +90,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// XML document with a prefix.
         /// </summary>
         /// <param name="webRecoEmma">XML document returned from parsing a file or FetchRecoMessage XML using WebRecoEmma</param>
-        /// <param name="prefix">Prefix of tags in XML document.</param>
+        /// <param name="prefix">Prefix of element ids in XML document.</param>
         /// <returns>Possible phrases.</returns>
         public static EmmaPhrase[] GetAlternates(WebRecoEmma webRecoEmma, string prefix)
         {
@@ -119,7 +119,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// </summary>
         /// <param name="emmaElement">Xml element to get alternates of.</param>
         /// <param name="recoResultElement">emma:one-of reco element</param>
-        /// <param name="prefix">Optional element tag prefix.</param>
+        /// <param name="prefix">Optional element id prefix.</param>
         /// <param name="emmaDocument">Used to process Xml document.</param>
         internal static EmmaPhrase[] GetAlternates(XElement emmaElement, XElement recoResultElement, string prefix, EmmaDocument emmaDocument = null)
         {
@@ -170,7 +170,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// Internal constructor a new store for consolidating parts of the many output formats which might be available for a phrase
         /// </summary>
         /// <param name="emmaElement">XML from emma element in file.</param>
-        /// <param name="prefix">Optional element tag prefix.</param>
+        /// <param name="prefix">Optional element id prefix.</param>
         /// <param name="index">index of alternate phrase result in emma:one-of.</param>
         /// <param name="phraseElement">emma interpretation element for alternate.</param>
         private EmmaPhrase(XElement emmaElement, string prefix, int index, XElement phraseElement, EmmaDocument emmaDocument)
@@ -221,7 +221,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// Iterate through derivation elements.
         /// </summary>
         /// <param name="processedElements">Processed elements already found.</param>
-        /// <param name="prefix">Element prefix to trim.</param>
+        /// <param name="prefix">Element id prefix to trim.</param>
         /// <param name="element">Current element.</param>
         private void ProcessDerivations(List<XElement> processedElements, string prefix, XElement element)
         {

@@ -30,7 +30,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         private List<EmmaDerivation> derivations;
         /// <summary>
-        /// Prefixes that may be used in an EMMA document.
+        /// Prefix of the ids of this result's elements in the EMMA document.
         /// </summary>
         private string prefix;
 
@@ -39,7 +39,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         /// <param name="document">Document creating this object.</param>
         /// <param name="element">XML element associated with this RecoResult.</param>
-        /// <param name="prefix">Prefix for EMMA element names.</param>
+        /// <param name="prefix">Prefix of the ids of this result's elements.</param>
         /// <param name="hasError">Whether there is an error in this RecoResult or not.</param>
         internal EmmaRecoResult(EmmaDocument document, XElement element, string prefix, bool hasError)
         {

@@ -23,7 +23,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         private XElement element;
         /// <summary>
-        /// Prefix to use when setting EMMA/XML prefixes within the EMMA document.
+        /// Prefix of the ids of the transcript result's elements within the EMMA document.
         /// </summary>
         private string prefix;
 
@@ -37,7 +37,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         /// <param name="document">EmmaDocument creating this EmmaTranscript.</param>
         /// <param name="element">EMMA XML element containing transcript information.</param>
-        /// <param name="prefix">XML namespace prefix to use when setting attributes.</param>
+        /// <param name="prefix">Prefix of the ids of the transcript result's elements.</param>
         /// <param name="creatingNewEmptyElement">Whether we're creating a new empty XML element or not.</param>
         internal EmmaTranscript(EmmaDocument document, XElement element, string prefix, bool creatingNewEmptyElement)
         {
