@@ -15,7 +15,6 @@ namespace Microsoft.Speech.Tools.AppDev
     using System.Globalization;
     using System.Linq;
     using System.Xml.Linq;
-    using System.CodeDom;
 
 
     /// <summary>
