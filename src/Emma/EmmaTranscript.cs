@@ -23,7 +23,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         private XElement element;
         /// <summary>
-        /// Prefix to use when setting EMMA/XML prefixes within the EMMA document.
+        /// Prefix of the ids of the transcript result's elements within the EMMA document.
         /// </summary>
         private string prefix;
 
@@ -37,7 +37,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         /// <param name="document">EmmaDocument creating this EmmaTranscript.</param>
         /// <param name="element">EMMA XML element containing transcript information.</param>
-        /// <param name="prefix">XML namespace prefix to use when setting attributes.</param>
+        /// <param name="prefix">Prefix of the ids of the transcript result's elements.</param>
         /// <param name="creatingNewEmptyElement">Whether we're creating a new empty XML element or not.</param>
         internal EmmaTranscript(EmmaDocument document, XElement element, string prefix, bool creatingNewEmptyElement)
         {
@@ -82,7 +82,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // set on the transcript element from the same object.
             this.RecoResult.SetRecoResult(webRecoEmma);
 
-            this.element.SetAttributeValue(WebRecoEmma.WebRecoNS + "status", webRecoEmma.Status);
+            this.element.SetAttributeValue(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute, webRecoEmma.Status);
             EmmaUtterance.SetErrorElement(this.element, webRecoEmma.ErrorText);
         }
 
@@ -119,25 +119,25 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // with empty text is left alone, a present element with empty text is removed, and a
             // present element with text has its content replaced, e.g. setting "yes" over "no"
             // leaves one child holding "yes".
-            XElement element = this.element.Element(WebRecoEmma.WebRecoNS + elementName);
-            if (element == null)
+            XElement innerElement = this.element.Element(WebRecoEmma.WebRecoNS + elementName);
+            if (innerElement == null)
             {
                 if (!string.IsNullOrEmpty(innerText))
                 {
                     // Create one if there isn't one and there's an inner text.
-                    element = new XElement(WebRecoEmma.WebRecoNS + elementName, new XText(innerText));
-                    this.element.Add(element);
+                    innerElement = new XElement(WebRecoEmma.WebRecoNS + elementName, new XText(innerText));
+                    this.element.Add(innerElement);
                 }
             }
             else if (string.IsNullOrEmpty(innerText))
             {
                 // Remove it if the inner text is empty.
-                element.Remove();
+                innerElement.Remove();
             }
             else
             {
                 // Replace its content with the new value if there's an inner text.
-                element.ReplaceAll(new XText(innerText));
+                innerElement.ReplaceAll(new XText(innerText));
             }
         }
 

@@ -42,13 +42,13 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
          /// </summary>
          internal static void CreateRequestInfo(RecoRequestInfo requestInfo, XElement element, Dictionary<string, Uri> grammarIdToUri)
         {
-            var emma = element.Element(WebRecoEmma.EmmaNS + "info");
+            var infoElement = element.Element(WebRecoEmma.EmmaNS + "info");
 
-            if (emma != null)
+            if (infoElement != null)
             {
-                GetPropertySet(requestInfo.PropertySet, emma);
-                GetCookies(requestInfo.CookieJar, emma);
-                GetGrammarStates(requestInfo.DialogStates, emma, grammarIdToUri);
+                GetPropertySet(requestInfo.PropertySet, infoElement);
+                GetCookies(requestInfo.CookieJar, infoElement);
+                GetGrammarStates(requestInfo.DialogStates, infoElement, grammarIdToUri);
             }
         }
 
@@ -218,12 +218,12 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 bool isWeightSpecified = true, isWeightUnspecified = true;
                 foreach (var grammarElement in grammarElements)
                 {
-                    float weight = 1;
+                    float weight = EmmaUtterance.DefaultGrammarWeight;
                     var weightAttr = (string)grammarElement.Attribute("weight");
                     if (String.IsNullOrEmpty(weightAttr))
                     {
                         isWeightSpecified = false;
-                        weight = 1;
+                        weight = EmmaUtterance.DefaultGrammarWeight;
                     }
                     else
                     {
@@ -410,8 +410,8 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 return false;
             }
 
-            var statusAttribute = (string)element.Attribute(WebRecoEmma.WebRecoNS + "status");
-            return "ERROR".Equals(statusAttribute, StringComparison.OrdinalIgnoreCase);
+            var statusAttribute = (string)element.Attribute(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute);
+            return WebRecoEmma.StatusERROR.Equals(statusAttribute, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

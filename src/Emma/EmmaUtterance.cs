@@ -60,14 +60,15 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             this.document = document;
             this.Element = element;
             this.SourceSpanInfo.SourceUri = this.Element.BaseUri;
-            if (this.Element as IXmlLineInfo != null && (this.Element as IXmlLineInfo).HasLineInfo())
+            var lineInfo = this.Element as IXmlLineInfo;
+            if (lineInfo != null && lineInfo.HasLineInfo())
             {
-                this.SourceSpanInfo.LineNumber = (this.Element as IXmlLineInfo).LineNumber;
-                this.SourceSpanInfo.LinePosition = (this.Element as IXmlLineInfo).LinePosition;
+                this.SourceSpanInfo.LineNumber = lineInfo.LineNumber;
+                this.SourceSpanInfo.LinePosition = lineInfo.LinePosition;
                 // The end is set equal to the start, because only the position of the start tag is
                 // known.
-                this.SourceSpanInfo.EndLineNumber = (this.Element as IXmlLineInfo).LineNumber;
-                this.SourceSpanInfo.EndLinePosition = (this.Element as IXmlLineInfo).LinePosition;
+                this.SourceSpanInfo.EndLineNumber = lineInfo.LineNumber;
+                this.SourceSpanInfo.EndLinePosition = lineInfo.LinePosition;
             }
             this.Id = (string)element.Attribute("id");
             // Prefixes for rewriting result ids. An id of 'u7' gives 'u7-' for audio results and
@@ -170,10 +171,9 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
 
             using (document.WriterLock())
             {
-                var value = newValue;
                 // Clearing when there is no info returns before EnsureInfoElement, so no empty
                 // info element is created just to clear.
-                if (value == null && infoElement == null)
+                if (newValue == null && infoElement == null)
                 {
                     return;
                 }
@@ -182,7 +182,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 var propertiesElement = infoElement.Element(WebRecoEmma.WebRecoNS + "properties");
                 if (propertiesElement == null)
                 {
-                    if (value == null)
+                    if (newValue == null)
                     {
                         return;
                     }
@@ -191,7 +191,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 }
                 else
                 {
-                    if (value == null)
+                    if (newValue == null)
                     {
                         propertiesElement.Remove();
                         return;
@@ -205,17 +205,17 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 {
                     if (RecoRequestPropertySet.BuiltInPropertyNames.Contains(name))
                     {
-                        propertiesElement.Add(new XAttribute(name, value.GetProperty(name)));
+                        propertiesElement.Add(new XAttribute(name, newValue.GetProperty(name)));
                     }
                     else
                     {
-                        propertiesElement.Add(new XElement(WebRecoEmma.WebRecoNS + "property", new XAttribute("name", name), new XAttribute("value", value.GetProperty(name))));
+                        propertiesElement.Add(new XElement(WebRecoEmma.WebRecoNS + "property", new XAttribute("name", name), new XAttribute("value", newValue.GetProperty(name))));
                     }
                 }
 
-                if (value.MaxAlternatesNullable != null)
+                if (newValue.MaxAlternatesNullable != null)
                 {
-                    propertiesElement.Add(new XAttribute("maxnbest", value.MaxAlternatesNullable.Value));
+                    propertiesElement.Add(new XAttribute("maxnbest", newValue.MaxAlternatesNullable.Value));
                 }
             }
         }
@@ -422,12 +422,12 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
               
                 foreach (var grammarElement in grammarElements)
                 {
-                    float weight = 1;
+                    float weight = DefaultGrammarWeight;
                     var weightAttr = (string)grammarElement.Attribute("weight");
                     if (String.IsNullOrEmpty(weightAttr))
                     {
                         isWeightSpecified = false;
-                        weight = 1;
+                        weight = DefaultGrammarWeight;
                     }
                     else
                     {
@@ -673,7 +673,6 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             using (document.WriterLock())
             {
                 XElement recoXml = webRecoEmma.EmmaElement;
-                string statusText = webRecoEmma.Status;
                 // Ids in the incoming EMMA are rewritten in place before it is handed on, so the
                 // transcript object or the audio result receives the prefixed ids.
                 this.UpdateIds(isTranscript ? this.transcriptRecoResultPrefix : this.audioRecoResultPrefix, recoXml);
@@ -686,7 +685,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
                 
                 audioRecoResult.SetRecoResult(webRecoEmma);
                 EnsureInfoElement();
-                infoElement.SetAttributeValue(WebRecoEmma.WebRecoNS + "status", webRecoEmma.Status);
+                infoElement.SetAttributeValue(WebRecoEmma.WebRecoNS + WebRecoEmma.StatusAttribute, webRecoEmma.Status);
                 SetErrorElement(infoElement, webRecoEmma.ErrorText);
 
                 // Make sure the engine state is always valid XML, for example when it
@@ -795,7 +794,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
         /// </summary>
         internal static void SetErrorElement(XElement element, string errorText)
         {
-            var errorElement = element.Element(WebRecoEmma.WebRecoNS + "error");
+            var errorElement = element.Element(WebRecoEmma.WebRecoNS + WebRecoEmma.ErrorElement);
             if (errorElement != null)
             {
                 if (String.IsNullOrEmpty(errorText))
@@ -810,7 +809,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             }
             if (!String.IsNullOrEmpty(errorText))
             {
-                errorElement = new XElement(WebRecoEmma.WebRecoNS + "error", errorText);
+                errorElement = new XElement(WebRecoEmma.WebRecoNS + WebRecoEmma.ErrorElement, errorText);
                 element.Add(errorElement);
             }
         }
@@ -870,7 +869,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             {
                 throw new ArgumentNullException("newValue", "SessionId cannot be empty.");
             }
-            SetInnerText("sessionid", newValue);
+            SetInnerText(WebRecoEmma.SessionIdElement, newValue);
         }
 
         private void SetRequestId(string newValue)
@@ -879,7 +878,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             {
                 throw new ArgumentNullException("newValue", "RequestId cannot be empty.");
             }
-            SetInnerText("requestid", newValue);
+            SetInnerText(WebRecoEmma.RequestIdElement, newValue);
         }
         private void GetLogString()
         {
@@ -888,7 +887,7 @@ namespace Microsoft.Speech.Tools.AppDev.Emma
             // logstring is missing.
             if (this.LogString == null)
             {
-                this.LogString = GetInnerText("logstring");
+                this.LogString = GetInnerText(WebRecoEmma.LogStringElement);
             }
         }
 
