@@ -26,12 +26,12 @@ namespace Microsoft.Speech.AppDevTools.Configuration
         /// <summary>
         /// Initializes a new instance of the CategoryItemMetadataItem class.
         /// </summary>
-        /// <param name="t1">Represents the value of type T</param>
-        /// <param name="iCategory">Represents the ICategoryItemMetaData</param>
-        public CategoryItemMetadataItem(T t1, Microsoft.Speech.Tools.ICategoryItemMetadata iCategory)
+        /// <param name="value">Represents the value of type T</param>
+        /// <param name="metadata">Represents the ICategoryItemMetaData</param>
+        public CategoryItemMetadataItem(T value, Microsoft.Speech.Tools.ICategoryItemMetadata metadata)
         {
-            this.Value = t1;
-            this.Metadata = iCategory;
+            this.Value = value;
+            this.Metadata = metadata;
         }
     }
 }
