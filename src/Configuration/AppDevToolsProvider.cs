@@ -36,7 +36,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         /// </summary>
         static AppDevToolsProvider()
         {
-            NoProviderFactory = new CustomProviderFactory("type");
+            NoProviderFactory = new CustomProviderFactory(ProviderConfigBase.ProviderCategoryName);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         [Option(XmlFormType.XmlAttribute)]
         public string Id { get; set; }
 
-        [Option("Provider")]
+        [Option(AppDevToolsEnvironment.ConfigurationConstant.ProviderElementName)]
         public ProviderConfigBase Provider { get; set; }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
                 {
                     if (providerFactory == null)
                     {
-                        providerFactory = new ProviderCategoryFactory<ProviderConfigBase>("Provider", "type");
+                        providerFactory = new ProviderCategoryFactory<ProviderConfigBase>(AppDevToolsEnvironment.ConfigurationConstant.ProviderElementName, ProviderConfigBase.ProviderCategoryName);
                     }
                     return providerFactory;
                 }
@@ -208,7 +208,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         {
             // Only the element named exactly Provider gets a factory; every other element gets
             // null.
-            if (string.CompareOrdinal("Provider", elementName) == 0)
+            if (string.CompareOrdinal(AppDevToolsEnvironment.ConfigurationConstant.ProviderElementName, elementName) == 0)
             {
                 if (LoadProvider)
                 {

@@ -25,7 +25,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         /// the attribute that selects the module.
         /// </summary>
         static CustomAnalyzerListConfig() {
-            ProviderFactory = new ProviderCategoryFactory<AnalyzerConfigBase>("AnalysisModule", "name");
+            ProviderFactory = new ProviderCategoryFactory<AnalyzerConfigBase>("AnalysisModule", AnalyzerConfigBase.CategoryName);
         }
 
         /// <summary>

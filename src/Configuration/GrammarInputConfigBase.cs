@@ -21,7 +21,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         /// <summary>
         /// The name of the grammar provider operator.
         /// </summary>
-        [Option(XmlFormType.Attribute, "name")]
+        [Option(XmlFormType.Attribute, CategoryName)]
         public string Name { get; set; }
 
         /// <summary>

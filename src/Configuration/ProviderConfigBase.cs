@@ -17,7 +17,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         /// <summary>
         /// The name of the grammar provider operator.
         /// </summary>
-        [Option(XmlFormType.Attribute, "type")]
+        [Option(XmlFormType.Attribute, ProviderCategoryName)]
         public string ProviderType { get; set; }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
             this.EmmaRecoResult = webRecoEmma;
             // Only a status equal to ERROR, ignoring case, counts as an error; any other status,
             // including null, does not.
-            this.HasError = "ERROR".Equals(webRecoEmma.Status, System.StringComparison.OrdinalIgnoreCase);
+            this.HasError = WebRecoEmma.StatusERROR.Equals(webRecoEmma.Status, System.StringComparison.OrdinalIgnoreCase);
             this.RecoResultElement = webRecoEmma.RecoElement;
             this.RawData = webRecoEmma.RawData;
             this.SessionId = webRecoEmma.SessionId;
