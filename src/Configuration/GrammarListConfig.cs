@@ -24,7 +24,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
                 bool hasWeight = false;
                 // Starts true and turns false at the first entry without a weight. Combined with
                 // hasWeight, it detects a mix of weighted and unweighted entries.
-                bool hasNullWeight = true;
+                bool allHaveWeight = true;
                 foreach (var grammarConfig in GrammarSet) {
                     // A relative Ref is resolved against baseUri; an absolute Ref is kept as is.
                     Uri grammarUri = new Uri(baseUri, grammarConfig.Ref);
@@ -35,13 +35,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
                         grammar.GrammarWeight = grammarConfig.Weight.Value;
                     }
                     else {
-                        hasNullWeight = false;
+                        allHaveWeight = false;
                     }
                     Data.Add(grammar);
                 }
                 // Checked after all entries are read. Either every entry has a weight or none
                 // does.
-                if (hasWeight && !hasNullWeight) {
+                if (hasWeight && !allHaveWeight) {
                     throw new ToolsException("If one Grammar element contains a Weight attribute then so must all Grammar elements");
                 }
             }
