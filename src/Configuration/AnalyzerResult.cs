@@ -18,7 +18,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         /// Keyed by exact transcript text with the default case-sensitive comparer, so differently
         /// cased phrases are counted apart.
         /// </summary>
-        private Dictionary<string, int> oogPhraseCount;
+        private Dictionary<string, int> outOfGrammarPhraseMap;
         private int minThreshold;
         private int maxThreshold;
         private int thresholdStep;
@@ -44,7 +44,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         {
             this.WordError = new WordError();
             this.PhraseError = new PhraseError();
-            this.oogPhraseCount = new Dictionary<string, int>();
+            this.outOfGrammarPhraseMap = new Dictionary<string, int>();
             this.ConfidenceBinsList = new List<AnalysisConfidenceBins>();
             this.Extensions = new Dictionary<string, XElement>();
         }
@@ -63,12 +63,12 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         {
             get
             {
-                return this.oogPhraseCount;
+                return this.outOfGrammarPhraseMap;
             }
 
             set
             {
-                this.oogPhraseCount = value;
+                this.outOfGrammarPhraseMap = value;
             }
         }
 
@@ -168,13 +168,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
             // Only out-of-grammar utterances with a non-blank transcript are tallied.
             if (!utterance.InGrammar.Value && !string.IsNullOrWhiteSpace(expectedPhrase))
             {
-                if (!this.oogPhraseCount.ContainsKey(expectedPhrase))
+                if (!this.outOfGrammarPhraseMap.ContainsKey(expectedPhrase))
                 {
-                    this.oogPhraseCount.Add(expectedPhrase, 1);
+                    this.outOfGrammarPhraseMap.Add(expectedPhrase, 1);
                 }
                 else
                 {
-                    this.oogPhraseCount[expectedPhrase]++;
+                    this.outOfGrammarPhraseMap[expectedPhrase]++;
                 }
             }
         }
@@ -198,12 +198,12 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         /// </summary>
         private int GetOutOfGrammarPhraseCount()
         {
-            int maxCount = 0;
+            int totalCount = 0;
             foreach (var phraseCount in this.OutOfGrammarPhraseMap)
             {
-                maxCount += phraseCount.Value;
+                totalCount += phraseCount.Value;
             }
-            return maxCount;
+            return totalCount;
         }
     }
 
@@ -292,8 +292,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
 
             foreach (var dialogStateGroup in this.DialogStateGroups)
             {
-                AnalyzerGroupResult result = dialogStateGroup.Value;
-                result.FinalizeResult();
+                dialogStateGroup.Value.FinalizeResult();
             }
         }
     }
