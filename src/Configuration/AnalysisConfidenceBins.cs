@@ -38,7 +38,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
             for (int i = minThreshold; i <= maxThreshold; i += thresholdStep)
             {
                 ConfidenceBin confidenceBin = new ConfidenceBin();
-                var threshold = (double)i / (double)maxThreshold;
+                var threshold = (double)i / maxThreshold;
                 confidenceBin.Threshold = threshold.ToString("0.00", CultureInfo.InvariantCulture);
                 this.ConfidenceBins.Add(confidenceBin);
             }
@@ -50,14 +50,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
 
         internal void UpdateResult(Utterance utterance, bool recoHasResult, bool correct)
         {
-            string transcript = utterance.Transcript;
             // With no result the confidence is 0.0, so the utterance lands in the lowest bin;
             // Actual[0].Alternates[0] is read only when recoHasResult is true.
             double maxConfidence = recoHasResult ? (this.IsSemantic ? utterance.ActualSemanticConfidence.Value : utterance.Actual[0].Alternates[0].Confidence) : 0.0;
             bool inGrammar = utterance.InGrammar.Value;
 
             // Get ConfidenceBin
-            var binPoint = this.GetConfidenceBin(maxConfidence);
+            var bin = this.GetConfidenceBin(maxConfidence);
 
             // In grammar: correct is a correct accept, a wrong result a false accept, no result a
             // false reject. Out of grammar: correct is a correct reject, anything else a false
@@ -66,26 +65,26 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
             {
                 if (correct)
                 {
-                    binPoint.CA_in_count++;
+                    bin.CA_in_count++;
                 }
                 else if (recoHasResult)
                 {
-                    binPoint.FA_in_count++;
+                    bin.FA_in_count++;
                 }
                 else
                 {
-                    binPoint.FR_in_count++;
+                    bin.FR_in_count++;
                 }
             }
             else
             {
                 if (correct)
                 {
-                    binPoint.CR_out_count++;
+                    bin.CR_out_count++;
                 }
                 else
                 {
-                    binPoint.FA_out_count++;
+                    bin.FA_out_count++;
                 }
             }
         }
