@@ -39,16 +39,16 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         public static string FormatSupportedTokens(IList<VersionedCategoryToken> supportedTokens) {
             // The prefix is empty for the first token and a comma afterwards, so no separator
             // leads or trails. For example, tokens A 1.0 and B 2.0 give (A, 1.0), (B, 2.0).
-            string commaSepartor = string.Empty;
+            string separator = string.Empty;
             var sb = new StringBuilder();
 
             foreach (var token in supportedTokens) {
                 sb.Append(string.Format(
                     CultureInfo.InvariantCulture, "{0}({1}, {2})",
-                    commaSepartor,
+                    separator,
                     token.Name,
                     token.Version));
-                commaSepartor = ", ";
+                separator = ", ";
             }
 
             return sb.ToString();
@@ -75,7 +75,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
                 .ToList();
         }
 
-        /// <see cref="CategoryFactory.CreateInstance"/>
+        /// <see cref="ComposableCategoryFactory{Tbase, T}.CreateInstance"/>
         public override ConfigurationFile CreateInstance(VersionedCategoryToken token) {
             // A missing version defaults to 1.0 here. The revised token, not the caller's, is the
             // one used for matching and creation.
