@@ -126,17 +126,17 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration
         {
             try
             {
-                AppDevToolsProvider tmplConfiguration = new AppDevToolsProvider();
-                tmplConfiguration.Open(filename, XmlParseOptions.All);
+                AppDevToolsProvider configuration = new AppDevToolsProvider();
+                configuration.Open(filename, XmlParseOptions.All);
 
                 // Thrown inside the try, so the catch below wraps it again behind the general
                 // message prefix.
-                if (tmplConfiguration.Provider == null)
+                if (configuration.Provider == null)
                 {
                     throw EmmaUtility.CreateExceptionAtFile("Missing <Provider> element.", filename, null);
                 }
 
-                return tmplConfiguration;
+                return configuration;
             }
             catch (Exception ex)
             {

@@ -191,11 +191,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
             }
         }
 
-        private static void ValidateQdText(string value, int i, char c) {
+        private static void ValidateQdText(string value, int position, char c) {
             // Rejects a double quote, control characters below space, 127 and anything above 255.
             // Throws ToolsException naming the position and the whole value.
             if (c == '\"' || c < ' ' || c == 127 || c > 255) {
-                throw new ToolsException(string.Format("Invalid character in cookie value at position {0}: {1}", i, value));
+                throw new ToolsException(string.Format("Invalid character in cookie value at position {0}: {1}", position, value));
             }
         }
 

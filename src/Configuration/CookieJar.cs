@@ -49,11 +49,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
             }
 
             CookieContainer container = new CookieContainer(TotalNumberOfCookies, PerDomainNumberOfCookies, MaxCookieSize);
-            foreach (Cookie value in this.Cookies) {
+            foreach (Cookie cookie in this.Cookies) {
                 // Cookies without a domain are skipped because CookieContainer.Add needs a domain
                 // to file a cookie under. They remain in Cookies.
-                if (!string.IsNullOrEmpty(value.Domain)) {
-                    container.Add(value.ClrCookie);
+                if (!string.IsNullOrEmpty(cookie.Domain)) {
+                    container.Add(cookie.ClrCookie);
                 }
             }
 

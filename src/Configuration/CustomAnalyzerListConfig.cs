@@ -48,10 +48,10 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         public static IList<AnalyzerConfigBase> GetAllAvailableModules() {
             var analyzerModules = new List<AnalyzerConfigBase>();
             foreach (var token in ProviderFactory.SupportedTokens) {
-                var value = ProviderFactory.CreateInstance(token) as AnalyzerConfigBase;
+                var module = ProviderFactory.CreateInstance(token) as AnalyzerConfigBase;
                 // A token whose instance is not an AnalyzerConfigBase stops the whole listing with
                 // ToolsException instead of being skipped.
-                if (value == null) {
+                if (module == null) {
                     throw new ToolsException(
                         string.Format(
                             CultureInfo.InvariantCulture,
@@ -60,7 +60,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
                             token.Version));
                 }
 
-                analyzerModules.Add(value);
+                analyzerModules.Add(module);
             }
 
             return analyzerModules;
