@@ -10,7 +10,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
     using System.Xml.Linq;
 
     /// <summary>
-    /// A container of a recognition phrase phrase and its contents.
+    /// A container of a recognition phrase and its contents.
     /// </summary>
     public class RecoResult {
         /// <summary>
