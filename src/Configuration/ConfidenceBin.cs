@@ -71,7 +71,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration {
         /// <summary>
         /// Percent of recognition results where result is accepted and incorrect out of grammar.
         /// </summary>
-        /// <value>The decimal ratio of the result rejected and incorrect out of grammar to all the recognition results.</value>
+        /// <value>The decimal ratio of the result accepted and incorrect out of grammar to all the recognition results.</value>
         public double FA_out { get; set; }
 
         /// <summary>
