@@ -100,23 +100,23 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             uaConf.WordError = ErrorConfig.OnSave<WordErrorConfig>(utterance.WordError, false);
             uaConf.CharacterError = ErrorConfig.OnSave<CharacterErrorConfig>(utterance.CharacterError, false);
 
-            var conf = utterance.Extensions;
-            if (conf != null)
+            var extensions = utterance.Extensions;
+            if (extensions != null)
             {
                 uaConf.ExtensionList = new List<XElement>();
 
                 // Names are sorted ordinally so the Extension order in the file does not depend on
                 // dictionary order; for example, B, a and A are written as A, B, a.
-                var names = new List<string>(conf.Keys);
+                var names = new List<string>(extensions.Keys);
                 names.Sort(StringComparer.Ordinal);
 
                 foreach (string name in names)
                 {
                     uaConf.ExtensionList.Add(
                         new XElement(
-                            XName.Get("Extension", "http://schemas.vendor.example/speech/2011/01/tools/scenario"),
+                            XName.Get("Extension", ScenarioInfo.LatestNamespace),
                             new XAttribute("Name", name),
-                            conf[name]));
+                            extensions[name]));
                 }
             }
 
