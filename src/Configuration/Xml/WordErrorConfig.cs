@@ -1,6 +1,6 @@
 /*
  * Exposes the inherited Count as an internal WordCount property, tagged as an XML attribute option
- * with index 0.
+ * with default value 0.
  */
 namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 {
