@@ -136,13 +136,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                         groupResult = new AnalyzerGroupResult { Name = name };
                         analyzerResult.DialogStateGroups.Add(name, groupResult);
                     }
-                    else if (this.CompareElementName("WordError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.WordErrorTag))
                     {
                         // Attributes go straight into the group's existing WordError. The rate
                         // attribute the writer adds has no map entry and is ignored.
                         this.ReadWordErrorElement(groupResult.WordError);
                     }
-                    else if (this.CompareElementName("PhraseError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.PhraseErrorTag))
                     {
                         // Only correct and incorrect are read back. The phraseCount and rate
                         // attributes the writer emits are ignored, since both follow from those
@@ -157,7 +157,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("SemanticError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.SemanticErrorTag))
                     {
                         while (XmlReader.MoveToNextAttribute())
                         {
@@ -176,7 +176,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("OutOfGrammar") && !XmlReader.IsEmptyElement)
+                    else if (this.CompareElementName(V1ScenarioInfo.OutOfGrammarTag) && !XmlReader.IsEmptyElement)
                     {
                         while (XmlReader.Read())
                         {
@@ -185,7 +185,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                 // Only the first attribute is examined, so count must come first,
                                 // as the writer emits it. The phrase text is expected as the very
                                 // next node.
-                                if (this.CompareElementName("Phrase") && XmlReader.MoveToNextAttribute())
+                                if (this.CompareElementName(V1ScenarioInfo.PhraseTag) && XmlReader.MoveToNextAttribute())
                                 {
                                     string attributeName = XmlReader.LocalName;
 
@@ -205,7 +205,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                     }
                                 }
                             }
-                            else if (XmlReader.NodeType == XmlNodeType.EndElement && this.CompareElementName("OutOfGrammar"))
+                            else if (XmlReader.NodeType == XmlNodeType.EndElement && this.CompareElementName(V1ScenarioInfo.OutOfGrammarTag))
                             {
                                 // Leaving at the OutOfGrammar end tag lets the outer loop resume
                                 // with the following elements.
@@ -213,7 +213,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("ConfidenceThreshold"))
+                    else if (this.CompareElementName(V1ScenarioInfo.ConfidenceThresholdTag))
                     {
                         // Only the first attribute's value is checked. "semantic" in any letter
                         // case marks semantic bins; any other value, or no attribute, means phrase
@@ -238,7 +238,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                         {
                             if (XmlReader.NodeType == XmlNodeType.Element)
                             {
-                                if (this.CompareElementName("Bin"))
+                                if (this.CompareElementName(V1ScenarioInfo.ConfidenceBinTag))
                                 {
                                     var confidenceBin = new ConfidenceBin();
                                     // Unknown attributes, such as the *_count ones the writer
@@ -259,7 +259,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                 }
                             }
                             else if (XmlReader.NodeType == XmlNodeType.EndElement &&
-                                     this.CompareElementName("ConfidenceThreshold"))
+                                     this.CompareElementName(V1ScenarioInfo.ConfidenceThresholdTag))
                             {
                                 // A set of bins is added only on reaching its ConfidenceThreshold
                                 // end tag, so sets keep document order.
@@ -294,45 +294,45 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // Each delegate starts on its element's start tag and advances the shared reader. The
             // Read helpers stop at the first text node or at the named end tag.
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultText",
-                delegate(Utterance utterance) { this.actualEmmaPhrase.Token = this.ReadString("RecoResultText"); });
+                V1ScenarioInfo.RecoResultTextTag,
+                delegate(Utterance utterance) { this.actualEmmaPhrase.Token = this.ReadString(V1ScenarioInfo.RecoResultTextTag); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptText",
+                V1ScenarioInfo.TranscriptText,
                 delegate(Utterance utterance) { 
                     // The transcript text becomes both the reference phrase token and the
                     // utterance's Transcript.
-                    this.referenceEmmaPhrase.Token = this.ReadString("TranscriptText");
+                    this.referenceEmmaPhrase.Token = this.ReadString(V1ScenarioInfo.TranscriptText);
                     utterance.Transcript = this.referenceEmmaPhrase.Token;  
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultConfidence",
+                V1ScenarioInfo.RecoResultConfidence,
                 delegate(Utterance utterance)
                 {
                     // A missing or unparsable confidence yields null, which GetValueOrDefault
                     // stores as 0.0. For example, "0.85" gives 0.85, while "0,85" fails the
                     // invariant parse and gives 0.0.
-                    this.actualEmmaPhrase.RecoResultConfidence = this.ReadDouble("RecoResultConfidence").GetValueOrDefault();
+                    this.actualEmmaPhrase.RecoResultConfidence = this.ReadDouble(V1ScenarioInfo.RecoResultConfidence).GetValueOrDefault();
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptConfidence",
+                V1ScenarioInfo.TranscriptConfidence,
                 delegate(Utterance utterance)
                 {
-                    this.referenceEmmaPhrase.RecoResultConfidence = this.ReadDouble("TranscriptConfidence").GetValueOrDefault();
+                    this.referenceEmmaPhrase.RecoResultConfidence = this.ReadDouble(V1ScenarioInfo.TranscriptConfidence).GetValueOrDefault();
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "SemanticsMatch",
-                delegate(Utterance utterance) { utterance.SemanticsMatch = this.ReadBoolean("SemanticsMatch"); });
+                V1ScenarioInfo.SemanticsMatch,
+                delegate(Utterance utterance) { utterance.SemanticsMatch = this.ReadBoolean(V1ScenarioInfo.SemanticsMatch); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "InGrammar",
-                delegate(Utterance utterance) { utterance.InGrammar = this.ReadBoolean("InGrammar"); });
+                V1ScenarioInfo.InGrammar,
+                delegate(Utterance utterance) { utterance.InGrammar = this.ReadBoolean(V1ScenarioInfo.InGrammar); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "Weight",
-                delegate(Utterance utterance) { utterance.Weight = this.ReadDouble("Weight"); });
+                V1ScenarioInfo.Weight,
+                delegate(Utterance utterance) { utterance.Weight = this.ReadDouble(V1ScenarioInfo.Weight); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "AudioUri",
-                delegate(Utterance utterance) { utterance.Audio = this.GetAudioResource(this.ReadString("AudioUri")); });
+                V1ScenarioInfo.AudioUri,
+                delegate(Utterance utterance) { utterance.Audio = this.GetAudioResource(this.ReadString(V1ScenarioInfo.AudioUri)); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultSemantics",
+                V1ScenarioInfo.RecoResultSemantics,
                 delegate(Utterance utterance)
                 {
                     // The whole element is loaded, children included, so the semantics keep their
@@ -345,7 +345,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptSemantics",
+                V1ScenarioInfo.TranscriptSemantics,
                 delegate(Utterance utterance)
                 {
                     using (XmlReader subtree = XmlReader.ReadSubtree())
@@ -354,23 +354,23 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-              "TranscriptSemanticConfidence",
+              V1ScenarioInfo.TranscriptSemanticConfidence,
               delegate(Utterance utterance)
               {
                   // The semantic confidence goes both to the phrase and to the utterance,
                   // defaulting to 0.0 like the other confidences.
-                  this.referenceEmmaPhrase.SemanticConfidence = this.ReadDouble("TranscriptSemanticConfidence").GetValueOrDefault();
+                  this.referenceEmmaPhrase.SemanticConfidence = this.ReadDouble(V1ScenarioInfo.TranscriptSemanticConfidence).GetValueOrDefault();
                   utterance.ReferenceSemanticConfidence = this.referenceEmmaPhrase.SemanticConfidence;
               });
             this.utteranceFieldReadersMap.GetOrAdd(
-             "RecoResultSemanticConfidence",
+             V1ScenarioInfo.RecoResultSemanticConfidence,
              delegate(Utterance utterance)
              {
-                 this.actualEmmaPhrase.SemanticConfidence = this.ReadDouble("RecoResultSemanticConfidence").GetValueOrDefault();
+                 this.actualEmmaPhrase.SemanticConfidence = this.ReadDouble(V1ScenarioInfo.RecoResultSemanticConfidence).GetValueOrDefault();
                  utterance.ActualSemanticConfidence = this.actualEmmaPhrase.SemanticConfidence;
              });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "WordError",
+                V1ScenarioInfo.WordError,
                 delegate(Utterance utterance)
                 {
                     // Each WordError element gets a fresh WordError, so a repeated element

@@ -52,7 +52,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 {
                     // The audio URI is written relative to BaseUri. The reader resolves a relative
                     // value against the scenario file's directory.
-                    this.WriteField("AudioUri", this.BaseUri.MakeRelativeUri(utterance.Audio.Uri).ToString());
+                    this.WriteField(V1ScenarioInfo.AudioUri, this.BaseUri.MakeRelativeUri(utterance.Audio.Uri).ToString());
                 }
                 if (!string.IsNullOrEmpty(utterance.Audio.Text))
                 {
@@ -64,18 +64,18 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 }
             }
 
-            this.WriteField("TranscriptText", utterance.Transcript);
+            this.WriteField(V1ScenarioInfo.TranscriptText, utterance.Transcript);
 
             // Transcript-side details appear only when the reference has a first alternate, but
             // the transcript text is written regardless.
             EmmaPhrase emmaPhrase = this.GetFirstPhrase(utterance.Reference);
             if (emmaPhrase != null)
             {
-                this.WriteSemantics("TranscriptSemantics", emmaPhrase);
+                this.WriteSemantics(V1ScenarioInfo.TranscriptSemantics, emmaPhrase);
                 this.WriteRuleTree("TranscriptRuleTree", emmaPhrase);
                 this.WritePronunciation("TranscriptPronunciation", emmaPhrase);
-                this.WriteField("TranscriptConfidence", emmaPhrase.Confidence);
-                this.WriteField("TranscriptSemanticConfidence", utterance.ReferenceSemanticConfidence);
+                this.WriteField(V1ScenarioInfo.TranscriptConfidence, emmaPhrase.Confidence);
+                this.WriteField(V1ScenarioInfo.TranscriptSemanticConfidence, utterance.ReferenceSemanticConfidence);
             }
 
             emmaPhrase = this.GetFirstPhrase(utterance.Actual);
@@ -83,24 +83,24 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             {
                 // The recognition text comes from the result series; the other values come from
                 // its first alternate.
-                this.WriteField("RecoResultText", utterance.Actual.Text);
-                this.WriteSemantics("RecoResultSemantics", emmaPhrase);
+                this.WriteField(V1ScenarioInfo.RecoResultTextTag, utterance.Actual.Text);
+                this.WriteSemantics(V1ScenarioInfo.RecoResultSemantics, emmaPhrase);
                 this.WriteRuleTree("RecoResultRuleTree", emmaPhrase);
                 this.WritePronunciation("RecoResultPronunciation", emmaPhrase);
-                this.WriteField("RecoResultConfidence", emmaPhrase.Confidence);
-                this.WriteField("RecoResultSemanticConfidence", utterance.ActualSemanticConfidence);
+                this.WriteField(V1ScenarioInfo.RecoResultConfidence, emmaPhrase.Confidence);
+                this.WriteField(V1ScenarioInfo.RecoResultSemanticConfidence, utterance.ActualSemanticConfidence);
             }
             else if (utterance.Actual != null)
             {
                 // A recognition series with no usable alternate still gets zero confidences, but
                 // no text or semantics. A null series gets neither.
-                this.WriteField("RecoResultConfidence", 0.0);
-                this.WriteField("RecoResultSemanticConfidence", 0.0);
+                this.WriteField(V1ScenarioInfo.RecoResultConfidence, 0.0);
+                this.WriteField(V1ScenarioInfo.RecoResultSemanticConfidence, 0.0);
             }
 
-            this.WriteField("InGrammar", utterance.InGrammar);
-            this.WriteField("SemanticsMatch", utterance.SemanticsMatch);
-            this.WriteField("Weight", utterance.Weight);
+            this.WriteField(V1ScenarioInfo.InGrammar, utterance.InGrammar);
+            this.WriteField(V1ScenarioInfo.SemanticsMatch, utterance.SemanticsMatch);
+            this.WriteField(V1ScenarioInfo.Weight, utterance.Weight);
             // Utterance-level word errors are written without the rate attribute.
             this.WriteWordError(utterance.WordError, false);
             this.EndField();
@@ -195,7 +195,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 return;
             }
 
-            this.BeginField("WordError");
+            this.BeginField(V1ScenarioInfo.WordErrorTag);
             this.WriteFieldAttribute("wordCount", wordError.WordCount);
             this.WriteFieldAttribute("insertions", wordError.Insertions);
             this.WriteFieldAttribute("deletions", wordError.Deletions);
@@ -209,7 +209,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         private void WriteAnalysisConfidenceBins(AnalysisConfidenceBins bins)
         {
-            this.BeginField("ConfidenceThreshold");
+            this.BeginField(V1ScenarioInfo.ConfidenceThresholdTag);
             // The reader treats any value other than semantic, in any letter case, as phrase bins.
             this.WriteFieldAttribute("type", bins.IsSemantic ? "semantic" : "phrase");
             foreach (var bin in bins.ConfidenceBins)
@@ -221,7 +221,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         private void WriteConfidenceBin(ConfidenceBin confidenceBin)
         {
-            this.BeginField("Bin");
+            this.BeginField(V1ScenarioInfo.ConfidenceBinTag);
             this.WriteFieldAttribute("threshold", confidenceBin.Threshold);
             this.WriteFieldAttribute("CA_all", confidenceBin.CA_all);
             this.WriteFieldAttribute("FA_all", confidenceBin.FA_all);
@@ -249,8 +249,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         internal void WriteAnalyzerGroupResult(AnalyzerGroupResult groupResult)
         {
             this.WriteWordError(groupResult.WordError, true);
-            this.WritePhraseError("PhraseError", groupResult.PhraseError);
-            this.WritePhraseError("SemanticError", groupResult.SemanticError);
+            this.WritePhraseError(V1ScenarioInfo.PhraseErrorTag, groupResult.PhraseError);
+            this.WritePhraseError(V1ScenarioInfo.SemanticErrorTag, groupResult.SemanticError);
             this.WriteOutOfGrammar(groupResult);
             this.WriteExtensions(groupResult.Extensions);
             foreach (var bins in groupResult.ConfidenceBinsList)
@@ -279,7 +279,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         private void WriteOutOfGrammar(AnalyzerGroupResult groupResult)
         {
             // OutOfGrammar is always written, even with no phrases, carrying the group's total.
-            this.BeginField("OutOfGrammar");
+            this.BeginField(V1ScenarioInfo.OutOfGrammarTag);
             this.WriteFieldAttribute("total", groupResult.OutOfGrammarPhraseCount);
 
             var orderedPhraseCounts = CreateOogList(groupResult);
@@ -288,7 +288,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // as text, matching the reader's first-attribute check.
             foreach (var pair in orderedPhraseCounts)
             {
-                this.BeginField("Phrase");
+                this.BeginField(V1ScenarioInfo.PhraseTag);
                 this.WriteFieldAttribute("count", pair.Value);
                 this.WriteFieldValue(pair.Key);
                 this.EndField();
