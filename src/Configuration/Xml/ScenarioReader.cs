@@ -25,7 +25,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// <summary>
         /// The scenario specific information.
         /// </summary>
-        private ScenarioInfo scenarioConfig;        
+        private ScenarioInfo scenarioInfo;        
 
         /// <summary>
         /// The valid root elements based on the scenario.
@@ -49,10 +49,10 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         private bool loadProvider;
 
-        internal ScenarioReader(string uri, ScenarioInfo scenarioConfig, bool loadProvider = true)
+        internal ScenarioReader(string uri, ScenarioInfo scenarioInfo, bool loadProvider = true)
         {
             filename = uri;
-            this.scenarioConfig = scenarioConfig;
+            this.scenarioInfo = scenarioInfo;
             this.loadProvider = loadProvider;
             // With XmlResolver set to null, the reader does not fetch external resources named in
             // the file.
@@ -62,22 +62,22 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             // Only one root name is valid, so any other root, or a root outside the scenario
             // namespace, raises an exception from MoveToElement.
-            validRootElements = new[] { scenarioConfig.ScenarioTag };
+            validRootElements = new[] { scenarioInfo.ScenarioTag };
             // The order of this array matters: MoveToElement treats an element that comes later in
             // it than the one sought as proof that the sought one is absent.
             validSecondLevelElements = new[]
             {
-                this.scenarioConfig.SeedTag,
-                this.scenarioConfig.ConfigurationTag,
-                this.scenarioConfig.UtterancesTag,
-                this.scenarioConfig.AnalysisTag
+                this.scenarioInfo.SeedTag,
+                this.scenarioInfo.ConfigurationTag,
+                this.scenarioInfo.UtterancesTag,
+                this.scenarioInfo.AnalysisTag
             };
 
             // A wrong root or a bad configuration throws out of the constructor, so the reader is
             // closed here; no instance reaches the caller to be disposed.
             try
             {
-                if (!MoveToElement(this.scenarioConfig.ScenarioTag, validRootElements))
+                if (!MoveToElement(this.scenarioInfo.ScenarioTag, validRootElements))
                 {
                     throw new InvalidDataException("Incorrect Scenario file format");
                 }
@@ -88,7 +88,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
                 // Configurations come before the utterance set, so they must be read here, before
                 // GetUtterances moves past them.
-                if (this.scenarioConfig.AllowConfigurationElements)
+                if (this.scenarioInfo.AllowConfigurationElements)
                 {
                     ReadConfiguration();
                 }
@@ -122,7 +122,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             SequenceState currentSequenceState = SequenceState.NotInASequence;
             // An empty UtteranceSet yields nothing, and the body only runs once the caller starts
             // enumerating.
-            if (MoveToElement(scenarioConfig.UtterancesTag, validSecondLevelElements) && !XmlReader.IsEmptyElement)
+            if (MoveToElement(scenarioInfo.UtterancesTag, validSecondLevelElements) && !XmlReader.IsEmptyElement)
             {
                 while (XmlReader.Read())
                 {
@@ -130,7 +130,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     {
                         // An empty Sequence element is ignored, so it neither starts a sequence
                         // nor triggers the nesting check.
-                        if (scenarioConfig.AllowSequenceElements && CompareElementName(scenarioConfig.SequenceTag) &&
+                        if (scenarioInfo.AllowSequenceElements && CompareElementName(scenarioInfo.SequenceTag) &&
                             !XmlReader.IsEmptyElement)
                         {
                             if (currentSequenceState != SequenceState.NotInASequence)
@@ -140,7 +140,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
                             currentSequenceState = SequenceState.FirstInSequence;
                         }
-                        else if (CompareElementName(scenarioConfig.UtteranceTag))
+                        else if (CompareElementName(scenarioInfo.UtteranceTag))
                         {
                             // CreateUtterance reads the utterance at the reader's current position
                             // and resolves its ConfigurationId.
@@ -160,11 +160,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
                     else if (XmlReader.NodeType == XmlNodeType.EndElement)
                     {
-                        if (CompareElementName(scenarioConfig.SequenceTag))
+                        if (CompareElementName(scenarioInfo.SequenceTag))
                         {
                             currentSequenceState = SequenceState.NotInASequence;
                         }
-                        else if (CompareElementName(scenarioConfig.UtterancesTag))
+                        else if (CompareElementName(scenarioInfo.UtterancesTag))
                         {
                             // We reached the end of the UtteranceSet element, exit the loop
                             yield break;
@@ -186,7 +186,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         {
             // Because MoveToElement only moves forward, this returns null both when the analysis
             // section is absent and when the reader has already passed it.
-            if (!MoveToElement(scenarioConfig.AnalysisTag, validSecondLevelElements))
+            if (!MoveToElement(scenarioInfo.AnalysisTag, validSecondLevelElements))
             {
                 return null;
             }
@@ -235,13 +235,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // Both the local name and the namespace must match ordinally, so a same-named element
             // in another namespace, or one differing in case, does not match.
             return String.CompareOrdinal(XmlReader.LocalName, elementName) == 0
-                && String.CompareOrdinal(XmlReader.NamespaceURI, scenarioConfig.Namespace) == 0;
+                && String.CompareOrdinal(XmlReader.NamespaceURI, scenarioInfo.Namespace) == 0;
         }
 
         internal bool CompareAttributeName(string attributeName)
         {
             return String.CompareOrdinal(XmlReader.LocalName, attributeName) == 0
-                && String.IsNullOrEmpty(scenarioConfig.Namespace);
+                && String.IsNullOrEmpty(scenarioInfo.Namespace);
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             ConfigurationSet = new List<AppDevToolsProvider>();
             // The loop ends when MoveToElement reaches an element listed after Configuration, such
             // as UtteranceSet, or the end of the file.
-            while (MoveToElement(scenarioConfig.ConfigurationTag, validSecondLevelElements))
+            while (MoveToElement(scenarioInfo.ConfigurationTag, validSecondLevelElements))
             {
                 var newConfig = new AppDevToolsProvider();
                 newConfig.LoadProvider = loadProvider;
@@ -316,7 +316,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 if (XmlReader.IsStartElement())
                 {
                     // Make sure we're dealing with an known namespace
-                    if (String.CompareOrdinal(XmlReader.NamespaceURI, scenarioConfig.Namespace) != 0)
+                    if (String.CompareOrdinal(XmlReader.NamespaceURI, scenarioInfo.Namespace) != 0)
                     {
                         // Any start tag outside the scenario namespace stops reading with an
                         // exception that lists the valid names.

@@ -30,7 +30,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// Shared by every reader instance. It supplies the utterance and analysis tag names and is
         /// handed to the base constructor.
         /// </summary>
-        private static V1ScenarioInfo scenarioConfig = new V1ScenarioInfo();
+        private static V1ScenarioInfo scenarioInfo = new V1ScenarioInfo();
         /// <summary>
         /// Recognition-side phrase for the utterance being read. CreateUtterance replaces it for
         /// each utterance and the field delegates fill it, so those delegates depend on
@@ -83,7 +83,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// names found in them.
         /// </summary>
         internal V1ScenarioReader(string uri)
-            : base(uri, scenarioConfig, true)
+            : base(uri, scenarioInfo, true)
         {
             this.baseUri = Path.GetDirectoryName(uri);
             Initialize();
@@ -106,7 +106,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             while (XmlReader.Read())
             {
-                if (XmlReader.NodeType == XmlNodeType.Element && this.CompareElementName(scenarioConfig.AnalysisTag))
+                if (XmlReader.NodeType == XmlNodeType.Element && this.CompareElementName(scenarioInfo.AnalysisTag))
                 {
                     // A self-closing Analysis element has no content, so it is treated as not
                     // found.
@@ -534,9 +534,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             utteranceFieldReader(utterance);
                         }
                     }
-                    else if (reader.NodeType == XmlNodeType.EndElement && this.CompareElementName(scenarioConfig.UtteranceTag))
+                    else if (reader.NodeType == XmlNodeType.EndElement && this.CompareElementName(scenarioInfo.UtteranceTag))
                     {
-                        // Stops at the end tag named by the shared config's utterance tag.
+                        // Stops at the end tag named by the shared V1ScenarioInfo's utterance tag.
                         break;
                     }
                 }

@@ -22,14 +22,14 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// Shared across writers and handed to the base constructor; it supplies the utterance tag
         /// name.
         /// </summary>
-        private static V1ScenarioInfo scenarioConfig = new V1ScenarioInfo();
+        private static V1ScenarioInfo scenarioInfo = new V1ScenarioInfo();
 
         #endregion
 
         #region Constructors and Destructors
 
         public V1ScenarioWriter()
-            : base(scenarioConfig)
+            : base(scenarioInfo)
         {
         }
 
@@ -43,7 +43,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// </summary>
         public override void SaveUtterance(Utterance utterance)
         {
-            this.BeginField(scenarioConfig.UtteranceTag);
+            this.BeginField(scenarioInfo.UtteranceTag);
             this.WriteFieldAttribute("id", utterance.Id);
 
             if (utterance.Audio != null)
