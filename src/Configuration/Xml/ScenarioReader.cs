@@ -301,7 +301,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// Moves the reader to the specified element, or to the end of element it is
         /// currently in, whichever comes first.
         /// </summary>
-        /// <param name="elementName">The name of the element toi move to.</param>
+        /// <param name="elementName">The name of the element to move to.</param>
         /// <param name="allValidElements">All elements that may exist at this level.</param>
         /// <returns>
         ///   <c>true</c> if the element was moved to; otherwise, <c>false</c>.
@@ -324,7 +324,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
 
                     // Check if element is a valid element at this level
-                    bool checkElement = false;
+                    bool isKnownElement = false;
                     bool isEnd = false;
                     // Worked case, seeking UtteranceSet in the list Seed, Configuration,
                     // UtteranceSet, Analysis. At Configuration, the name is valid but not sought,
@@ -343,7 +343,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                         }
                         else if (elementValid)
                         {
-                            checkElement = true;
+                            isKnownElement = true;
                             break;
                         }
                         else if (isMatch)
@@ -353,7 +353,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
 
                     // A start tag that matches no name in the array is an error at this level.
-                    if (!checkElement)
+                    if (!isKnownElement)
                     {
                         throw CreateException("Invalid element: " + XmlReader.Name);
                     }
@@ -363,20 +363,20 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
 
                     // Not the element we're looking for, skip the element and any child elements
-                    int count = XmlReader.IsEmptyElement ? 0 : 1;
-                    // count is the open-element depth, starting at 1 for the element being
+                    int depth = XmlReader.IsEmptyElement ? 0 : 1;
+                    // depth is the number of open elements, starting at 1 for the element being
                     // skipped, or at 0 for an empty one, which has no end tag. It rises at each
                     // non-empty start tag and falls at each end tag, so reaching 0 means the
                     // skipped element's end tag has been read.
-                    while (count > 0 && XmlReader.Read())
+                    while (depth > 0 && XmlReader.Read())
                     {
                         if (XmlReader.NodeType == XmlNodeType.Element && !XmlReader.IsEmptyElement)
                         {
-                            count++;
+                            depth++;
                         }
                         else if (XmlReader.NodeType == XmlNodeType.EndElement)
                         {
-                            count--;
+                            depth--;
                         }
                     }
                 }
@@ -421,27 +421,27 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
         internal XmlReader XmlReader { get; private set; }
 
-        [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", MessageId = "matchConfiguration")]
+        [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", MessageId = "utteranceConfig")]
         internal virtual Utterance CreateUtterance()
         {
-            var matchConfiguration = new UtteranceConfig();
-            matchConfiguration.Open(XmlReader, filename);
-            var info = matchConfiguration.Data;
+            var utteranceConfig = new UtteranceConfig();
+            utteranceConfig.Open(XmlReader, filename);
+            var utterance = utteranceConfig.Data;
             // An utterance with a ConfigurationId takes the RequestInfo of the Configuration with
             // that Id, replacing its own, and an unknown Id throws. Without a ConfigurationId, the
             // utterance keeps the request info it was loaded with.
-            if (!String.IsNullOrEmpty(matchConfiguration.ConfigurationId))
+            if (!String.IsNullOrEmpty(utteranceConfig.ConfigurationId))
             {
                 RecoRequestInfo foundInfo;
-                if (!configurationMap.TryGetValue(matchConfiguration.ConfigurationId, out foundInfo))
+                if (!configurationMap.TryGetValue(utteranceConfig.ConfigurationId, out foundInfo))
                 {
                     throw CreateException("ConfigurationId attribute does not refer to a valid Configuration element.");
                 }
 
-                info.RequestInfo = foundInfo;
+                utterance.RequestInfo = foundInfo;
             }
 
-            return info;
+            return utterance;
         }
 
         #endregion
