@@ -17,10 +17,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 {
-    using Configuration;
-
     using System.Xml;
-    using System.Xml.Linq;
 
     public class V1ScenarioReader : ScenarioReader
     {
@@ -41,7 +38,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// <summary>
         /// Directory of the scenario file, used to resolve relative AudioUri values.
         /// </summary>
-        private string baseUri;
+        private string baseDirectory;
         /// <summary>
         /// Transcript-side counterpart of actualEmmaPhrase, with the same per-utterance lifetime.
         /// </summary>
@@ -85,7 +82,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         internal V1ScenarioReader(string uri)
             : base(uri, scenarioInfo, true)
         {
-            this.baseUri = Path.GetDirectoryName(uri);
+            this.baseDirectory = Path.GetDirectoryName(uri);
             Initialize();
         }
 
@@ -462,7 +459,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             if (isRelative)
             {
-                retVal = new AudioResource(new Uri(Path.Combine(this.baseUri, parsedUri)), null);
+                retVal = new AudioResource(new Uri(Path.Combine(this.baseDirectory, parsedUri)), null);
             }
             else
             {
@@ -490,15 +487,15 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // save the source information of where this utterance begins.
             utterance.SourceSpanInfo.SourceUri = reader.BaseURI;
 
-            IXmlLineInfo xmlLineInfo1 = reader as IXmlLineInfo;
+            IXmlLineInfo lineInfo = reader as IXmlLineInfo;
             // Line information exists only when the reader implements IXmlLineInfo. The end
             // position is set equal to the start here.
-            if (xmlLineInfo1 != null && xmlLineInfo1.HasLineInfo())
+            if (lineInfo != null && lineInfo.HasLineInfo())
             {
-                utterance.SourceSpanInfo.LineNumber = xmlLineInfo1.LineNumber;
-                utterance.SourceSpanInfo.LinePosition = xmlLineInfo1.LinePosition;
-                utterance.SourceSpanInfo.EndLineNumber = xmlLineInfo1.LineNumber;
-                utterance.SourceSpanInfo.EndLinePosition = xmlLineInfo1.LinePosition;
+                utterance.SourceSpanInfo.LineNumber = lineInfo.LineNumber;
+                utterance.SourceSpanInfo.LinePosition = lineInfo.LinePosition;
+                utterance.SourceSpanInfo.EndLineNumber = lineInfo.LineNumber;
+                utterance.SourceSpanInfo.EndLinePosition = lineInfo.LinePosition;
             }
 
             if (reader.HasAttributes)
@@ -697,7 +694,6 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// </summary>
         private string ReadString(string fieldName)
         {
-            string result;
             while (!XmlReader.IsEmptyElement && XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Text)
@@ -710,8 +706,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 }
             }
 
-            result = null;
-            return result;
+            return null;
         }
 
         /// <summary>
