@@ -309,8 +309,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     continue;
                 }
 
-                XNamespace attrib_ns = attribute.Name.Namespace;
-                if (attrib_ns == WebRecoEmma.EmmaNS || attrib_ns == string.Empty)
+                XNamespace attributeNamespace = attribute.Name.Namespace;
+                if (attributeNamespace == WebRecoEmma.EmmaNS || attributeNamespace == string.Empty)
                 {
                     // Skips the emma namespace and attributes without a namespace
                     continue;
@@ -327,11 +327,11 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 // Copy that attribute to the new xml element, along with its namespaces
                 xe.Add(new XAttribute(attribute));
 
-                if (!declaredNamespaces.ContainsKey(attrib_ns))
+                if (!declaredNamespaces.ContainsKey(attributeNamespace))
                 {
                     // GetPrefixOfNamespace returns null when no prefix is in scope; such entries
                     // are skipped when the declarations are written.
-                    declaredNamespaces.Add(attrib_ns, interpElement.GetPrefixOfNamespace(attrib_ns));
+                    declaredNamespaces.Add(attributeNamespace, interpElement.GetPrefixOfNamespace(attributeNamespace));
                 }
             }
 
@@ -343,17 +343,17 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             {
                 // Only child elements are copied, each as a deep copy, so text directly under the
                 // interpretation is not carried over; EMMA children are dropped.
-                XNamespace xns = childElement.Name.Namespace;
-                if (xns == WebRecoEmma.EmmaNS)
+                XNamespace childNamespace = childElement.Name.Namespace;
+                if (childNamespace == WebRecoEmma.EmmaNS)
                 {
                     // Skip namespace that is emma
                     continue;
                 }
 
                 xe.Add(new XElement(childElement));
-                if (!declaredNamespaces.ContainsKey(xns))
+                if (!declaredNamespaces.ContainsKey(childNamespace))
                 {
-                    declaredNamespaces.Add(xns, interpElement.GetPrefixOfNamespace(xns));
+                    declaredNamespaces.Add(childNamespace, interpElement.GetPrefixOfNamespace(childNamespace));
                 }
             }
 
@@ -468,8 +468,8 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// <summary>
         /// Writes an attribute to the current open element
         /// </summary>
-        /// <param name="fieldName">Name of the attribite</param>
-        /// <param name="fieldValue">value of the attribite</param>
+        /// <param name="fieldName">Name of the attribute</param>
+        /// <param name="fieldValue">value of the attribute</param>
         internal virtual void WriteFieldAttribute(string fieldName, object fieldValue)
         {
             // This overload has no null check: Convert.ToString turns null into an empty string,
@@ -566,17 +566,17 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             }
         }
 
-        private string ConvertToString(object obj)
+        private string ConvertToString(object value)
         {
             // Doubles get exactly seven decimal places in the invariant culture, so 0.5 becomes
             // 0.5000000 and 1.23456789 becomes 1.2345679. Other values use Convert.ToString with
             // the invariant culture, so null becomes an empty string.
-            if ((obj is double))
+            if (value is double)
             {
-                return ((double)obj).ToString("0.0000000", CultureInfo.InvariantCulture);
+                return ((double)value).ToString("0.0000000", CultureInfo.InvariantCulture);
             }
 
-            return Convert.ToString(obj, CultureInfo.InvariantCulture);
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
     }
 }
