@@ -17,10 +17,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 {
-    using Configuration;
-
     using System.Xml;
-    using System.Xml.Linq;
 
     public class V1ScenarioReader : ScenarioReader
     {
@@ -30,7 +27,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// Shared by every reader instance. It supplies the utterance and analysis tag names and is
         /// handed to the base constructor.
         /// </summary>
-        private static V1ScenarioInfo scenarioConfig = new V1ScenarioInfo();
+        private static V1ScenarioInfo scenarioInfo = new V1ScenarioInfo();
         /// <summary>
         /// Recognition-side phrase for the utterance being read. CreateUtterance replaces it for
         /// each utterance and the field delegates fill it, so those delegates depend on
@@ -41,7 +38,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// <summary>
         /// Directory of the scenario file, used to resolve relative AudioUri values.
         /// </summary>
-        private string baseUri;
+        private string baseDirectory;
         /// <summary>
         /// Transcript-side counterpart of actualEmmaPhrase, with the same per-utterance lifetime.
         /// </summary>
@@ -83,9 +80,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// names found in them.
         /// </summary>
         internal V1ScenarioReader(string uri)
-            : base(uri, scenarioConfig, true)
+            : base(uri, scenarioInfo, true)
         {
-            this.baseUri = Path.GetDirectoryName(uri);
+            this.baseDirectory = Path.GetDirectoryName(uri);
             Initialize();
         }
 
@@ -106,7 +103,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             while (XmlReader.Read())
             {
-                if (XmlReader.NodeType == XmlNodeType.Element && this.CompareElementName(scenarioConfig.AnalysisTag))
+                if (XmlReader.NodeType == XmlNodeType.Element && this.CompareElementName(scenarioInfo.AnalysisTag))
                 {
                     // A self-closing Analysis element has no content, so it is treated as not
                     // found.
@@ -136,13 +133,13 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                         groupResult = new AnalyzerGroupResult { Name = name };
                         analyzerResult.DialogStateGroups.Add(name, groupResult);
                     }
-                    else if (this.CompareElementName("WordError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.WordErrorTag))
                     {
                         // Attributes go straight into the group's existing WordError. The rate
                         // attribute the writer adds has no map entry and is ignored.
                         this.ReadWordErrorElement(groupResult.WordError);
                     }
-                    else if (this.CompareElementName("PhraseError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.PhraseErrorTag))
                     {
                         // Only correct and incorrect are read back. The phraseCount and rate
                         // attributes the writer emits are ignored, since both follow from those
@@ -157,7 +154,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("SemanticError"))
+                    else if (this.CompareElementName(V1ScenarioInfo.SemanticErrorTag))
                     {
                         while (XmlReader.MoveToNextAttribute())
                         {
@@ -176,7 +173,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("OutOfGrammar") && !XmlReader.IsEmptyElement)
+                    else if (this.CompareElementName(V1ScenarioInfo.OutOfGrammarTag) && !XmlReader.IsEmptyElement)
                     {
                         while (XmlReader.Read())
                         {
@@ -185,7 +182,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                 // Only the first attribute is examined, so count must come first,
                                 // as the writer emits it. The phrase text is expected as the very
                                 // next node.
-                                if (this.CompareElementName("Phrase") && XmlReader.MoveToNextAttribute())
+                                if (this.CompareElementName(V1ScenarioInfo.PhraseTag) && XmlReader.MoveToNextAttribute())
                                 {
                                     string attributeName = XmlReader.LocalName;
 
@@ -205,7 +202,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                     }
                                 }
                             }
-                            else if (XmlReader.NodeType == XmlNodeType.EndElement && this.CompareElementName("OutOfGrammar"))
+                            else if (XmlReader.NodeType == XmlNodeType.EndElement && this.CompareElementName(V1ScenarioInfo.OutOfGrammarTag))
                             {
                                 // Leaving at the OutOfGrammar end tag lets the outer loop resume
                                 // with the following elements.
@@ -213,7 +210,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             }
                         }
                     }
-                    else if (this.CompareElementName("ConfidenceThreshold"))
+                    else if (this.CompareElementName(V1ScenarioInfo.ConfidenceThresholdTag))
                     {
                         // Only the first attribute's value is checked. "semantic" in any letter
                         // case marks semantic bins; any other value, or no attribute, means phrase
@@ -238,7 +235,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                         {
                             if (XmlReader.NodeType == XmlNodeType.Element)
                             {
-                                if (this.CompareElementName("Bin"))
+                                if (this.CompareElementName(V1ScenarioInfo.ConfidenceBinTag))
                                 {
                                     var confidenceBin = new ConfidenceBin();
                                     // Unknown attributes, such as the *_count ones the writer
@@ -259,7 +256,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                                 }
                             }
                             else if (XmlReader.NodeType == XmlNodeType.EndElement &&
-                                     this.CompareElementName("ConfidenceThreshold"))
+                                     this.CompareElementName(V1ScenarioInfo.ConfidenceThresholdTag))
                             {
                                 // A set of bins is added only on reaching its ConfidenceThreshold
                                 // end tag, so sets keep document order.
@@ -294,45 +291,45 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // Each delegate starts on its element's start tag and advances the shared reader. The
             // Read helpers stop at the first text node or at the named end tag.
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultText",
-                delegate(Utterance utterance) { this.actualEmmaPhrase.Token = this.ReadString("RecoResultText"); });
+                V1ScenarioInfo.RecoResultTextTag,
+                delegate(Utterance utterance) { this.actualEmmaPhrase.Token = this.ReadString(V1ScenarioInfo.RecoResultTextTag); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptText",
+                V1ScenarioInfo.TranscriptText,
                 delegate(Utterance utterance) { 
                     // The transcript text becomes both the reference phrase token and the
                     // utterance's Transcript.
-                    this.referenceEmmaPhrase.Token = this.ReadString("TranscriptText");
+                    this.referenceEmmaPhrase.Token = this.ReadString(V1ScenarioInfo.TranscriptText);
                     utterance.Transcript = this.referenceEmmaPhrase.Token;  
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultConfidence",
+                V1ScenarioInfo.RecoResultConfidence,
                 delegate(Utterance utterance)
                 {
                     // A missing or unparsable confidence yields null, which GetValueOrDefault
                     // stores as 0.0. For example, "0.85" gives 0.85, while "0,85" fails the
                     // invariant parse and gives 0.0.
-                    this.actualEmmaPhrase.RecoResultConfidence = this.ReadDouble("RecoResultConfidence").GetValueOrDefault();
+                    this.actualEmmaPhrase.RecoResultConfidence = this.ReadDouble(V1ScenarioInfo.RecoResultConfidence).GetValueOrDefault();
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptConfidence",
+                V1ScenarioInfo.TranscriptConfidence,
                 delegate(Utterance utterance)
                 {
-                    this.referenceEmmaPhrase.RecoResultConfidence = this.ReadDouble("TranscriptConfidence").GetValueOrDefault();
+                    this.referenceEmmaPhrase.RecoResultConfidence = this.ReadDouble(V1ScenarioInfo.TranscriptConfidence).GetValueOrDefault();
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "SemanticsMatch",
-                delegate(Utterance utterance) { utterance.SemanticsMatch = this.ReadBoolean("SemanticsMatch"); });
+                V1ScenarioInfo.SemanticsMatch,
+                delegate(Utterance utterance) { utterance.SemanticsMatch = this.ReadBoolean(V1ScenarioInfo.SemanticsMatch); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "InGrammar",
-                delegate(Utterance utterance) { utterance.InGrammar = this.ReadBoolean("InGrammar"); });
+                V1ScenarioInfo.InGrammar,
+                delegate(Utterance utterance) { utterance.InGrammar = this.ReadBoolean(V1ScenarioInfo.InGrammar); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "Weight",
-                delegate(Utterance utterance) { utterance.Weight = this.ReadDouble("Weight"); });
+                V1ScenarioInfo.Weight,
+                delegate(Utterance utterance) { utterance.Weight = this.ReadDouble(V1ScenarioInfo.Weight); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "AudioUri",
-                delegate(Utterance utterance) { utterance.Audio = this.GetAudioResource(this.ReadString("AudioUri")); });
+                V1ScenarioInfo.AudioUri,
+                delegate(Utterance utterance) { utterance.Audio = this.GetAudioResource(this.ReadString(V1ScenarioInfo.AudioUri)); });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "RecoResultSemantics",
+                V1ScenarioInfo.RecoResultSemantics,
                 delegate(Utterance utterance)
                 {
                     // The whole element is loaded, children included, so the semantics keep their
@@ -345,7 +342,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "TranscriptSemantics",
+                V1ScenarioInfo.TranscriptSemantics,
                 delegate(Utterance utterance)
                 {
                     using (XmlReader subtree = XmlReader.ReadSubtree())
@@ -354,23 +351,23 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                     }
                 });
             this.utteranceFieldReadersMap.GetOrAdd(
-              "TranscriptSemanticConfidence",
+              V1ScenarioInfo.TranscriptSemanticConfidence,
               delegate(Utterance utterance)
               {
                   // The semantic confidence goes both to the phrase and to the utterance,
                   // defaulting to 0.0 like the other confidences.
-                  this.referenceEmmaPhrase.SemanticConfidence = this.ReadDouble("TranscriptSemanticConfidence").GetValueOrDefault();
+                  this.referenceEmmaPhrase.SemanticConfidence = this.ReadDouble(V1ScenarioInfo.TranscriptSemanticConfidence).GetValueOrDefault();
                   utterance.ReferenceSemanticConfidence = this.referenceEmmaPhrase.SemanticConfidence;
               });
             this.utteranceFieldReadersMap.GetOrAdd(
-             "RecoResultSemanticConfidence",
+             V1ScenarioInfo.RecoResultSemanticConfidence,
              delegate(Utterance utterance)
              {
-                 this.actualEmmaPhrase.SemanticConfidence = this.ReadDouble("RecoResultSemanticConfidence").GetValueOrDefault();
+                 this.actualEmmaPhrase.SemanticConfidence = this.ReadDouble(V1ScenarioInfo.RecoResultSemanticConfidence).GetValueOrDefault();
                  utterance.ActualSemanticConfidence = this.actualEmmaPhrase.SemanticConfidence;
              });
             this.utteranceFieldReadersMap.GetOrAdd(
-                "WordError",
+                V1ScenarioInfo.WordError,
                 delegate(Utterance utterance)
                 {
                     // Each WordError element gets a fresh WordError, so a repeated element
@@ -462,7 +459,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
 
             if (isRelative)
             {
-                retVal = new AudioResource(new Uri(Path.Combine(this.baseUri, parsedUri)), null);
+                retVal = new AudioResource(new Uri(Path.Combine(this.baseDirectory, parsedUri)), null);
             }
             else
             {
@@ -490,15 +487,15 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
             // save the source information of where this utterance begins.
             utterance.SourceSpanInfo.SourceUri = reader.BaseURI;
 
-            IXmlLineInfo xmlLineInfo1 = reader as IXmlLineInfo;
+            IXmlLineInfo lineInfo = reader as IXmlLineInfo;
             // Line information exists only when the reader implements IXmlLineInfo. The end
             // position is set equal to the start here.
-            if (xmlLineInfo1 != null && xmlLineInfo1.HasLineInfo())
+            if (lineInfo != null && lineInfo.HasLineInfo())
             {
-                utterance.SourceSpanInfo.LineNumber = xmlLineInfo1.LineNumber;
-                utterance.SourceSpanInfo.LinePosition = xmlLineInfo1.LinePosition;
-                utterance.SourceSpanInfo.EndLineNumber = xmlLineInfo1.LineNumber;
-                utterance.SourceSpanInfo.EndLinePosition = xmlLineInfo1.LinePosition;
+                utterance.SourceSpanInfo.LineNumber = lineInfo.LineNumber;
+                utterance.SourceSpanInfo.LinePosition = lineInfo.LinePosition;
+                utterance.SourceSpanInfo.EndLineNumber = lineInfo.LineNumber;
+                utterance.SourceSpanInfo.EndLinePosition = lineInfo.LinePosition;
             }
 
             if (reader.HasAttributes)
@@ -534,9 +531,9 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                             utteranceFieldReader(utterance);
                         }
                     }
-                    else if (reader.NodeType == XmlNodeType.EndElement && this.CompareElementName(scenarioConfig.UtteranceTag))
+                    else if (reader.NodeType == XmlNodeType.EndElement && this.CompareElementName(scenarioInfo.UtteranceTag))
                     {
-                        // Stops at the end tag named by the shared config's utterance tag.
+                        // Stops at the end tag named by the shared V1ScenarioInfo's utterance tag.
                         break;
                     }
                 }
@@ -697,7 +694,6 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
         /// </summary>
         private string ReadString(string fieldName)
         {
-            string result;
             while (!XmlReader.IsEmptyElement && XmlReader.Read())
             {
                 if (XmlReader.NodeType == XmlNodeType.Text)
@@ -710,8 +706,7 @@ namespace Microsoft.Speech.Tools.AppDev.Configuration.Xml
                 }
             }
 
-            result = null;
-            return result;
+            return null;
         }
 
         /// <summary>
