@@ -231,9 +231,9 @@ namespace Microsoft.Speech.Tools.AppDev
             List<DlpWordFormat> dlpWordFormats = new List<DlpWordFormat>();
 
             StringBuilder word = new StringBuilder();
-            StringBuilder text1 = new StringBuilder();
-            StringBuilder text2 = new StringBuilder();
-            StringBuilder text3 = new StringBuilder();
+            StringBuilder displayForm = new StringBuilder();
+            StringBuilder lexicalForm = new StringBuilder();
+            StringBuilder pronunciation = new StringBuilder();
 
             // These flags are the parser's state. inWord is set while a plain word is being
             // collected, and inBrackets while an entry that began with '/' is being read. Inside
@@ -252,8 +252,8 @@ namespace Microsoft.Speech.Tools.AppDev
                 char c = text[i];
 
                 // Inside an entry whitespace ends nothing; only ';' closes it. Fields are split on
-                // '/': the first field goes to text1, the second to text2, and the rest, including
-                // any further '/' characters, to text3.
+                // '/': the first field goes to displayForm, the second to lexicalForm, and the rest,
+                // including any further '/' characters, to pronunciation.
                 if (inBrackets)
                 {
                     if (c == ';')
@@ -262,7 +262,7 @@ namespace Microsoft.Speech.Tools.AppDev
                         // lexicon and the third as the pronunciation. For example, "/hello/HELLO/h
                         // eh l ow;" gives DisplayForm "hello", LexicalForm "HELLO" and
                         // Pronunciation "h eh l ow".
-                        AddToDlpWordFormatList(dlpWordFormats, text1.ToString(), text2.ToString(), text3.ToString());
+                        AddToDlpWordFormatList(dlpWordFormats, displayForm.ToString(), lexicalForm.ToString(), pronunciation.ToString());
 
                         inLexicalForm = false;
                         inDisplayForm = false;
@@ -272,41 +272,41 @@ namespace Microsoft.Speech.Tools.AppDev
                         // Clearing all three buffers keeps text from one entry out of the next. A
                         // non-whitespace character right after ';' starts a new word or entry at
                         // once.
-                        text1.Length = text2.Length = text3.Length = 0;
-                    }
-                    else if (inLexicalForm)
-                    {
-                        if (c == '/')
-                        {
-                            inLexicalForm = false;
-                            inDisplayForm = true;
-                        }
-                        else
-                        {
-                            text1.Append(c);
-                        }
+                        displayForm.Length = lexicalForm.Length = pronunciation.Length = 0;
                     }
                     else if (inDisplayForm)
                     {
                         if (c == '/')
                         {
                             inDisplayForm = false;
+                            inLexicalForm = true;
+                        }
+                        else
+                        {
+                            displayForm.Append(c);
+                        }
+                    }
+                    else if (inLexicalForm)
+                    {
+                        if (c == '/')
+                        {
+                            inLexicalForm = false;
                             inPhonemes = true;
                         }
                         else
                         {
-                            text2.Append(c);
+                            lexicalForm.Append(c);
                         }
                     }
                     else if (inPhonemes)
                     {
-                        text3.Append(c);
+                        pronunciation.Append(c);
                     }
                     else
                     {
                         // '/' at start of text designates dynamic DlpWord
-                        inLexicalForm = true;
-                        text1.Append(c);
+                        inDisplayForm = true;
+                        displayForm.Append(c);
                     }
                 }
                 else if (inWord)
@@ -330,12 +330,12 @@ namespace Microsoft.Speech.Tools.AppDev
                 else if (!char.IsWhiteSpace(c))
                 {
                     // Only a '/' at the start of a token opens an annotated entry. The slash
-                    // itself is not stored, and the lexical-form flag routes the following
-                    // characters into the first field buffer.
+                    // itself is not stored, and the display-form flag routes the following
+                    // characters into the first field buffer, displayForm.
                     if (c == '/')
                     {
                         inBrackets = true;
-                        inLexicalForm = true;
+                        inDisplayForm = true;
                     }
                     else
                     {
@@ -350,7 +350,7 @@ namespace Microsoft.Speech.Tools.AppDev
             // added.
             if (inBrackets)
             {
-                AddToDlpWordFormatList(dlpWordFormats, text1.ToString(), text2.ToString(), text3.ToString());
+                AddToDlpWordFormatList(dlpWordFormats, displayForm.ToString(), lexicalForm.ToString(), pronunciation.ToString());
             }
             else if (inWord)
             {
