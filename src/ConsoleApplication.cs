@@ -115,8 +115,8 @@ namespace Microsoft.Speech.Tools.AppDev
             // Pointer size gives the bitness of the running process: 8 bytes means a 64-bit
             // process, so the x64 product is looked up, and otherwise the x86 one.
             bool isPlatformX64 = IntPtr.Size == 8;
-            string platformName = isPlatformX64 ? "Blah blah blah (x64)" : "Blah blah blah (x86)";
-            string productCode = isPlatformX64 ? "{000000-0000-0000-0000-000000000000}" : "{000000-0000-0000-0000-000000000000}";
+            string platformName = isPlatformX64 ? InstallData.PlatformProductName64 : InstallData.PlatformProductName86;
+            string productCode = isPlatformX64 ? InstallData.PlatformProductCode64 : InstallData.PlatformProductCode86;
             productCode = productCode.ToUpperInvariant();
             string versionMajor = GetProperty(productCode, "VersionMajor");
             string versionMinor = GetProperty(productCode, "VersionMinor");
