@@ -155,11 +155,11 @@ namespace Microsoft.Speech.Tools.AppDev
                     {
                         try
                         {
-                            Uri msg_uri = new Uri(extendedInfo.SourceUri);
+                            Uri sourceUri = new Uri(extendedInfo.SourceUri);
 
-                            if (msg_uri.IsFile)
+                            if (sourceUri.IsFile)
                             {
-                                uriPath = msg_uri.AbsolutePath;
+                                uriPath = sourceUri.AbsolutePath;
                             }
                         }
                         catch
@@ -177,8 +177,8 @@ namespace Microsoft.Speech.Tools.AppDev
                             // becomes a.grxml. If FileInfo rejects the string, for example because
                             // it holds characters that are invalid in a path, the whole path from
                             // the previous step is written instead.
-                            FileInfo fl = new FileInfo(uriPath);
-                            safeSourceUri = fl.Name;
+                            FileInfo fileInfo = new FileInfo(uriPath);
+                            safeSourceUri = fileInfo.Name;
                         }
                         catch
                         {
