@@ -101,8 +101,7 @@ namespace Microsoft.Speech.Tools.AppDev
                 }
             }
 
-            int coreCount = cores.Count > 0 ? cores.Count : Environment.ProcessorCount;
-            return coreCount;
+            return cores.Count > 0 ? cores.Count : Environment.ProcessorCount;
         }
         
         #region public API
