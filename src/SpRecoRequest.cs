@@ -472,14 +472,14 @@ namespace Microsoft.Speech.Tools.AppDev
         /// </summary>
         public bool HasMetric(string metricOption)
         {
-            bool metricBool = false;
+            bool hasMetric = false;
             if (!string.IsNullOrWhiteSpace(propertySet.Metrics))
             {
                 List<string> metricsInList = 
                     new List<string>(propertySet.Metrics.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries));
-                metricBool = metricsInList.Contains(metricOption);
+                hasMetric = metricsInList.Contains(metricOption);
             }
-            return metricBool;
+            return hasMetric;
         }
 
         /// <summary>
@@ -510,7 +510,7 @@ namespace Microsoft.Speech.Tools.AppDev
         private double GetLatencyInMs(DateTime start, DateTime end)
         {
             TimeSpan latencySpan = new TimeSpan(end.Ticks - start.Ticks);
-            double latency = (double)latencySpan.TotalMilliseconds;
+            double latency = latencySpan.TotalMilliseconds;
             if (latency < 0)
             {
                 latency = double.NaN;
