@@ -132,8 +132,8 @@ namespace Microsoft.Speech.Tools.AppDev
         /// current seek pointer or the end of the stream.
         /// </summary>
         /// <param name="offset">Indicates the displacement to be added to the location 
-        /// indicated by the dwOrigin parameter.</param>
-        /// <param name="seekOrigin">Specifies the origin for the displacement specified in dlibMove.</param>
+        /// indicated by the seekOrigin parameter.</param>
+        /// <param name="seekOrigin">Specifies the origin for the displacement specified in offset.</param>
         /// <param name="plibNewPosition">Pointer to the location where this method writes 
         /// the value of the new seek pointer from the beginning of the stream.</param>
         public void Seek(long offset, int seekOrigin, IntPtr plibNewPosition)
@@ -141,7 +141,7 @@ namespace Microsoft.Speech.Tools.AppDev
             // The COM origin is cast straight to SeekOrigin because Begin, Current and End share
             // the values 0, 1 and 2 with the IStream seek origins. The reported position is read
             // from Position after the seek.
-            long res = managedStream.Seek(offset, (SeekOrigin)seekOrigin);
+            managedStream.Seek(offset, (SeekOrigin)seekOrigin);
             if (plibNewPosition != IntPtr.Zero)
             {
                 Marshal.WriteInt64(plibNewPosition, this.managedStream.Position);
