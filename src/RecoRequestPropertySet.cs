@@ -86,7 +86,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// <summary>
         /// Simulation mode possible options
         /// </summary>
-        public static readonly string[] SpEmulationOptions = { "emulate", "simulateonce", "grammarconfusion"};
+        public static readonly string[] SpEmulationOptions = { SpEmulate, SpSimulateOnce, SpGrammarConfusion };
 
         /// <summary>
         /// Several keys in this group, such as RecognizerMode, RecognizerId and Metrics, are mixed
